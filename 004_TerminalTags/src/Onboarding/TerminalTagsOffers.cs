@@ -1,0 +1,39 @@
+using LanvabexAccount.Offer;
+using LanvabexAccount.Onboarding;
+
+namespace TerminalTags.Onboarding;
+
+/// <summary>
+/// TerminalTags' paywall-surface declaration: the desktop nudge and offer screens.
+/// </summary>
+public static class TerminalTagsOffers
+{
+    /// <summary>Whether setups are offered alongside the account offer on the desktop.</summary>
+    public const bool OfferSetupsOnDesktop = true;
+
+    /// <summary>Whether the guarantee is shown on the paywall surfaces.</summary>
+    public const bool ShowGuarantee = true;
+
+    /// <summary>Whether <paramref name="screens"/> opens the offer screen directly.</summary>
+    public static bool OpensOffersDirectly(ResolvedOfferScreens screens) =>
+        MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.OfferScreen, screens);
+
+    /// <summary>The resolved nudge cadence.</summary>
+    public static ResolvedOfferScreens.NudgeCadence NudgeCadence(
+        ResolvedOfferScreens screens) => screens.Nudge.Cadence;
+
+    /// <summary>
+    /// The per-app builtin resolved against nothing else.
+    /// </summary>
+    public static ResolvedOfferScreens BuiltinScreens() =>
+        OfferScreens.Resolve(Builtin);
+
+    /// <summary>The per-app builtin desktop offer screens.</summary>
+    public static OfferScreensBuiltin Builtin { get; } =
+        OfferScreensBuiltin.Desktop(
+            appName: "Terminal Tags",
+            appSlug: "terminaltags",
+            valueType: AppValueType.Resident,
+            offerSetupsOnDesktop: OfferSetupsOnDesktop,
+            guarantee: ShowGuarantee);
+}
