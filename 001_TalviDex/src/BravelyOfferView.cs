@@ -1,4 +1,4 @@
-using TaldaTo.Offer;
+using BravelyAccount.Offer;
 using Gdk;
 using Gio;
 using Gtk;

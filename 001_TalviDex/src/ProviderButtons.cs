@@ -2,7 +2,7 @@
 using System;
 using Gdk;
 using Gtk;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Orientation = Gtk.Orientation;

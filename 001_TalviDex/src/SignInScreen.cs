@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Gdk;
 using Gtk;
 using BravelyAccount.Diagnostics;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Orientation = Gtk.Orientation;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Lanvabex.RevenueCat;
+using Bravely.RevenueCat;
 using TerminalTags.Services;
 
 namespace TerminalTags

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>Current entitlement state for the authenticated account and app slug.</summary>
 public sealed record EntitlementSnapshot

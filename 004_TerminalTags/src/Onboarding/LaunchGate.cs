@@ -1,5 +1,5 @@
 using System;
-using LanvabexAccount.Onboarding;
+using BravelyAccount.Onboarding;
 
 namespace TerminalTags.Onboarding;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using LanvabexAccount.Offer;
-using LanvabexAccount.Onboarding;
+using BravelyAccount.Offer;
+using BravelyAccount.Onboarding;
 using TerminalTags.Settings;
 
 namespace TerminalTags.Onboarding;

@@ -1,5 +1,5 @@
-using LanvabexAccount.Offer;
-using LanvabexAccount.Onboarding;
+using BravelyAccount.Offer;
+using BravelyAccount.Onboarding;
 
 namespace TerminalTags.Onboarding;
 

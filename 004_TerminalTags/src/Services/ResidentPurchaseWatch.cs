@@ -1,4 +1,4 @@
-using LanvabexAccount.Onboarding;
+using BravelyAccount.Onboarding;
 
 namespace TerminalTags.Services;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using BravelyAccount.Account;
+using BravelyAccount;
 
 namespace BravelyAccount.Offer;
 

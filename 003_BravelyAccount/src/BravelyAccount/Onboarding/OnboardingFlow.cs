@@ -1,8 +1,8 @@
 using System.Diagnostics;
-using BravelyAccount.Config;
+using BravelyAccount;
 using BravelyAccount.Diagnostics;
 using BravelyAccount.Offer;
-using BravelyAccount.Storage;
+using BravelyAccount;
 
 namespace BravelyAccount.Onboarding
 {

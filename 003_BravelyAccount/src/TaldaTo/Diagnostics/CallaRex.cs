@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TaldaTo.Diagnostics;
+namespace BravelyAccount.Diagnostics;
 
 /// <summary>
 /// Per-app diagnostics: breadcrumb trail, problem ring, and an optional per-launch
@@ -60,7 +60,7 @@ public sealed partial class CallaRex
     private Action<string>? autoReportHandler;
     private string? pendingAutoReport;
     private Func<CancellationToken, Task<string?>>? manualReportSender;
-    private WeakReference<TaldaToManager>? reportManager;
+    private WeakReference<BravelyAccountManager>? reportManager;
     private string? owner;
     private string? signedIn;
     private DateTimeOffset? signedOutAt;
@@ -482,7 +482,7 @@ public sealed partial class CallaRex
 
     public void AttachAccount(Func<string?> accountId, Func<string>? accessState = null)
     {
-        TaldaToManager? oldManager;
+        BravelyAccountManager? oldManager;
         lock (this.gate)
         {
             this.accountSource = accountId;
@@ -506,16 +506,16 @@ public sealed partial class CallaRex
     /// <summary>Library wiring: the current signed-in id, settled by precedence, is read through
     /// the weak manager handle at every observe/report - never snapshotted, never a strong ref.
     /// Exactly one facade per configured app (IDENTITY facade binding).</summary>
-    internal void AttachAccountFacade(TaldaToManager manager)
+    internal void AttachAccountFacade(BravelyAccountManager manager)
     {
-        TaldaToManager? oldManager;
+        BravelyAccountManager? oldManager;
         lock (this.gate)
         {
-            var weak = new WeakReference<TaldaToManager>(manager);
+            var weak = new WeakReference<BravelyAccountManager>(manager);
             this.accountFacade = new WeakReference<object>(manager);
             // The closures hold only the weak reference, so the facade never keeps the manager
             // alive; once it is collected the account reads as null, which counts as signed out.
-            this.accountSource = () => weak.TryGetTarget(out var m) ? m.Account?.TaldaToId : null;
+            this.accountSource = () => weak.TryGetTarget(out var m) ? m.Account?.BravelyAccountId : null;
             this.accessStateSource = () => weak.TryGetTarget(out var m) ? m.DiagnosticsAccessState : null;
             oldManager = this.reportManager is { } oldWeak
                 && oldWeak.TryGetTarget(out var previousManager)
@@ -544,7 +544,7 @@ public sealed partial class CallaRex
         get
         {
             Func<CancellationToken, Task<string?>>? sender;
-            WeakReference<TaldaToManager>? weak;
+            WeakReference<BravelyAccountManager>? weak;
             Func<string?>? accountId;
             lock (this.gate)
             {
@@ -590,11 +590,11 @@ public sealed partial class CallaRex
         }
     }
 
-    /// <summary>Library call (⑨) while a TaldaToManager is attached: the facade settles
+    /// <summary>Library call (⑨) while a BravelyAccountManager is attached: the facade settles
     /// sign-in state (warm-start restore, background re-auth) before returning - observe the id
     /// it settled, or detection reads signed_out and writes the hard record for a user whose
     /// re-auth completed a moment ago.</summary>
-    internal void ObserveAccount(TaldaToManager manager, string? accountId)
+    internal void ObserveAccount(BravelyAccountManager manager, string? accountId)
     {
         lock (this.gate)
         {

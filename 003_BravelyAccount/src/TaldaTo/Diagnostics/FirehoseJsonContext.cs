@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 
-namespace TaldaTo.Diagnostics;
+namespace BravelyAccount.Diagnostics;
 
 /// <summary>
 /// Source-generated JSON serializer context for the firehose client.

@@ -1,4 +1,4 @@
-namespace TaldaTo.Internal;
+namespace BravelyAccount.Internal;
 
 using System.Text.Json.Serialization;
 
@@ -16,7 +16,7 @@ using System.Text.Json.Serialization;
 [JsonSerializable(typeof(ClaimConsumeWire))]
 [JsonSerializable(typeof(ErrorBody))]
 [JsonSerializable(typeof(BasResponse))]
-[JsonSerializable(typeof(TaldaTo))]
+[JsonSerializable(typeof(BravelyAccount))]
 [JsonSerializable(typeof(EntitlementSnapshot))]
 [JsonSerializable(typeof(AccountEntitlements))]
 [JsonSerializable(typeof(AppEntitlement))]

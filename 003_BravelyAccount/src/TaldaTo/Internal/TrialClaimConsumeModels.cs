@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TaldaTo.Internal;
+namespace BravelyAccount.Internal;
 
 /// <summary>
 /// Serializes to a body whose only field is claim_token.

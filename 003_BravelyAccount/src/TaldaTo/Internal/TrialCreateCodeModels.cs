@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace TaldaTo.Internal;
+namespace BravelyAccount.Internal;
 
 /// <summary>
 /// ExpiresAt is non-nullable, so a reply lacking expires_at yields DateTimeOffset.MinValue rather

@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace TaldaTo.Internal;
+namespace BravelyAccount.Internal;
 
 /// <summary>
 /// Fields missing from the reply deserialize to defaults: Ok false, ExpiresAt null, and strings

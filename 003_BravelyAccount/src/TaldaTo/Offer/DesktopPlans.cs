@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// The plan → store-id table for the builtin offer cards

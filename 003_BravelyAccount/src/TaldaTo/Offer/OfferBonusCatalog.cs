@@ -1,4 +1,4 @@
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>Wire tokens and ordering for <see cref="OfferCardSection"/>.</summary>
 public static class OfferCardSections

@@ -1,4 +1,4 @@
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// One purchasable product row.

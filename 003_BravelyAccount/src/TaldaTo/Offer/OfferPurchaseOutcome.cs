@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// The result of one <see cref="OfferPurchaseRunner.RunAsync"/> attempt.
@@ -37,7 +37,7 @@ public abstract record OfferPurchaseOutcome
 /// hand-off, and the wait for the store to confirm the grant.
 /// </summary>
 /// <remarks>
-/// <see cref="TaldaToManager.OpenCheckoutAsync"/> creates the checkout and the runner
+/// <see cref="BravelyAccountManager.OpenCheckoutAsync"/> creates the checkout and the runner
 /// then waits for the app's <c>_pro</c> grant to come up.
 /// </remarks>
 public sealed class OfferPurchaseRunner
@@ -59,7 +59,7 @@ public sealed class OfferPurchaseRunner
     /// </param>
     /// <exception cref="ArgumentNullException"><paramref name="manager"/> is <see langword="null"/>.</exception>
     public OfferPurchaseRunner(
-        TaldaToManager manager,
+        BravelyAccountManager manager,
         Func<Uri, CancellationToken, Task>? openBrowser = null)
     {
         ArgumentNullException.ThrowIfNull(manager);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// The offer flow's declarative inputs: per-application copy, the product catalog the

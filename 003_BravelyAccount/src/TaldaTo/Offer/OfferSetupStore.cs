@@ -1,8 +1,8 @@
 using System.IO;
 using System.Text.Json;
-using TaldaTo.Onboarding;
+using BravelyAccount.Onboarding;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// The offer-setup store: account-scoped, cached, fail-fast (rewrite-spec.md §25).

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 readonly record struct TextContext(string AppName, int TrialHours, int ExtensionHours)
 {

@@ -1,11 +1,11 @@
 using System.Text.Json;
-using TaldaTo.Internal;
+using BravelyAccount.Internal;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// Everything the classifier reads, gathered into one snapshot. The resolver
-/// snapshots the <see cref="TaldaToManager"/> under its lock, then
+/// snapshots the <see cref="BravelyAccountManager"/> under its lock, then
 /// resolves against this, once per pass, never against a moving target.
 ///
 /// This is the seam that makes the matrix testable without a process,
@@ -252,7 +252,7 @@ public readonly record struct AccessStateInputs
             // The API-observation fallback cannot see the source, so the
             // trials mirror is what marks a trial-issued app entitlement.
             AppEntitlementFromTrial = appEntitlement is not null &&
-                                      (TaldaToManager.IsTrialSourced(appEntitlement.Store) ||
+                                      (BravelyAccountManager.IsTrialSourced(appEntitlement.Store) ||
                                        sawTrialsMirror),
             Trial = trial,
             OnboardingPass = pass,

@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// Unknown is first, so an unset state reads as Unknown, never as Entitled.

@@ -6,9 +6,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using TaldaTo.Offer;
+using BravelyAccount.Offer;
 
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// The reusable plan/offer journey telemetry vocabulary and assembler.
@@ -404,8 +404,8 @@ namespace TaldaTo.Onboarding
         internal TimeSpan CoordinationTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
         // Off-product trail; attempted captures always record here first.
-        internal TaldaTo.Diagnostics.CallaRex DiagnosticsTrail { get; set; } =
-            TaldaTo.Diagnostics.CallaRex.Shared;
+        internal global::BravelyAccount.Diagnostics.CallaRex DiagnosticsTrail { get; set; } =
+            global::BravelyAccount.Diagnostics.CallaRex.Shared;
 
         // The immutable presentation-mechanics dictionary the journey decorates
         // the plan/offer steps with. Updated whole, read under the lock so a

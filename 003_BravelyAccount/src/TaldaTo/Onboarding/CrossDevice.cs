@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// Desktop is the default value for an unset target.
@@ -7,16 +7,5 @@ namespace TaldaTo.Onboarding
     {
         Desktop,
         Mobile,
-    }
-
-    /// <summary>
-    /// Unspecified is first, so an unset platform never names a real one.
-    /// </summary>
-    public enum DesktopPlatform
-    {
-        Unspecified,
-        Mac,
-        Windows,
-        Linux,
     }
 }

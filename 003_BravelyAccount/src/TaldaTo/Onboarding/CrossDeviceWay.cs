@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>One of the cross-device card's three ways — its number, its text, and the part the person selects.</summary>
 /// <param name="Number">The way's number, 1 to 3.</param>

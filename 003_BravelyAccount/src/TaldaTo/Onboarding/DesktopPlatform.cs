@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// The OS facts the offers surface renders per card, carried as plain values
@@ -11,9 +11,10 @@ namespace TaldaTo.Onboarding;
 public enum DesktopPlatform
 {
     /// <summary>
-    /// Declaration order sets the numeric values (Mac is 0). Both extension switches map by name,
-    /// and All lists the same three members.
+    /// Unspecified is first, so an unset platform never names a real one. Both extension switches
+    /// map by name, and All lists the three real members.
     /// </summary>
+    Unspecified,
     Mac,
     Windows,
     Linux

@@ -1,18 +1,5 @@
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
-    /// <summary>The four step kinds the experience runner executes in order.</summary>
-    public enum ExperienceStepKind
-    {
-        /// <summary>
-        /// Card is the first member, so a default-initialised kind reads as Card rather than as an
-        /// unset value.
-        /// </summary>
-        Card,
-        Guided,
-        Permission,
-        CrossDevice,
-    }
-
     /// <summary>A single step's verdict back to the runner.</summary>
     public enum ExperienceStepOutcome
     {

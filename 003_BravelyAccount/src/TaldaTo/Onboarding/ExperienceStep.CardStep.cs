@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// A content-only step: a card with no user input and no branching.

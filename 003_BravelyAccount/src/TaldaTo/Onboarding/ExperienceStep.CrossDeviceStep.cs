@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// A step that hands the user across to the phone or laptop half. <see cref="Context"/>

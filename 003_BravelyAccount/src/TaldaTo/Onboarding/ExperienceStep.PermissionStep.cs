@@ -1,6 +1,6 @@
 using System;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// A capability the user grants. <see cref="PermissionKind"/> is a free string on

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// The four kinds an <see cref="ExperienceStep"/> can take.

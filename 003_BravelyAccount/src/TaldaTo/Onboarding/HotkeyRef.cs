@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// Which keyboard shortcut confirms a guided step, with the label shown for it.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// Receives one tracking event per call, keyed by step name.

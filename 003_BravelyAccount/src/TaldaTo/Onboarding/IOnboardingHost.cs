@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     public interface IOnboardingHost
     {

@@ -1,6 +1,6 @@
-using TaldaTo.Offer;
+using BravelyAccount.Offer;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// Which money screen a resolved state should route to. Each state 1, 4a-4c

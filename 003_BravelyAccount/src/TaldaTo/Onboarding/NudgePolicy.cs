@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// When the trial-end nudge may appear. Deliberately one policy shared by

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using TaldaTo.Offer;
+using BravelyAccount.Offer;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>The onboarding offer's settings for one app.</summary>
 public sealed record OnboardingConfig

@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// None is the default value, meaning no sales screen is showing.
@@ -8,8 +8,6 @@ namespace TaldaTo.Onboarding
     public enum TrialNudgeChoice { Plans, KeepTrying }
 
     public enum TrialExpiryChoice { SeeOffers, Extend }
-
-    public enum OffersOrigin { Chooser, Nudge, Expiry, Chip, Final, InApp, Direct }
 
     public enum TrialChooserChoice { SeeOffers, TryNow, ClaimGift }
 }

@@ -1,6 +1,6 @@
-using TaldaTo.Offer;
+using BravelyAccount.Offer;
 
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>The onboarding screens' copy table.</summary>
 public static class OnboardingCopy

@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding
+namespace BravelyAccount.Onboarding
 {
     /// <summary>
     /// Completed is the default value, so an unset outcome reads as Completed.

@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>How one onboarding run ended and how many steps it skipped.</summary>
 /// <param name="Outcome">How the run ended.</param>

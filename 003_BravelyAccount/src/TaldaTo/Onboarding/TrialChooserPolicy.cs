@@ -1,4 +1,4 @@
-namespace TaldaTo.Onboarding;
+namespace BravelyAccount.Onboarding;
 
 /// <summary>
 /// Phase 3: the only place that decides whether the trial chooser may offer
