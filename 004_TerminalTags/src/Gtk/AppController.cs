@@ -388,10 +388,10 @@ internal sealed class AppController
                         return;
                     }
                 }
-                // Decide is asked with answered=false. A ConfirmAccess result means the cached
+                // Decide is asked with answered=false. A Proceed result means the cached
                 // entitlement alone is enough to route, so no server read is needed.
                 if (ownerRead is null && _account.IsSignedIn
-                    && TerminalTags.Onboarding.LaunchGate.Decide(true, true, _account.AccessState, _account.IsProCached, false) == LaunchGateDecision.ConfirmAccess)
+                    && TerminalTags.Onboarding.LaunchGate.Decide(true, true, _account.AccessState, _account.IsProCached, false) == LaunchGateDecision.Proceed)
                 {
                     DiagnosticLogBuffer.Shared.Add("info", "onboarding", "launch hold: the cache vouches for an owner");
                     await RouteFromLaunchHoldAsync(_account.IsProCached).ConfigureAwait(false);
@@ -637,7 +637,7 @@ internal sealed class AppController
             // Binding alone does not clear the claim. Only a poll that reads back Entitled lets
             // the marker go, so a bind whose activation has not landed is retried on a later
             // launch.
-            if (poll != ActivationOutcome.Entitled) return; // keep the marker + token: nothing verified yet
+            if (poll != ActivationOutcome.Active) return; // keep the marker + token: nothing verified yet
 
             var claimedSlot = claims.PendingOfferSlot ?? string.Empty;
             // The product id is built only when a slot was recorded. For example, slot "yearly"
@@ -988,7 +988,7 @@ internal sealed class AppController
                     // Another poller owns the read. This loop waits out one more handoff period
                     // and checks again instead of starting a parallel poll.
                     if (outcome == ActivationOutcome.AlreadyPolling) continue;                   // another poller in flight — wait, never stack a parallel one
-                    if (outcome == ActivationOutcome.Entitled)
+                    if (outcome == ActivationOutcome.Active)
                         DiagnosticLogBuffer.Shared.Add("info", "commerce", "Post-checkout watch saw the purchase land.");
                 }
                 // Every other outcome, including a timeout and "not pending", ends the watch. The

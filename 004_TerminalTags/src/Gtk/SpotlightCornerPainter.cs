@@ -6,17 +6,6 @@ using Gtk;
 namespace TerminalTags.Gtk;
 
 /// <summary>
-/// Seam for the ambient cutout. The production painter renders four corner
-/// fills; another renderer can replace this collaborator without changing
-/// the onboarding host.
-/// </summary>
-internal interface ISpotlightCornerPainter
-{
-    void Show(AnchorRect anchor, double controlCornerRadius);
-    void Hide();
-}
-
-/// <summary>
 /// GTK presentation adapter for <see cref="RoundedSpotlightGeometry"/>.
 /// Only the four corner fills are drawn; the native scrim overlay below
 /// remains responsible for all normal dimming.
