@@ -75,7 +75,7 @@ internal static class SelfTest
         Console.WriteLine(
             $"[selftest] tagging window 0x{xid.ToInt64():x} label='{label}' color={color} hold={holdSeconds}s");
 
-        var backend = new TagBackend(new TagManager(SelfTestStorePath()));
+        var backend = new TagBackend(new TagManager());
         try
         {
             backend.Advisory += (_, msg) =>
@@ -107,15 +107,6 @@ internal static class SelfTest
             // disposed.
             backend.Dispose();
         }
-    }
-
-    /// <summary>
-    /// A fresh GUID per run keeps concurrent self-tests from sharing a store.
-    /// </summary>
-    private static string SelfTestStorePath()
-    {
-        // Throwaway store so selftest never pollutes the user's real tag store.
-        return Path.Combine(Path.GetTempPath(), $"tt-selftest-{Guid.NewGuid():N}.json");
     }
 
     private static bool TryParseXid(string s, out nint xid)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using SkiaSharp;
+using BravelyAccount.Diagnostics;
 using TerminalTags.Diagnostics;
 using TerminalTags.Platform.X11;
 using TerminalTags.Tagging;
@@ -1228,7 +1229,7 @@ public sealed class TagBackend : IDisposable
                 var entry = TagPalette.EntryAfter(target.Tag.BgColor);
                 // The background and text colour come from one palette entry, so the pair always
                 // stays matched.
-                _tags.Update(target.Tag.Id, bgColorHex: entry.Bg, textColorHex: entry.Text);
+                _tags.Update(target.Tag.Id, bgColor: entry.Bg, textColor: entry.Text);
                 target.Render();
                 break;
 

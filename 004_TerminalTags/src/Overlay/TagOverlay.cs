@@ -109,7 +109,7 @@ public sealed class TagOverlay : IDisposable
             if (_overlayWindow == IntPtr.Zero) return;
         }
 
-        Reposition(raise: false);
+        Reposition(forceRestack: false);
         // Inks only when the drawn size differs from the window size, so a re-Attach at an
         // unchanged size skips the redraw.
         if (_renderedW != _winW || _renderedH != _winH) Render();
@@ -122,7 +122,7 @@ public sealed class TagOverlay : IDisposable
     /// pill actually changed size. A pill whose target has no room above it
     /// drops inside its top instead.
     /// </summary>
-    public void Reposition(bool raise = false)
+    public void Reposition(bool forceRestack = false)
     {
         if (_disposed || _overlayWindow == IntPtr.Zero || _tag.TargetXid == IntPtr.Zero) return;
 
@@ -176,7 +176,7 @@ public sealed class TagOverlay : IDisposable
                 _editRaised = true;
             }
         }
-        else if (raise || justMapped)
+        else if (forceRestack || justMapped)
         {
             // Outside editing, restacking happens only on request or when first mapped, which
             // avoids restacking on every move.
@@ -292,13 +292,13 @@ public sealed class TagOverlay : IDisposable
         return true;
     }
 
-    public bool EditMoveCaret(int delta, bool toHome = false, bool toEnd = false)
+    public bool EditMoveCaret(int direction, bool toStart = false, bool toEnd = false)
     {
         if (!_editing) return false;
         int before = _caret;
         bool sel = _selectAll;
         _selectAll = false;
-        _caret = toHome ? 0 : toEnd ? _editText.Length : Math.Clamp(_caret + delta, 0, _editText.Length);
+        _caret = toStart ? 0 : toEnd ? _editText.Length : Math.Clamp(_caret + direction, 0, _editText.Length);
         // Reports a change when the selection was dropped even if the caret stayed put, so the
         // caller still redraws.
         return _caret != before || sel;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using BravelyAccount.Diagnostics;
 
 namespace TerminalTags.Platform.Linux;
 
@@ -82,12 +83,12 @@ internal static class AutostartManager
                 content += "X-GNOME-Autostart-enabled=true\n";
             }
             File.WriteAllText(AutostartFile, content);
-            Diagnostics.DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login enabled (autostart entry written).");
+            DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login enabled (autostart entry written).");
             return true;
         }
         catch (Exception ex)
         {
-            Diagnostics.DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to enable launch at login.", ex);
+            DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to enable launch at login.", ex);
             return false;
         }
     }
@@ -99,12 +100,12 @@ internal static class AutostartManager
             // Removing an absent entry still counts as success, so repeated calls are harmless.
             if (File.Exists(AutostartFile))
                 File.Delete(AutostartFile);
-            Diagnostics.DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login disabled (autostart entry removed).");
+            DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login disabled (autostart entry removed).");
             return true;
         }
         catch (Exception ex)
         {
-            Diagnostics.DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to disable launch at login.", ex);
+            DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to disable launch at login.", ex);
             return false;
         }
     }

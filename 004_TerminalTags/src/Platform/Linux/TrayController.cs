@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using SkiaSharp;
 using Tmds.DBus.Protocol;
+using BravelyAccount.Diagnostics;
 using TerminalTags.Diagnostics;
 
 namespace TerminalTags.Platform.Linux;

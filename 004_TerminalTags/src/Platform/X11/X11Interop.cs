@@ -998,7 +998,7 @@ public sealed class X11Interop : IDisposable
         XFlush(_display);
     }
 
-    public nint CreateOverrideRedirectWindow(int x, int y, int width, int height, uint backgroundPixel, bool trackPointer = false)
+    public nint CreateOverrideRedirectWindow(int x, int y, int width, int height, uint backgroundPixel = 0, bool trackPointer = false)
     {
         if (_display == IntPtr.Zero)
         {
@@ -1564,10 +1564,10 @@ public sealed class X11Interop : IDisposable
             // The last seen event time is kept for activation requests whenever a server timestamp
             // cannot be had.
             case KeyPress or KeyRelease:
-                _lastEventTime = e.xinput.time;
+                _lastEventTime = e.xkey.time;
                 break;
             case ButtonPress or ButtonRelease or MotionNotify:
-                _lastEventTime = e.xinput.time;
+                _lastEventTime = e.xbutton.time;
                 break;
             case PropertyNotify:
                 _lastEventTime = e.xproperty.time;
@@ -1691,7 +1691,7 @@ public sealed class X11Interop : IDisposable
             X11EventKind.KeyPress,
             raw.xkey.window,
             KeySym: keysym.ToInt64(),
-            Text: text);
+            KeyText: text);
     }
 
     public int PendingEvents() => _display == IntPtr.Zero ? 0 : XPending(_display);

@@ -3,6 +3,7 @@ using Velopack;
 using Velopack.Locators;
 using Velopack.Sources;
 using TerminalTags.Diagnostics;
+using BravelyAccount.Diagnostics;
 
 namespace TerminalTags.Services.Updates;
 

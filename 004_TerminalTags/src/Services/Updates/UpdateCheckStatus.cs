@@ -1,0 +1,10 @@
+namespace TerminalTags.Services.Updates;
+
+public enum UpdateCheckStatus
+{
+    NotInstalled,
+    UpToDate,
+    AlreadyPending,
+    UpdateStaged,
+    Failed,
+}
