@@ -1,5 +1,6 @@
 using System.Runtime.ExceptionServices;
 using TalviDex;
+using BravelyAccount.Diagnostics;
 using GLib;
 using TerminalTags;
 using TerminalTags.Diagnostics;
@@ -8,6 +9,7 @@ using TerminalTags.Services.Updates;
 using Application = Gtk.Application;
 using ApplicationFlags = Gio.ApplicationFlags;
 using EventArgs = System.EventArgs;
+using Array = System.Array;
 
 namespace TerminalTags;
 
@@ -32,6 +34,9 @@ internal static class Program
             Console.WriteLine(Constants.Version);
             return 0;
         }
+
+        if (SelfTest.IsRequested(args))
+            return SelfTest.Run(args);
 
         var app = Application.New("dev.bravely.terminaltags", ApplicationFlags.DefaultFlags);
 

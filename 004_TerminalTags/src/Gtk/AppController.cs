@@ -1540,9 +1540,9 @@ internal sealed class AppController
             var sessionType = capability.IsWayland ? "wayland" : "x11";
             return new TerminalTags.Diagnostics.DiagnosticAppStats(
                 TagCount: tagCount,
-                AttachedTags: attached,
-                X11Reachable: capability.X11Available,
-                Overlay: _backend.IsActive,
+                AttachedTagCount: attached,
+                X11Available: capability.X11Available,
+                BackendActive: _backend.IsActive,
                 SessionType: sessionType);
         }
         catch { return null; }
