@@ -88,7 +88,7 @@ internal sealed class AppController
 
         _bas = new BasAccessor();
         _diagnostics = new DiagnosticUploader(
-            basProvider: _bas.GetBasAsync,
+            basAccessor: _bas.GetBasAsync,
             statsProvider: BuildDiagnosticStats,
             () => _settings!.DiagnosticsEnabled);
 
