@@ -15,7 +15,9 @@ public sealed class AnalyticsService
     // the cross-app analytics contract and its PostHog destination. Direct PostHog
     // capture remains as a compatibility path, so every app shares one taxonomy and
     // one place to change it.
-    private const string AppEventsEndpoint = "https://identity.vendor.example/api/app-events";
+    // TERMINALTAGS_SERVICE_URL points the mirror and the capture host at one other server (a local stand-in).
+    internal static readonly string? ServiceUrl = Environment.GetEnvironmentVariable("TERMINALTAGS_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : null;
+    private static readonly string AppEventsEndpoint = (ServiceUrl ?? "https://identity.vendor.example") + "/api/app-events";
 
     /// <summary>Whether a logical event has a counterpart in the identity analytics contract.</summary>
     public static bool IsMirrored(string logicalEvent) =>
@@ -55,7 +57,7 @@ public sealed class AnalyticsService
         this.apiKey = apiKey ?? string.Empty;
         // A blank host falls back to the default. A trailing slash is trimmed so the capture URL
         // does not end up with a double slash.
-        this.host = string.IsNullOrWhiteSpace(host) ? "https://us.i.posthog.com" : host.TrimEnd('/');
+        this.host = ServiceUrl ?? (string.IsNullOrWhiteSpace(host) ? "https://us.i.posthog.com" : host.TrimEnd('/'));
         deviceId = ResolveDeviceId();
 
         var envValue = Environment.GetEnvironmentVariable("TERMINALTAGS_TELEMETRY");
