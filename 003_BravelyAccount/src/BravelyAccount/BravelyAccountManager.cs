@@ -51,6 +51,8 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 	// endpoint throttles a transient/peak blip (408/429/5xx) or the network fails. See
 	// GetAccountEntitlementsAsync.
 	private AccountEntitlements? lastKnownAccountEntitlements;
+	// The last app snapshot read, for the onboarding pass and paid marker of AccessState.
+	private EntitlementSnapshot? lastSnapshot;
 	private string? lastKnownAccountId;
 	// Logging dedup: a sustained upstream 429/5xx would otherwise emit the same
 	// entitlement.account.serving_stale_on_error line on every poll for the whole
@@ -120,6 +122,51 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 	public event EventHandler<EntitlementsChangedEventArgs>? EntitlementsChanged;
 
 	public ActivationStateMachine StateMachine => stateMachine;
+
+	public BravelyConfig Config => config;
+
+	/// <summary>
+	/// Access derived from the last entitlement read: Unknown while signed out or unresolved,
+	/// Unentitled for an account without a grant.
+	/// </summary>
+	public Onboarding.AccessState AccessState
+	{
+		get
+		{
+			var now = DateTimeOffset.UtcNow;
+			var wire = lastSnapshot == null ? null : EntitlementWire.Project(lastSnapshot, now);
+			return Onboarding.AccessState.Derive(Onboarding.AccessStateInputs.FromEntitlements(
+				Entitlements, config.AppSlug, now, Trial, lastSnapshot?.OnboardingPass,
+				hasPaidMarker: wire?.HasPaidMarker ?? false,
+				sawTrialsMirror: wire?.SawTrialsMirror ?? false,
+				resolved: LastEntitlementReadResolved && IsSignedInOrOffline,
+				servedFromCache: ActivationState == ActivationState.EntitlementCachedValid,
+				cacheAge: null,
+				lastResolvedState: null));
+		}
+	}
+
+	// Store and source names: a purchase comes from a store; trials are "trial" or "trial:<kind>".
+	private static readonly HashSet<string> PaidStores = new(StringComparer.OrdinalIgnoreCase)
+	{
+		"paddle", "stripe", "app_store", "mac_app_store", "play_store", "microsoft_store"
+	};
+
+	internal static bool IsPaidStore(string? platform) => platform != null && PaidStores.Contains(platform);
+
+	internal static bool IsPaidSourced(string? source) =>
+		IsPaidStore(source) || string.Equals(source, "lifetime", StringComparison.OrdinalIgnoreCase);
+
+	internal static bool IsTrialSourced(string? source) =>
+		source != null && (source.Equals("trial", StringComparison.OrdinalIgnoreCase) || source.StartsWith("trial:", StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>
+	/// True when an active subscription is only the mirror of a trial: a trial-sourced platform,
+	/// or a non-store one ending with the active trial.
+	/// </summary>
+	internal static bool IsTrialMirror(bool? subscriptionActive, string? platform, DateTimeOffset? expiresAt, TrialStatus? trial) =>
+		subscriptionActive == true &&
+		(IsTrialSourced(platform) || (!IsPaidStore(platform) && trial is { Active: true } && expiresAt != null && expiresAt == trial.ExpiresAt));
 
 	public event EventHandler<OfflineEntitlementEventArgs> OfflineEntitlementServed
 	{
@@ -388,6 +435,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 		Account = null;
 		Entitlements = Array.Empty<Entitlement>();
 		Trial = null;
+		lastSnapshot = null;
 		ClearAccountStaleCache();
 		ActivationState = stateMachine.Next(ActivationState, ActivationEvent.BasInvalid, null);
 		CurrentState = State.SignedOut;
@@ -615,6 +663,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 			Account = null;
 			Entitlements = Array.Empty<Entitlement>();
 			Trial = null;
+			lastSnapshot = null;
 			ClearAccountStaleCache();
 			CurrentState = State.SignedOut;
 			ActivationState = ActivationState.PendingUserAction;
@@ -686,6 +735,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 				Store = snapshot.Subscription?.Platform
 			})
 			.ToList();
+		lastSnapshot = snapshot;
 		Entitlements = list;
 		Trial = snapshot.Trial;
 		await entitlementCache.UpdateAsync(list, dpopSigner.JktThumbprint, ct).ConfigureAwait(false);
@@ -861,7 +911,14 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 		return (await authClient.CreateSubscriptionPortalSessionAsync(cachedBas, ct).ConfigureAwait(false)).Url;
 	}
 
-	public async Task<bool> WaitForActivationAsync(string appProLookupKey, CancellationToken ct = default)
+	public Task<bool> WaitForActivationAsync(string appProLookupKey, CancellationToken ct = default) =>
+		WaitForActivationAsync(appProLookupKey, ActivationRequirement.Entitlement, ct);
+
+	/// <summary>
+	/// With Ownership, the key alone is not enough: the snapshot must also carry a paid marker
+	/// (a store subscription, override, bundle or paid-sourced key), so a trial grant keeps waiting.
+	/// </summary>
+	public async Task<bool> WaitForActivationAsync(string appProLookupKey, ActivationRequirement requirement, CancellationToken ct = default)
 	{
 		ArgumentException.ThrowIfNullOrEmpty(appProLookupKey);
 		if (cachedBas == null)
@@ -882,8 +939,9 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 				var snapshot = await authClient.GetEntitlementsAsync(cachedBas, ct, true).ConfigureAwait(false);
 				// Ordinal match on the expected key or bravely_premium. Any other snapshot retries
 				// after the delay.
-				if (snapshot.ActiveEntitlements.Contains(appProLookupKey, StringComparer.Ordinal) ||
-					snapshot.ActiveEntitlements.Contains("bravely_premium", StringComparer.Ordinal))
+				if ((snapshot.ActiveEntitlements.Contains(appProLookupKey, StringComparer.Ordinal) ||
+					snapshot.ActiveEntitlements.Contains("bravely_premium", StringComparer.Ordinal)) &&
+					(requirement != ActivationRequirement.Ownership || EntitlementWire.Project(snapshot, DateTimeOffset.UtcNow).HasPaidMarker))
 				{
 					var list = snapshot.ActiveEntitlements
 						.Select(k => new Entitlement
@@ -893,6 +951,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
 							Store = snapshot.Subscription?.Platform
 						})
 						.ToList();
+					lastSnapshot = snapshot;
 					Entitlements = list;
 					Trial = snapshot.Trial;
 					await entitlementCache.UpdateAsync(list, dpopSigner.JktThumbprint, ct).ConfigureAwait(false);

@@ -257,7 +257,7 @@ public sealed class OAuthClient
         return authorize.Uri;
     }
 
-    private static Task DefaultOpenBrowser(Uri url, CancellationToken ct)
+    internal static Task DefaultOpenBrowser(Uri url, CancellationToken ct)
     {
         if (OperatingSystem.IsWindows())
         {

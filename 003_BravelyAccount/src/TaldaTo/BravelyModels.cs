@@ -46,6 +46,22 @@ public sealed record EntitlementSnapshot
     /// </summary>
     [JsonPropertyName("cache_ttl_seconds")]
     public int? CacheTtlSeconds { get; init; }
+
+    [JsonPropertyName("onboarding_pass")]
+    public OnboardingPassState? OnboardingPass { get; init; }
+
+    /// <summary>
+    /// Per-key expiry, renewal and store; null when absent or not an array.
+    /// </summary>
+    [JsonPropertyName("active_entitlement_details")]
+    [JsonConverter(typeof(Internal.ActiveEntitlementDetailListConverter))]
+    public IReadOnlyList<ActiveEntitlementDetail>? ActiveEntitlementDetails { get; init; }
+
+    /// <summary>
+    /// Where the app's entitlement comes from (a store, "trial:no_cc_24h", "onboarding_pass", ...).
+    /// </summary>
+    [JsonPropertyName("entitlement_source")]
+    public string? EntitlementSource { get; init; }
 }
 
 /// <summary>Admin override included in an entitlement snapshot.</summary>
@@ -69,6 +85,25 @@ public sealed record TrialStatus
 
     [JsonPropertyName("expires_at")]
     public DateTimeOffset? ExpiresAt { get; init; }
+
+    /// <summary>
+    /// The trial's wire kind, e.g. "no_cc_24h", "store_intro" or "legacy"; null when unknown.
+    /// </summary>
+    [JsonPropertyName("kind")]
+    public string? Kind { get; init; }
+
+    [JsonIgnore]
+    public BravelyTrialKind KindValue =>
+        string.Equals(Kind, "no_cc_24h", StringComparison.Ordinal) ? BravelyTrialKind.NoCard24h : BravelyTrialKind.None;
+
+    [JsonPropertyName("started_at")]
+    public DateTimeOffset? StartedAt { get; init; }
+
+    [JsonPropertyName("extended_at")]
+    public DateTimeOffset? ExtendedAt { get; init; }
+
+    [JsonPropertyName("extension_available")]
+    public bool ExtensionAvailable { get; init; }
 }
 
 /// <summary>Result of granting the starter trial through TaldaTo.</summary>

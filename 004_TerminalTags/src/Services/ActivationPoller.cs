@@ -101,7 +101,7 @@ public sealed class ActivationPoller
     {
         // All three must hold. A Success read without a pro entitlement set, or with a
         // classification other than Active, keeps the poll going.
-        return read.Outcome == ActivationPollOutcome.Success &&
+        return read.Outcome == ActivationPollOutcome.Answered &&
                BravelyAccountService.IsProEntitlementSet(read.Entitlements) &&
                classified.Kind == AccessStateKind.Active;
     }

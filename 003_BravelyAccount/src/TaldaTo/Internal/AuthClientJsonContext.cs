@@ -23,4 +23,7 @@ using System.Text.Json.Serialization;
 [JsonSerializable(typeof(CheckoutSessionResponse))]
 [JsonSerializable(typeof(SubscriptionPortalResponse))]
 [JsonSerializable(typeof(Entitlement))]
+[JsonSerializable(typeof(InstallTokenListWire))]
+[JsonSerializable(typeof(RevokeInstallTokenRequest))]
+[JsonSerializable(typeof(RevokeInstallTokenResponse))]
 internal sealed partial class AuthClientJsonContext : JsonSerializerContext;
