@@ -213,8 +213,9 @@ app.UseStaticFiles(new StaticFileOptions
     ServeUnknownFileTypes = true,
 });
 
+await app.StartAsync();
 Console.WriteLine($"Account service stand-in listening on {self}");
-app.Run();
+await app.WaitForShutdownAsync();
 
 record Account(string Id, string Email);
 record Grant(Account Account, string Challenge, string RedirectUri, DateTimeOffset Expires);
