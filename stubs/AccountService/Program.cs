@@ -1,9 +1,9 @@
-// Stand-in for the outside servers the program and its libraries call, on 127.0.0.1 only:
-// the account service (OAuth authorize page, code exchange, refresh and the identity API under /api),
-// the diagnostics upload (/diagnostics, /health), the analytics mirror (/api/app-events, and PostHog's
-// /capture/), RevenueCat's REST v1 (/v1/subscribers/...) and the Velopack update feed (/updates/, the
-// files of stubs/update-feed). State lives in memory. Every account is unpaid and no trial is granted;
-// only a test's own call to POST /test/accounts/{id}/paid makes an account paid.
+// Stand-in for the outside servers the program and its libraries call, on 127.0.0.1 only: the account
+// service (OAuth authorize page, code exchange, refresh and the identity API under /api), the diagnostics
+// upload (/diagnostics, /health), error reports (/api/errors, /api/geo), the analytics mirror
+// (/api/app-events, and PostHog's /capture/), RevenueCat's REST v1 (/v1/subscribers/...) and the Velopack
+// update feed (/updates/, the files of stubs/update-feed). State lives in memory. Every account is unpaid
+// and no trial is granted; only a test's own call to POST /test/accounts/{id}/paid makes an account paid.
 // Run: dotnet run --project stubs/AccountService -- 5080
 using System.Buffers.Text;
 using System.Collections.Concurrent;
@@ -47,6 +47,10 @@ app.MapPost("/api/app-events", async (HttpRequest req) =>
 });
 app.MapPost("/capture/", () => Results.Ok(new { status = 1 }));
 app.MapGet("/test/app-events", () => Results.Json(appEvents.ToArray()));
+
+// Error reports (the error firehose) are accepted; the region probe knows no region.
+app.MapPost("/api/errors", () => Results.Accepted());
+app.MapGet("/api/geo", () => Results.Json(new { country = (string?)null, eu = false }));
 
 // RevenueCat REST v1: a subscriber has the shared entitlement only while its account is paid.
 JsonObject Subscriber(string appUserId)
