@@ -7,7 +7,7 @@ using BravelyAccount.Internal;
 
 namespace BravelyAccount;
 
-public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable
+public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable
 {
 	public enum State { SignedOut, SigningIn, SignedIn, SignedInOffline, Failed }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using BravelyAccount;
 using BravelyAccount.Diagnostics;
+using TerminalTags.Diagnostics;
 using BravelyAccount.Offer;
 using BravelyAccount;
 
