@@ -167,6 +167,8 @@ internal sealed class DpapiStorage : IBravelyStorage
     }
 
     private string PathFor(string key) => BravelyStorageFactory.ResolveSecretPath(rootDir, key);
+
+    internal string StorageRoot => rootDir;
 }
 
 /// <summary>
@@ -205,4 +207,6 @@ internal sealed class FileStorage : IBravelyStorage
         => SecretFileIo.DeleteAsync(PathFor(key), ct);
 
     private string PathFor(string key) => BravelyStorageFactory.ResolveSecretPath(rootDir, key);
+
+    internal string StorageRoot => rootDir;
 }

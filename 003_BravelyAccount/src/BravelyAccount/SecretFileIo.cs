@@ -112,6 +112,10 @@ internal static class SecretFileIo
         }
     }
 
+    /// <summary>Byte-for-byte equality; two nulls (both absent) are equal.</summary>
+    internal static bool Equal(byte[]? a, byte[]? b) =>
+        a is null || b is null ? a is null && b is null : a.AsSpan().SequenceEqual(b);
+
     private static bool IsTransient(Exception ex) =>
         ex is IOException || ex is UnauthorizedAccessException;
 
