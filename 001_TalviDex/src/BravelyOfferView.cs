@@ -394,7 +394,7 @@ public sealed class BravelyOfferView : Box
 
         // Vertical mode turns off Homogeneous so each stacked card keeps its own height instead of
         // all matching the tallest.
-        bool vertical = _layoutMode == OfferLayoutMode.Vertical;
+        bool vertical = _layoutMode == OfferLayoutMode.Stack;
         _cardsRow.SetOrientation(vertical ? Orientation.Vertical : Orientation.Horizontal);
         _cardsRow.Homogeneous = !vertical;
 

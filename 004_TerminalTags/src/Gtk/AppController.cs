@@ -267,7 +267,7 @@ internal sealed class AppController
         {
             // Without an account facade, nothing after this point can run: no claim, no
             // entitlement and no firehose. Only the sign-in surface is shown.
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route));
+            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route));
             return;
         }
 
@@ -337,7 +337,7 @@ internal sealed class AppController
         // nowhere until the watch below resolves where to go.
         if (decision == LaunchGateDecision.Hold)
         {
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.LaunchHold));
+            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.LaunchHold));
             // The watch is deliberately not awaited. This method returns and releases the launch's
             // app hold, and from then on the flow window keeps the process alive.
             _ = WatchLaunchHoldAsync(currentTask);
@@ -352,7 +352,7 @@ internal sealed class AppController
 
         if (intoApp)
             await TalviDex.UiDispatcher.InvokeAsync(EnterApp);                                  // Completed → EnterApp()
-        else if (route == LaunchRoute.OpenTagApp)
+        else if (route == LaunchRoute.App)
             await TalviDex.UiDispatcher.InvokeAsync(EnterApp);                                  // owner → EnterApp() (P9)
         else
             await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(route, OnboardingFlowViewModel.FlowEntry.Route));
@@ -464,7 +464,7 @@ internal sealed class AppController
         var inputs = new LaunchInputs(state.FirstRunCompleted, _account.IsSignedIn, entitled, false, state.OnboardingCompleted, true);
         var route = BravelyLaunchRouter.Route(ref inputs);
         DiagnosticLogBuffer.Shared.Add("info", "onboarding", $"launch hold: route={route} access={_access.Kind} entitled={entitled}");
-        var intoApp = route == LaunchRoute.OpenTagApp || (BravelyLaunchRouter.IsSignIn(route) && entitled && state.OnboardingCompleted);
+        var intoApp = route == LaunchRoute.App || (BravelyLaunchRouter.IsSignIn(route) && entitled && state.OnboardingCompleted);
         await TalviDex.UiDispatcher.InvokeAsync(() =>
         {
             if (!LaunchHoldShowing) return;
@@ -1049,12 +1049,12 @@ internal sealed class AppController
     {
         if (_account is null)
         {
-            ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route);
+            ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route);
             return;
         }
         if (!_account.IsSignedIn)
         {
-            ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route);
+            ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route);
             return;
         }
         ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.MoneySurface);
@@ -1239,7 +1239,7 @@ internal sealed class AppController
         }
         else
         {
-            items.Add(TrayMenuItem.ActionItem(id++, "Sign in…", () => TalviDex.UiDispatcher.Post(() => ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route))));
+            items.Add(TrayMenuItem.ActionItem(id++, "Sign in…", () => TalviDex.UiDispatcher.Post(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route))));
         }
 
         items.Add(TrayMenuItem.SeparatorItem(id++));
@@ -1367,7 +1367,7 @@ internal sealed class AppController
                 Hotkey = _hotkey,
                 Updates = () => _updates,
                 SetBetaChannel = SetBetaChannel,
-                RequestSignIn = () => ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route),
+                RequestSignIn = () => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route),
                 RequestUnlock = RequestUnlock,
                 RequestReset = () => ResetAndClearLocalDataAsync(),
                 RefreshOverlays = () => _backend?.RefreshOverlays(),
@@ -1383,7 +1383,7 @@ internal sealed class AppController
     /// <summary>Settings' Unlock row: sign in when there is no session, otherwise the offer picker.</summary>
     private void RequestUnlock()
     {
-        if (_account is null || !_account.IsSignedIn) { ShowFlow(LaunchRoute.ShowSignIn, OnboardingFlowViewModel.FlowEntry.Route); return; }
+        if (_account is null || !_account.IsSignedIn) { ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route); return; }
         ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.OffersInApp);
     }
 
@@ -1514,7 +1514,7 @@ internal sealed class AppController
 
             // With the flow window field already cleared, ShowFlow opens a new Welcome window
             // instead of presenting an old one.
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.ShowWelcome, OnboardingFlowViewModel.FlowEntry.Route));
+            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route));
         }
         finally
         {

@@ -652,9 +652,9 @@ internal sealed class TerminalTagsFlowWindow : ApplicationWindow
         // Setup also covers Loading, SignIn, Activating and LaunchHold.
         OfferWindowStep kind = step switch
         {
-            OnboardingFlowViewModel.FlowStep.Offers => OfferWindowStep.Paywall,
-            OnboardingFlowViewModel.FlowStep.FinalPaywall => OfferWindowStep.Paywall,
-            OnboardingFlowViewModel.FlowStep.Nudge => OfferWindowStep.Paywall,
+            OnboardingFlowViewModel.FlowStep.Offers => OfferWindowStep.Offer,
+            OnboardingFlowViewModel.FlowStep.FinalPaywall => OfferWindowStep.Offer,
+            OnboardingFlowViewModel.FlowStep.Nudge => OfferWindowStep.Offer,
             OnboardingFlowViewModel.FlowStep.TrialExpiry => OfferWindowStep.TrialPicker,
             OnboardingFlowViewModel.FlowStep.TrialChooser => OfferWindowStep.TrialPicker,
             OnboardingFlowViewModel.FlowStep.Experience => OfferWindowStep.Guided,

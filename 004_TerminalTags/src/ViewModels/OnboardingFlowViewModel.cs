@@ -1354,9 +1354,9 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
     public static string CanonicalPlanToken(OfferSlot slot) =>
         slot switch
         {
-            OfferSlot.Onetime => "onetime",
-            OfferSlot.Annual => "premium_annual",
-            OfferSlot.Lifetime => "premium_lifetime",
+            OfferSlot.Hook => "onetime",
+            OfferSlot.Gso => "premium_annual",
+            OfferSlot.FrontLtv => "premium_lifetime",
             _ => "onetime",
         };
 }

@@ -47,18 +47,18 @@ public static class BravelyAccentInk {
         // the passing side.
         for (int i = 0; i < 40; i++) {
             double mid = (lo + hi) / 2d;
-            var t = baseLch; t.L = mid;
+            var t = baseLch with { L = mid };
             bool passes = BravelyContrast.Ratio(BravelyOKLab.Hex(t), ground) >= floor;
             if (towardDark == passes) lo = mid; else hi = mid;
         }
-        var anchored = baseLch; anchored.L = towardDark ? lo : hi;
+        var anchored = baseLch with { L = towardDark ? lo : hi };
         baseLch = anchored;
         double step = towardDark ? -0.002d : 0.002d;
         uint candidate = BravelyOKLab.Hex(baseLch);
         // Hex rounding can push the bisected result just under the floor, so lightness is nudged
         // 0.002 at a time, at most 500 times, clamping to black or white at the ends.
         for (int safety = 0; BravelyContrast.Ratio(candidate, ground) < floor && safety < 500; safety++) {
-            var nudged = baseLch; nudged.L = baseLch.L + step;
+            var nudged = baseLch with { L = baseLch.L + step };
             baseLch = nudged;
             if (baseLch.L <= 0d) return 0x000000;
             if (baseLch.L >= 1d) return 0xffffff;
@@ -76,19 +76,19 @@ public static class BravelyAccentInk {
         double lo = 0d, hi = baseLch.L;
         for (int i = 0; i < 40; i++) {
             double mid = (lo + hi) / 2d;
-            var t = baseLch; t.L = mid;
+            var t = baseLch with { L = mid };
             if (BravelyContrast.Ratio(BravelyOKLab.Hex(t), lightInkGround) >= floor)
                 lo = mid;
             else
                 hi = mid;
         }
-        var anchored = baseLch; anchored.L = lo;
+        var anchored = baseLch with { L = lo };
         baseLch = anchored;
         uint candidate = BravelyOKLab.Hex(baseLch);
         // At most 80 nudges of 0.002; if the ladder still fails, the last candidate is returned
         // anyway.
         for (int safety = 0; BravelyContrast.WorstOnLightLadder(candidate) < floor && safety < 80; safety++) {
-            var nudged = baseLch; nudged.L = baseLch.L - 0.002;
+            var nudged = baseLch with { L = baseLch.L - 0.002 };
             baseLch = nudged;
             if (baseLch.L <= 0d)
                 return 0x000000;

@@ -87,16 +87,22 @@ public static class BravelyOffer
     /// The three offer slots (R3 / Q3): HOOK is the app's own arm (Monthly trial for RVA, One-Time
     /// purchase otherwise) carrying the standing bundle nudge; GSO is the annual subscription value
     /// arm with the "Best Value" badge and the bonus box; FRONT LTV is the lifetime value arm with
-    /// its own bonus box. Returned in column order: hook, annual, lifetime.
+    /// its own bonus box. Returned in column order: hook, annual, lifetime. Prices come from
+    /// <paramref name="prices"/>; the hook and annual arms quote the 7-day free trial only where
+    /// <paramref name="introOffers"/> turns it on for them.
     /// </summary>
     public static IReadOnlyList<OfferSlotCopy> Slots(
         string appName,
         string appSlug,
         AppValueType type,
         bool showGuarantee,
-        Func<string, string?>? iconUriForSlug = null)
+        Func<string, string?>? iconUriForSlug = null,
+        OfferPrices? prices = null,
+        OfferIntroOffers? introOffers = null)
     {
         var bonus = BonusApps(appSlug, iconUriForSlug);
+        var money = prices ?? OfferPrices.Default;
+        var intros = introOffers ?? OfferIntroOffers.Both;
 
         // HOOK = this app + the Monthly/One-Time headline.
         // HOOK Bullets render as link rows, so no "✓ " prefix anywhere here.
@@ -106,7 +112,7 @@ public static class BravelyOffer
                 Slot = OfferSlot.Hook,
                 Title = "One-Time",
                 Tagline = HookTaglineIva,
-                PriceBig = "$19.99",
+                PriceBig = money.OneTimeDisplay,
                 PriceUnit = "once",
                 PriceSub = "yours forever · all platforms",
                 Bullets = HookBullets(appName, appSlug, type),
@@ -124,9 +130,9 @@ public static class BravelyOffer
                 Slot = OfferSlot.Hook,
                 Title = "Monthly",
                 Tagline = HookTaglineRva,
-                PriceBig = "$0.00",
-                PriceUnit = "for 7 days",
-                PriceSub = "then $9.99/mo · cancel anytime",
+                PriceBig = intros.Hook ? "$0.00" : money.MonthlyDisplay,
+                PriceUnit = intros.Hook ? "for 7 days" : "/mo",
+                PriceSub = intros.Hook ? $"then {money.MonthlyDisplay}/mo · cancel anytime" : "cancel anytime",
                 Bullets = HookBullets(appName, appSlug, type),
                 Cta = HookTaglineRva,
                 Badge = null,
@@ -145,9 +151,9 @@ public static class BravelyOffer
             Descriptor = "Annual",
             // The bundle value restated plainly: one frozen tagline, shared with the Lifetime card.
             Tagline = BundleTagline,
-            PriceBig = "$7.99",
-            PriceUnit = "/mo",
-            PriceSub = "$95.99 billed annually",
+            PriceBig = intros.Gso ? "$0.00" : money.AnnualDisplay,
+            PriceUnit = intros.Gso ? "for 7 days" : "/yr",
+            PriceSub = intros.Gso ? $"then {money.AnnualDisplay}/yr · cancel anytime" : "billed annually",
             Bullets = new[]
             {
                 $"Get {appName} on all platforms",
@@ -174,7 +180,7 @@ public static class BravelyOffer
             Descriptor = "Lifetime",
             // The same value frame as the annual tagline.
             Tagline = BundleTagline,
-            PriceBig = "$399",
+            PriceBig = money.LifetimeDisplay,
             PriceUnit = null,
             PriceSub = "all future updates included",
             Bullets = new[]
@@ -194,6 +200,44 @@ public static class BravelyOffer
         // Column order: hook | annual | lifetime.
         return new[] { committedRail, gso, trophyLtv };
     }
+
+    /// <summary>The app's own annual arm (App Pro, this app only) at the store's price.</summary>
+    public static OfferSlotCopy AppAnnualSlot(string appName, string appSlug, string localizedPrice, bool free, bool showGuarantee) => new()
+    {
+        Slot = OfferSlot.Hook,
+        Title = "Annual",
+        Descriptor = appName,
+        Tagline = free ? HookTaglineRva : HookTaglineIva,
+        PriceBig = localizedPrice,
+        PriceUnit = "/yr",
+        PriceSub = "billed annually",
+        Bullets = HookBullets(appName, appSlug, AppValueType.Rva),
+        Cta = free ? HookTaglineRva : $"Get {appName}",
+        ShowsGuarantee = showGuarantee,
+        CtaVariant = OfferCtaVariant.Ghost,
+    };
+
+    /// <summary>The app's own lifetime arm (a one-time purchase of this app) at the store's price.</summary>
+    public static OfferSlotCopy AppLifetimeSlot(string appName, string localizedPrice, bool showGuarantee) => new()
+    {
+        Slot = OfferSlot.Hook,
+        Title = "Lifetime",
+        Descriptor = appName,
+        Tagline = HookTaglineIva,
+        PriceBig = localizedPrice,
+        PriceUnit = "once",
+        PriceSub = "yours forever · all platforms",
+        Bullets = HookBullets(appName, string.Empty, AppValueType.Iva),
+        Cta = $"Get {appName}",
+        ShowsGuarantee = showGuarantee,
+        CtaVariant = OfferCtaVariant.Ghost,
+    };
+
+    /// <summary>The slots a card view can draw: present, titled and with an action label.</summary>
+    public static IReadOnlyList<OfferSlotCopy> EnsureRenderable(IReadOnlyList<OfferSlotCopy>? slots) =>
+        (slots ?? Array.Empty<OfferSlotCopy>())
+            .Where(s => s is not null && !string.IsNullOrWhiteSpace(s.Title) && !string.IsNullOrWhiteSpace(s.Cta))
+            .ToList();
 
     private static IReadOnlyList<string> HookBullets(string appName, string appSlug, AppValueType type)
     {

@@ -67,7 +67,7 @@ public static class OfferCards
         return priced.Select(s => Card(s, facts[s.ProductKey], screen, resolved)).ToList();
     }
 
-    private static bool IsAppAnnual(OfferProductRef p) => p.Grants == OfferProductGrant.None && p.Plan == OfferProductPlan.Annual;
+    private static bool IsAppAnnual(OfferProductRef p) => p.Grants == OfferProductGrant.AppPro && p.Plan == OfferProductPlan.Annual;
 
     internal static int SavingsPercent(IReadOnlyList<OfferCardSpec> specs, IReadOnlyDictionary<string, OfferStoreFacts> facts)
         => SavingsPercent(specs, facts, OfferProductGrant.Premium);
@@ -132,13 +132,13 @@ public static class OfferCards
         var p = spec.Product;
         var builtin = resolved.Builtin;
         // Only auto-renewing products carry an introductory term.
-        var intro = p.Type == OfferProductType.Autorenewing ? facts.Intro : null;
+        var intro = p.Type == OfferProductKind.Subscription ? facts.Intro : null;
         var free = intro is not null && intro.Kind == OfferIntroKind.Free;
-        var isAppAnnual = spec.Slot == OfferSlot.Front && IsAppAnnual(p);
-        var isAppLifetime = spec.Slot == OfferSlot.Front && p.Plan == OfferProductPlan.OneTime && resolved.ValueType == AppValueType.Rva;
-        // Front cards take their value type from their own plan, one-time meaning Rva and anything
-        // else Opp; other slots use the screen-wide value type.
-        var valueType = spec.Slot == OfferSlot.Front ? p.Plan == OfferProductPlan.OneTime ? AppValueType.Rva : AppValueType.Opp : resolved.ValueType;
+        var isAppAnnual = spec.Slot == OfferSlot.Hook && IsAppAnnual(p);
+        var isAppLifetime = spec.Slot == OfferSlot.Hook && p.Plan == OfferProductPlan.OneTime && resolved.ValueType == AppValueType.Rva;
+        // Hook cards take their value type from their own plan, one-time meaning Opp (the one-time
+        // arm) and anything else Rva (the monthly arm); other slots use the screen-wide value type.
+        var valueType = spec.Slot == OfferSlot.Hook ? p.Plan == OfferProductPlan.OneTime ? AppValueType.Opp : AppValueType.Rva : resolved.ValueType;
         var slots = isAppAnnual
             ? BravelyOffer.AppAnnualSlot(resolved.AppName, resolved.AppSlug, facts.LocalizedPrice, free, builtin.ShowGuarantee)
             : isAppLifetime
@@ -151,7 +151,7 @@ public static class OfferCards
                     builtin.IconUriForSlug,
                     builtin.Prices,
                     new OfferIntroOffers(free, free)).First(s => s.Slot == spec.Slot);
-        var isAppMonthly = spec.Slot == OfferSlot.Front && p.Plan == OfferProductPlan.Monthly;
+        var isAppMonthly = spec.Slot == OfferSlot.Hook && p.Plan == OfferProductPlan.Monthly;
         // An app annual, or an app monthly beside one, headlines the App savings; every other card the
         // Premium savings.
         var savingsPercent = isAppAnnual || isAppMonthly && screen.AppAnnualOnScreen
@@ -221,7 +221,7 @@ public static class OfferCards
         // as accent.
         var ctaVariant = spec.Highlighted ? OfferCtaVariant.Accent : slots.CtaVariant == OfferCtaVariant.Loud ? OfferCtaVariant.Accent : slots.CtaVariant;
         var showsGuarantee = slots.ShowsGuarantee;
-        var showsNudge = !isAppAnnual && !isAppLifetime && spec.Slot == OfferSlot.Front;
+        var showsNudge = !isAppAnnual && !isAppLifetime && spec.Slot == OfferSlot.Hook;
         var nudge = slots.Nudge;
         if (showsNudge)
         {
@@ -241,7 +241,7 @@ public static class OfferCards
             nudge = null;
         }
         // One-time products show no nudge; unless highlighted, they take the accent CTA without the guarantee.
-        if (p.Type == OfferProductType.OneTime)
+        if (p.Type == OfferProductKind.OneTime)
         {
             nudge = null;
             if (!spec.Highlighted)
@@ -348,7 +348,7 @@ public static class OfferCards
         var price = facts.LocalizedPrice;
         // Both non-renewing types take this path: the unit defaults to "once" and no intro terms
         // are offered to the templates.
-        if (product.Type != OfferProductType.Autorenewing)
+        if (product.Type != OfferProductKind.Subscription)
         {
             var tokens = new PriceTokens(price, null, null, null);
             return new Block(price, tokens.Fill(templates.Once.Unit) ?? "once", tokens.Fill(templates.Once.Sub) ?? builtin.PriceSub);

@@ -95,10 +95,19 @@ public sealed class OfferSlotCopy
     public bool Highlighted { get; init; }
     /// <summary>The look of the action button.</summary>
     public OfferCtaVariant CtaVariant { get; init; }
+    /// <summary>The resolved card's id, product key and the product's wire words (store id, grant, plan).</summary>
+    public string? CardId { get; init; }
+    public string? ProductKey { get; init; }
+    public string? OfferProduct { get; init; }
+    public string? OfferGrant { get; init; }
+    public string? OfferPlan { get; init; }
+    /// <summary>The card's section order.</summary>
+    public IReadOnlyList<OfferCardSection> Sections { get; init; } = OfferCardSections.BuiltinOrder;
+    public bool Compact { get; init; }
 }
 
 /// <summary>The emphasis of a bonus-headline segment.</summary>
-public enum OfferTextEmphasis { Normal, Emphasis }
+public enum OfferTextEmphasis { Normal, Emphasis, Cyan, Accent }
 
 /// <summary>One run of a bonus-offer headline.</summary>
 public sealed record OfferTextSegment(string Text, OfferTextEmphasis Emphasis = OfferTextEmphasis.Normal);
@@ -111,7 +120,11 @@ public sealed record OfferBonus(
     string MoreLine,
     string ValuePill,
     string Footer,
-    IReadOnlyList<OfferTextSegment>? HeadlineSegments = null);
+    IReadOnlyList<OfferTextSegment>? HeadlineSegments = null)
+{
+    /// <summary>The corner tag over the bonus box ("BONUS"); null hides it.</summary>
+    public string? Tag { get; init; }
+}
 
 /// <summary>The reminder nudge: a lead line and a link text.</summary>
 public sealed record OfferNudge(string Lead, string LinkText);
@@ -155,6 +168,16 @@ public sealed class OfferTheme
     public required string Surface { get; init; }
     /// <summary>The header's deep start color.</summary>
     public required string HeroTop { get; init; }
+
+    /// <summary>Text ink of a role: the theme colour as is on dark grounds, darkened to 4.5:1 on light ones.</summary>
+    public string Ink(OfferInkRole role, bool isLight) =>
+        isLight ? BravelyAccentInk.LightInk(Colour(role), BravelyContrast.TextFloor) : Colour(role);
+
+    /// <summary>Border of a role: as <see cref="Ink"/>, at the 3:1 non-text floor.</summary>
+    public string Stroke(OfferInkRole role, bool isLight) =>
+        isLight ? BravelyAccentInk.LightInk(Colour(role), BravelyContrast.NonTextFloor) : Colour(role);
+
+    private string Colour(OfferInkRole role) => role == OfferInkRole.Strong ? AccentStrong : Accent;
 
     /// <summary>Returns the palette for an app slug, falling back to the default palette.</summary>
     public static OfferTheme For(string appSlug) => (appSlug ?? string.Empty).ToLowerInvariant() switch

@@ -425,7 +425,7 @@ public static class OfferScreens
                 Overrides = overrides, Highlighted = highlighted,
                 Emphasis = card.PriceEmphasis == "billed"
                     ? OfferPriceEmphasis.Billed
-                    : OfferPriceEmphasis.Number,
+                    : OfferPriceEmphasis.Trial,
                 Sections = Sections(card.Sections),
                 Compact = card.Compact == true,
             });

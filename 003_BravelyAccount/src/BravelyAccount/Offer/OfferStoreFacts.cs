@@ -132,7 +132,7 @@ public sealed record OfferStoreFacts(
         // gets no built-in row.
         if (!DesktopPlans.Builtin.TryGetValue(product.StoreId, out var built)
             || built.Plan != product.Plan
-            || built.Grants != product.Grants)
+            || built.Grant != product.Grants)
         {
             return null;
         }
@@ -172,7 +172,7 @@ public sealed record OfferStoreFacts(
         // Only subscriptions with no intro or a free-trial intro get the 7-day trial; other intro
         // kinds get none.
         var trial = product.Type == OfferProductKind.Subscription
-            && product.Intro is null or OfferProductIntro.FreeTrial
+            && product.Intro is null or OfferProductIntro.Free
             ? DesktopFreeTrial
             : null;
 

@@ -124,5 +124,14 @@ public static class BravelyOfferWindowSizer
         return new OfferWindowSize(preferredWidth, preferredHeight);
     }
 
+    /// <summary>The window step an onboarding step size is drawn at.</summary>
+    public static OfferWindowStep ToWindowStep(Onboarding.OnboardingStepSize size) => size switch
+    {
+        Onboarding.OnboardingStepSize.Welcome => OfferWindowStep.Welcome,
+        Onboarding.OnboardingStepSize.Chooser => OfferWindowStep.TrialPicker,
+        Onboarding.OnboardingStepSize.Experience => OfferWindowStep.Guided,
+        _ => OfferWindowStep.Offer,
+    };
+
     private static bool Degenerate(double value) => double.IsNaN(value) || value <= 0d;
 }

@@ -52,7 +52,7 @@ public static class DesktopPlans
         // Only an intro of exactly one paid month counts, and only on subscription rows; e.g. a
         // paid 3-month intro or a one-time row gives null.
         return wire.Intro is { Kind: OfferIntroKind.Paid, Unit: OfferIntroUnit.Month, Value: 1 } &&
-            product.Type == OfferProductType.Subscription
+            product.Type == OfferProductKind.Subscription
             ? product.Plan
             : null;
     }

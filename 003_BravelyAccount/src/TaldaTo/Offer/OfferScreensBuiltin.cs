@@ -75,8 +75,8 @@ public sealed record OfferScreensBuiltin
         {
             ["hook"] = type == AppValueType.Iva
                 ? OfferProductRef.OneTime("onetime")
-                : OfferProductRef.Monthly("monthly", intros.Hook ? OfferProductIntro.FirstMonth : OfferProductIntro.None),
-            ["gso"] = OfferProductRef.Annual("premium_annual", intros.Gso ? OfferProductIntro.FirstMonth : OfferProductIntro.None),
+                : OfferProductRef.Monthly("monthly", intros.Hook ? OfferProductIntro.Paid : OfferProductIntro.None),
+            ["gso"] = OfferProductRef.Annual("premium_annual", intros.Gso ? OfferProductIntro.Paid : OfferProductIntro.None),
             ["ltv"] = OfferProductRef.Lifetime("premium_lifetime"),
         };
         // Product store ids here are the base ids ("monthly", "premium_annual"); the
