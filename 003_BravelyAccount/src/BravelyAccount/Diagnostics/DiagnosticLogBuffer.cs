@@ -64,7 +64,15 @@ public sealed class DiagnosticLogBuffer
             ring.AddLast(entry);
             while (ring.Count > Capacity) ring.RemoveFirst();
         }
+        if (level is "warn" or "error")
+        {
+            try { Problem?.Invoke(entry); }
+            catch { /* a listener never breaks logging */ }
+        }
     }
+
+    /// <summary>Raised, after the line is stored, for each warn or error line (the error firehose listens).</summary>
+    internal event Action<DiagnosticLogEntry>? Problem;
 
     /// <summary>Every line held, oldest first.</summary>
     public IReadOnlyList<DiagnosticLogEntry> Snapshot()
