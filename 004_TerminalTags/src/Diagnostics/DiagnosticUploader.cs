@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using TerminalTags.Services;
 
 namespace TerminalTags.Diagnostics;
 

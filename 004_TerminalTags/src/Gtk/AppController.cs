@@ -60,7 +60,7 @@ internal sealed class AppController
     // The tray entitlement label (#547). Written and read by the one UI thread.
     private volatile string? _trayTrialText;
     private TaskCompletionSource? _launchRetrySignal;
-    private ErrorFirehoseService? _firehose;
+    private global::BravelyAccount.Diagnostics.ErrorFirehoseClient? _firehose;
     private bool _trayUpdateCheckInFlight;
 
     public AppController(Application app) => _app = app;
@@ -520,7 +520,7 @@ internal sealed class AppController
     {
         try
         {
-            _firehose = new ErrorFirehoseService(account.SecretStore, account.InstallId ?? string.Empty);
+            _firehose = new global::BravelyAccount.Diagnostics.ErrorFirehoseClient(account.SecretStore, account.InstallId ?? string.Empty);
             await _firehose.InitAsync(_appLifetime.Token).ConfigureAwait(false);
         }
         catch
