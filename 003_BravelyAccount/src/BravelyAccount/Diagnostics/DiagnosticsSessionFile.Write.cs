@@ -30,7 +30,7 @@ internal sealed partial class DiagnosticsSessionFile
                     record["owner"] = ownerToken;
                 record["steps"] = steps.Select(s => s.ToJson()).ToList();
             }
-            var tmp = path + ".tmp";
+            var tmp = path + ".tmp-" + Guid.NewGuid().ToString("N");
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);

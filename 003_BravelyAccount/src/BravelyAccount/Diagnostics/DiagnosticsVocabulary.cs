@@ -15,13 +15,13 @@ public static class DiagnosticsVocabulary
 
     public static bool IsToken(string? value) => value is not null && Token.IsMatch(value);
 
-    /// <summary>The tokens the library itself records: its steps, screens, categories and states.</summary>
+    /// <summary>The tokens the library itself records: its steps, problem categories, access states and network states.</summary>
     public static IReadOnlyDictionary<string, IReadOnlySet<string>> Family() => new Dictionary<string, IReadOnlySet<string>>(StringComparer.Ordinal)
     {
-        ["op"] = Set("launch", "account_changed", "ui_stalled", "input_stalled", "stall_ended", "sign_in", "sign_out", "report"),
+        ["op"] = Set("launch", "account_changed", "ui_stalled", "input_stalled", "stall_ended"),
         ["phase"] = Set("start", "done", "failed", "other"),
-        ["screen"] = Set("unknown", "welcome", "sign_in", "onboarding", "trial_chooser", "offers", "paywall", "settings", "main"),
-        ["category"] = Set("app", "network", "storage", "auth", "account", "diagnostics", "onboarding", "commerce", "ui", "update", "crash"),
+        ["screen"] = Set("unknown"),
+        ["category"] = Set("app", "network", "storage", "auth", "diagnostics", "ui"),
         ["access_state"] = Set("unknown", "signed_out", "entitled", "trial_active", "trial_expired", "onboarding_pass", "unentitled", "reconnect_required"),
         ["state"] = Set("online", "offline"),
     };
