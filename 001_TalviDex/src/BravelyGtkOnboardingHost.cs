@@ -238,7 +238,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
                 {
                     Title = guided.Title,
                     Ask = guided.Ask,
-                    HotkeyText = guided.Hotkey?.Display,
+                    HotkeyText = guided.Hotkey.HasValue ? guided.Hotkey.Display : null,
                     ProgressText = context.ProgressText,
                     StepIndex = context.Index,
                     StepCount = context.Count,

@@ -396,12 +396,12 @@ public static class OfferScreens
             {
                 Tagline = text.Card(card.Tagline, 60, OfferTextPolicy.StrictClaim),
                 Bullets = text.Bullets(card.Bullets, OfferTextPolicy.StrictClaim),
-                BulletsTrial = text.Bullets(card.BulletsTrial),
+                BulletsTrial = text.Bullets(card.BulletsTrial, null),
                 Cta = text.Card(card.Cta, 40, OfferTextPolicy.CtaClaim),
-                CtaTrial = text.Card(card.CtaTrial, 40),
+                CtaTrial = text.Card(card.CtaTrial, 40, null),
                 // Badges use the same claim contract as a CTA.
                 Badge = text.Badge(card.Badge, OfferTextPolicy.CtaClaim),
-                BadgeTrial = text.Badge(card.BadgeTrial),
+                BadgeTrial = text.Badge(card.BadgeTrial, null),
                 BonusHeadline = premium ? text.Card(card.BonusHeadline, 120, OfferTextPolicy.StrictClaim) : null,
                 Nudge = slot == OfferSlot.Hook
                     ? card.Nudge is { Length: 0 } blank ? blank

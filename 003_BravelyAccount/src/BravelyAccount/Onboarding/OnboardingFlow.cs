@@ -433,9 +433,9 @@ namespace BravelyAccount.Onboarding
         /// </summary>
         static void ReportUnresolvedAnchor(GuidedExperienceStep step)
         {
-            if (step.Anchor is not null)
+            if (step.Anchor.HasValue)
                 DiagnosticLogBuffer.Shared.Warn("onboarding",
-                    $"guided step '{step.Id}' resolved no anchor for '{step.Anchor.Value.Id}': the dim passes clicks through and the card is the only thing to act on");
+                    $"guided step '{step.Id}' resolved no anchor for '{step.Anchor.Id}': the dim passes clicks through and the card is the only thing to act on");
             else
                 DiagnosticLogBuffer.Shared.Info("onboarding",
                     $"guided step '{step.Id}' declares no anchor: the dim passes clicks through and the card is the only thing to act on");

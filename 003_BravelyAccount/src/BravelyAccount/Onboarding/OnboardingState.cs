@@ -623,8 +623,7 @@ namespace BravelyAccount.Onboarding
                     storage,
                     new Dictionary<string, byte[]> { [key] = expected! },
                     [new KeyValuePair<string, byte[]>(key, bytes)],
-                    ct,
-                    onOutcome: null)
+                    ct)
                 .ConfigureAwait(false) is false)
             {
                 // A competing write wins; the caller sees the failure.

@@ -297,8 +297,9 @@ public sealed record OfferSetup
 
         public static OfferSetupScreens Screens(JsonElement s)
         {
-            var r = new OfferSetupScreens();
-            r.Common = W.Obj(s, "common") is { } c ? new OfferSetupCommon
+            return new OfferSetupScreens
+            {
+            Common = W.Obj(s, "common") is { } c ? new OfferSetupCommon
             {
                 TrialName = W.Str(c, "trial_name"),
                 Labels = W.Obj(c, "labels") is { } l ? new OfferSetupLabels
@@ -312,44 +313,44 @@ public sealed record OfferSetup
                     Diagnostic = W.Str(l, "diagnostic"),
                     DiagnosticSending = W.Str(l, "diagnostic_sending")
                 } : null
-            } : null;
-            r.Chooser = W.Obj(s, "chooser") is { } ch ? new OfferSetupChooser
+            } : null,
+            Chooser = W.Obj(s, "chooser") is { } ch ? new OfferSetupChooser
             {
                 Skip = W.Bool(ch, "skip"), Body = W.Str(ch, "body"),
                 Doors = W.LossyArray(ch, "doors", Door)
-            } : null;
-            r.Offers = W.Obj(s, "offers") is { } o ? new OfferSetupOffers
+            } : null,
+            Offers = W.Obj(s, "offers") is { } o ? new OfferSetupOffers
             {
                 Headline = W.Str(o, "headline"), Subhead = W.Str(o, "subhead"),
                 Cards = W.LossyArray(o, "cards", Card),
                 Doors = W.LossyArray(o, "doors", OffersDoor),
                 LayoutMode = W.Obj(o, "layout") is { } lay ? W.Str(lay, "mode") : null,
                 Footnote = W.Str(o, "footnote")
-            } : null;
-            r.Expiry = W.Obj(s, "expiry") is { } x ? new OfferSetupExpiry
+            } : null,
+            Expiry = W.Obj(s, "expiry") is { } x ? new OfferSetupExpiry
             {
                 Headline = W.Str(x, "headline"), Sub = W.Str(x, "sub"),
                 SeeOffers = W.Str(x, "see_offers"), Extend = W.Str(x, "extend"),
                 ExtendTag = W.Str(x, "extend_tag"), Order = W.StrArray(x, "order")
-            } : null;
-            r.Final = W.Obj(s, "final") is { } f ? new OfferSetupFinal
+            } : null,
+            Final = W.Obj(s, "final") is { } f ? new OfferSetupFinal
             {
                 Headline = W.Str(f, "headline"),
                 Cards = W.LossyArray(f, "cards", Card)
-            } : null;
-            r.Nudge = W.Obj(s, "nudge") is { } n ? new OfferSetupNudge
+            } : null,
+            Nudge = W.Obj(s, "nudge") is { } n ? new OfferSetupNudge
             {
                 Headline = W.Str(n, "headline"), Body = W.Str(n, "body"),
                 KeepTrying = W.Str(n, "keep_trying"),
                 Cards = W.LossyArray(n, "cards", Card),
                 MinHoursIn = W.Double(n, "min_hours_in"),
                 MinGapHours = W.Double(n, "min_gap_hours")
-            } : null;
-            r.Chip = W.Obj(s, "chip") is { } ch2 ? new OfferSetupChip
+            } : null,
+            Chip = W.Obj(s, "chip") is { } ch2 ? new OfferSetupChip
             {
                 SeeOffers = W.Str(ch2, "see_offers")
-            } : null;
-            return r;
+            } : null,
+            };
         }
 
         /// <summary>
