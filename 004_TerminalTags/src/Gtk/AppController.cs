@@ -869,14 +869,14 @@ internal sealed class AppController
         // A timer is armed only once, and only while the access state is a trial. Other states
         // still get the one-off refresh above.
         if (_trialTimerId != 0) return;
-        if (_access.Kind != AccessStateKind.Trial) return;
+        if (_access.Kind != AccessStateKind.TrialActive) return;
         // A GLib timeout at default priority (0) fires every 60 seconds on the main loop.
         // Returning false removes the source, and the id is zeroed first, so StopTrialClock never
         // removes an id GLib has already dropped.
         _trialTimerId = GLib.Functions.TimeoutAddSeconds(0, 60, () =>
         {
             RefreshAccessAndChip();
-            if (_access.Kind == AccessStateKind.Trial) return true;
+            if (_access.Kind == AccessStateKind.TrialActive) return true;
             _trialTimerId = 0;
             return false;
         });
@@ -1034,7 +1034,7 @@ internal sealed class AppController
         // same state do not greet again.
         _access = _account.AccessState;
         if (ResidentPurchaseWatch.Unlocked(before, _access)) OnPurchaseRegistered(before);
-        var entitled = _access.Kind == AccessStateKind.Trial;
+        var entitled = _access.Kind == AccessStateKind.TrialActive;
         var remaining = _access.Remaining(DateTimeOffset.UtcNow);
         _tagListWindow?.UpdateTrialChip(entitled, remaining, entitled ? _account.OfferScreensNow() : null);
         var text = entitled ? OnboardingCopy.TrialTooltip(remaining) : null;
@@ -1070,7 +1070,7 @@ internal sealed class AppController
         // cadence.
         if (_nudgeCheckedThisSession || _account is null) return false;
         // Cadence arms while a trial is running; not offered to paid, expired, or trial-ended receipts.
-        if (_account.AccessState.Kind != AccessStateKind.Trial) return false;
+        if (_account.AccessState.Kind != AccessStateKind.TrialActive) return false;
         try
         {
             var flow = await BuildNudgeFlowAsync().ConfigureAwait(false);
@@ -1112,7 +1112,7 @@ internal sealed class AppController
         /// the flow without drawing anything.
         /// </summary>
         public Task<ExperienceStepOutcome> PresentAsync(ExperienceStepContext context, CancellationToken ct)
-            => Task.FromResult(ExperienceStepOutcome.SkipTile);
+            => Task.FromResult(ExperienceStepOutcome.Skipped);
         public Task ShowSuccessBeatAsync(ExperienceStepContext context, CancellationToken ct)
             => Task.CompletedTask;
         public AnchorRect? AnchorFrame(AnchorRef anchor) => null;

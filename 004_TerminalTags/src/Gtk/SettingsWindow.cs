@@ -273,7 +273,7 @@ internal sealed class SettingsWindow : Window
         }
 
         var access = account?.AccessState ?? AccessState.Unknown;
-        var onTrial = access.Kind == AccessStateKind.Trial;
+        var onTrial = access.Kind == AccessStateKind.TrialActive;
 
         var planStatus = !signedIn
             ? "No account"

@@ -45,7 +45,7 @@ internal static class LaunchGate
         if (!firstRunCompleted || !isSignedIn) return LaunchGateDecision.Proceed;
 
         // An Unpaid answer overrides the cached unlock, so a stale cache cannot let that user in.
-        bool localUnlock = cachedUnlock && access.Kind != AccessStateKind.Unpaid;
+        bool localUnlock = cachedUnlock && access.Kind != AccessStateKind.Unentitled;
         if (TerminalTagsExperience.AppEntryAllowed(access, localUnlock)) return LaunchGateDecision.Proceed;
 
         // Once an answer has arrived, startup goes on even when entry is refused; only the wait

@@ -97,11 +97,11 @@ internal static class TerminalTagsExperience
     {
         return access.Kind switch
         {
-            AccessStateKind.Free => true,
-            AccessStateKind.Paid => true,
+            AccessStateKind.OnboardingPass => true,
+            AccessStateKind.Entitled => true,
             AccessStateKind.TrialActive => false,
-            AccessStateKind.TrialEnded => false,
-            AccessStateKind.Expired => false,
+            AccessStateKind.TrialExpired => false,
+            AccessStateKind.Unentitled => false,
             _ => cachedLegacyUnlock, // unknown / pending — avoid locking out mid-outage
         };
     }

@@ -16,7 +16,7 @@ public static class TerminalTagsOffers
 
     /// <summary>Whether <paramref name="screens"/> opens the offer screen directly.</summary>
     public static bool OpensOffersDirectly(ResolvedOfferScreens screens) =>
-        MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.OfferScreen, screens);
+        MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.TrialChooser, screens);
 
     /// <summary>The resolved nudge cadence.</summary>
     public static ResolvedOfferScreens.NudgeCadence NudgeCadence(

@@ -103,7 +103,7 @@ public sealed class ActivationPoller
         // classification other than Active, keeps the poll going.
         return read.Outcome == ActivationPollOutcome.Answered &&
                BravelyAccountService.IsProEntitlementSet(read.Entitlements) &&
-               classified.Kind == AccessStateKind.Active;
+               classified.Kind == AccessStateKind.Entitled;
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         {
             FlowEntry.OffersFromChip => OffersOrigin.Chip,
             FlowEntry.OffersInApp => OffersOrigin.InApp,
-            _ => OffersOrigin.FirstRun
+            _ => OffersOrigin.Chooser
         };
     }
 
@@ -664,41 +664,41 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         }
         var surface = MoneySurfaceRouter.For(_access);
         // Nil means no paid surface applies, so the flow closes the same as an explicit Complete.
-        if (destination == FlowDestination.Complete || surface == MoneySurface.Nil)
+        if (destination == FlowDestination.Complete || surface == MoneySurface.None)
         {
             Complete();
             return;
         }
         // A user who was already signed in and is still in the trial is sent to SignIn, not the
         // trial chooser.
-        if (!freshSignIn && surface == MoneySurface.TrialState)
+        if (!freshSignIn && surface == MoneySurface.TrialChooser)
         {
             EnterStep(FlowStep.SignIn);
             return;
         }
         // Catalog-driven screens can skip the trial chooser and open the offers on the trial
         // state.
-        if (surface == MoneySurface.TrialState &&
+        if (surface == MoneySurface.TrialChooser &&
             TerminalTagsOffers.OpensOffersDirectly(_offerScreens))
         {
-            ShowOffers(OffersOrigin.OfferFirst);
+            ShowOffers(OffersOrigin.Chooser);
             return;
         }
         _offersOrigin = MoneySurfaceRouter.OriginFor(surface);
         OnPropertyChanged(nameof(OffersOrigin));
         var step = surface switch
         {
-            MoneySurface.TrialExpiredOffers => FlowStep.TrialExpiry,
-            MoneySurface.TrialExpiredFinalOffer => FlowStep.FinalPaywall,
+            MoneySurface.ExpiryChooser => FlowStep.TrialExpiry,
+            MoneySurface.FinalWall => FlowStep.FinalPaywall,
             _ => FlowStep.TrialChooser
         };
         EnterStep(step);
         ConfirmOnOpenAsync();
     }
 
-    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.FirstRun);
+    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.Chooser);
 
-    public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.TrialExpiry);
+    public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.Expiry);
 
     public void KeepTryingForFree() => Complete();
 
@@ -717,7 +717,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
     {
         switch (_offersOrigin)
         {
-            case OffersOrigin.TrialExpiry:
+            case OffersOrigin.Expiry:
                 EnterStep(FlowStep.TrialExpiry);
                 break;
             case OffersOrigin.Chip:
@@ -1006,7 +1006,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         var current = MoneySurfaceRouter.For(_access);
         // Trialing is still fetched because the trial chooser and offer-first routing depend on
         // the screens.
-        if (current == MoneySurface.Nil && _access.Kind != AccessStateKind.Trialing) return;
+        if (current == MoneySurface.None && _access.Kind != AccessStateKind.TrialActive) return;
         await ResolveOfferScreensAsync().ConfigureAwait(false);
     }
 
@@ -1139,7 +1139,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
             }
             // While another poller owns the watch, the cached access state can show the upgrade
             // first; that is taken as Active without waiting for the other poll.
-            if (_account.AccessState.Kind == AccessStateKind.Upgraded)
+            if (_account.AccessState.Kind == AccessStateKind.Entitled)
             {
                 outcome = ActivationOutcome.Active;
                 break;
@@ -1213,7 +1213,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         if (!IsMoneySurface(Step) && !idle) return;
         var access = account.AccessState;
         ApplyAccess(access);
-        if (access.Kind != AccessStateKind.Upgraded)
+        if (access.Kind != AccessStateKind.Entitled)
         {
             return;
         }
@@ -1302,7 +1302,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
             ApplyAccess(access);
             // Only Upgraded closes the flow here; a usable trial stays on the surface that just
             // opened.
-            if (access.Kind == AccessStateKind.Upgraded)
+            if (access.Kind == AccessStateKind.Entitled)
                 Complete();
         }).ConfigureAwait(false);
     }
