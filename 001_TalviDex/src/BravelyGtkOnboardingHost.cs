@@ -1,5 +1,6 @@
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
+using Gtk;
 
 namespace TalviDex;
 

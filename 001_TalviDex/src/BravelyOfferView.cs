@@ -1,6 +1,7 @@
 using BravelyAccount.Offer;
 using Gdk;
 using Gio;
+using Action = System.Action;
 using Gtk;
 
 namespace TalviDex;

@@ -3,6 +3,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Gdk;
 using Gio;
+using Action = System.Action;
 using Gtk;
 using System.Collections.Generic;
 

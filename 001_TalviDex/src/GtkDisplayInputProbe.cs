@@ -7,7 +7,7 @@ using Gdk;
 public static class GtkDisplayInputProbe
 {
     /// <summary>libc ioctl(2) request for "bytes available to read" on a socket.</summary>
-    private const ulong FIONREAD = 0x5421UL;
+    private const ulong FIONREAD = 0x541BUL;
 
     /// <summary>An X event's exact size (xEvent, 32 bytes) — XQLength counts these, not bytes.</summary>
     internal const int XEventBytes = 32;

@@ -1,5 +1,4 @@
 using BravelyAccount.Diagnostics;
-using Gtk = global::Gtk;
 
 namespace TalviDex;
 
