@@ -170,7 +170,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
     /// container coordinates or has zero size, so callers fall back to no anchor instead of a bad
     /// rectangle.
     /// </summary>
-    public AnchorRect? AnchorFrame(AnchorRef? anchor)
+    public AnchorRect? AnchorFrame(AnchorRef anchor)
     {
         if (anchor is not { } reference)
         {
@@ -309,7 +309,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
             _theme,
             HostIsLight ?? GtkUi.IsLightSurface);
 
-        Box root = GtkUi.Box(Orientation.Vertical);
+        Box root = GtkUi.Box(Orientation.Vertical, 0);
         root.Halign = Align.Fill;
         root.Valign = Align.Fill;
         root.Hexpand = true;
@@ -319,7 +319,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         root.CanTarget = true;
         GtkUi.AddInlineCss(root, BravelyGuidedCardCss.Scrim(palette));
 
-        Box card = GtkUi.Box(Orientation.Vertical);
+        Box card = GtkUi.Box(Orientation.Vertical, 0);
         card.AddCssClass("bravely-guided-card");
         card.Halign = Align.Center;
         card.Valign = Align.Center;

@@ -52,7 +52,7 @@ public sealed partial class BravelyTrialChooser : Box
     ResolvedOfferScreens? _screens;
     /// <summary>The card-free trial door of the resolved screens, if any.</summary>
     ResolvedOfferScreens.ChooserDoor? NoCardDoor =>
-        _screens?.Chooser.Doors.FirstOrDefault(d => d.Kind == ResolvedOfferScreens.DoorKind.TryNow);
+        _screens?.Chooser.Doors.FirstOrDefault(d => d.Kind == ResolvedOfferScreens.DoorKind.NoCardTrial);
     /// <summary>Whether the trial door is shown: the host flag AND the resolved screens.</summary>
     bool TryNowShown => _tryNowAvailable && (_screens is null || NoCardDoor is not null);
     bool _tryNowAvailable = true;

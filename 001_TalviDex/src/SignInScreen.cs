@@ -384,11 +384,11 @@ public sealed class BravelyTrialChip : Box
         GtkUi.AddInlineCss(this,
             $"* {{ background-image:none; background-color:{palette.Fill}; border:1px solid {palette.Edge}; " +
             $"border-radius:999px; padding:2px 10px; }}",
-            specificity: 800u);
-        GtkUi.AddInlineCss(_text, $"* {{ color:{palette.Ink}; font-size:11px; }}", specificity: 800u);
+            priority: 800u);
+        GtkUi.AddInlineCss(_text, $"* {{ color:{palette.Ink}; font-size:11px; }}", priority: 800u);
         GtkUi.AddInlineCss(_seeOffers,
             $"* {{ background:none; background-image:none; box-shadow:none; border:none; color:{palette.LinkInk}; }}",
-            specificity: 800u);
+            priority: 800u);
     }
 
     private void ApplyVisuals()
