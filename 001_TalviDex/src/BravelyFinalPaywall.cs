@@ -43,7 +43,7 @@ public sealed class BravelyFinalPaywall : Box
         Vexpand = true;
         _page = new BravelyOffersPage(theme)
         {
-            Origin = OffersOrigin.FinalWall,
+            Origin = OffersOrigin.Final,
             HeadlineOverride = OnboardingCopy.FinalWallHeadline(string.Empty),
             ShowQuit = true
         };

@@ -118,7 +118,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
             // Cancellation clears the overlay and reports a normal cancellation rather than
             // leaving callers to classify TaskCanceledException from an overlay completion.
             using CancellationTokenRegistration cancellation = ct.Register(() =>
-                completion.TrySetResult(ExperienceStepOutcome.Cancelled));
+                completion.TrySetResult(ExperienceStepOutcome.Aborted));
             try
             {
                 // Continue, skip, a custom body's callback and cancellation all race on
@@ -273,7 +273,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
                     StepCount = context.Count,
                     PresentAsCard = true,
                 };
-                step.ContinueRequested += (_, _) => completion.TrySetResult(ExperienceStepOutcome.CompletedForward);
+                step.ContinueRequested += (_, _) => completion.TrySetResult(ExperienceStepOutcome.Completed);
                 step.SkipRequested += (_, _) => completion.TrySetResult(ExperienceStepOutcome.Skipped);
                 // The email request runs independently of the step outcome; the step stays open
                 // while it is sent.
@@ -362,7 +362,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         primaryButton.Halign = Align.Fill;
         primaryButton.MarginTop = 8;
         GtkUi.AddInlineCss(primaryButton, BravelyGuidedCardCss.PrimaryButton(palette));
-        primaryButton.OnClicked += (_, _) => completion.TrySetResult(ExperienceStepOutcome.CompletedForward);
+        primaryButton.OnClicked += (_, _) => completion.TrySetResult(ExperienceStepOutcome.Completed);
         content.Append(primaryButton);
 
         Box footer = GtkUi.Box(Orientation.Horizontal, 10);
@@ -429,7 +429,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         view.EmailState = CrossDeviceEmailState.Sending;
         bool sent = await SendDownloadEmailForSelectionAsync(step, desktop, CancellationToken.None)
             .ConfigureAwait(false);
-        UiDispatcher.Post(() => view.EmailState = sent ? CrossDeviceEmailState.Sent : CrossDeviceEmailState.Failed);
+        UiDispatcher.Post(() => view.EmailState = sent ? CrossDeviceEmailState.Sent : CrossDeviceEmailState.Unavailable);
     }
 
     internal async Task<bool> SendDownloadEmailForSelectionAsync(

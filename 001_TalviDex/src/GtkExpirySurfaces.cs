@@ -349,7 +349,7 @@ public sealed class BravelyTrialNudge : Box
         // purchase request, alongside any external subscribers.
         _view.SlotPurchaseRequested += (_, args) =>
         {
-            Journey?.EmitTrialNudgeChoice(TrialNudgeChoice.Offer);
+            Journey?.EmitTrialNudgeChoice(TrialNudgeChoice.Plans);
             Journey?.EmitSlotSelected(args.Copy);
         };
 
