@@ -172,7 +172,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
     /// </summary>
     public AnchorRect? AnchorFrame(AnchorRef anchor)
     {
-        if (anchor is not { } reference)
+        if (anchor is not { HasValue: true } reference)
         {
             return null;
         }
@@ -239,7 +239,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
                 {
                     Title = guided.Title,
                     Ask = guided.Ask,
-                    HotkeyText = guided.Hotkey?.Display,
+                    HotkeyText = guided.Hotkey.Display,
                     ProgressText = context.ProgressText,
                     StepIndex = context.Index,
                     StepCount = context.Count,
