@@ -239,11 +239,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
                 {
                     Title = guided.Title,
                     Ask = guided.Ask,
-<<<<<<< HEAD
-                    HotkeyText = guided.Hotkey.Display,
-=======
                     HotkeyText = guided.Hotkey.HasValue ? guided.Hotkey.Display : null,
->>>>>>> h6
                     ProgressText = context.ProgressText,
                     StepIndex = context.Index,
                     StepCount = context.Count,
