@@ -1,5 +1,6 @@
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
+using Gtk;
 
 namespace TalviDex;
 
@@ -169,9 +170,9 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
     /// container coordinates or has zero size, so callers fall back to no anchor instead of a bad
     /// rectangle.
     /// </summary>
-    public AnchorRect? AnchorFrame(AnchorRef? anchor)
+    public AnchorRect? AnchorFrame(AnchorRef anchor)
     {
-        if (anchor is not { } reference)
+        if (anchor is not { HasValue: true } reference)
         {
             return null;
         }
@@ -308,7 +309,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
             _theme,
             HostIsLight ?? GtkUi.IsLightSurface);
 
-        Box root = GtkUi.Box(Orientation.Vertical);
+        Box root = GtkUi.Box(Orientation.Vertical, 0);
         root.Halign = Align.Fill;
         root.Valign = Align.Fill;
         root.Hexpand = true;
@@ -318,7 +319,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         root.CanTarget = true;
         GtkUi.AddInlineCss(root, BravelyGuidedCardCss.Scrim(palette));
 
-        Box card = GtkUi.Box(Orientation.Vertical);
+        Box card = GtkUi.Box(Orientation.Vertical, 0);
         card.AddCssClass("bravely-guided-card");
         card.Halign = Align.Center;
         card.Valign = Align.Center;
@@ -428,7 +429,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         view.EmailState = CrossDeviceEmailState.Sending;
         bool sent = await SendDownloadEmailForSelectionAsync(step, desktop, CancellationToken.None)
             .ConfigureAwait(false);
-        UiDispatcher.Post(() => view.EmailState = sent ? CrossDeviceEmailState.Sent : CrossDeviceEmailState.Failed);
+        UiDispatcher.Post(() => view.EmailState = sent ? CrossDeviceEmailState.Sent : CrossDeviceEmailState.Unavailable);
     }
 
     internal async Task<bool> SendDownloadEmailForSelectionAsync(
