@@ -12,13 +12,13 @@ namespace TerminalTags.Gtk;
 /// </summary>
 internal sealed class SpotlightCornerPainter : ISpotlightCornerPainter
 {
-    private readonly Overlay _overlay;
+    private readonly global::Gtk.Overlay _overlay;
     private readonly DrawingArea _canvas;
     private readonly Func<double> _scrimOpacity;
     private AnchorRect? _anchor;
     private double _controlCornerRadius;
 
-    public SpotlightCornerPainter(Overlay overlay, Func<double> scrimOpacity)
+    public SpotlightCornerPainter(global::Gtk.Overlay overlay, Func<double> scrimOpacity)
     {
         _overlay = overlay;
         _scrimOpacity = scrimOpacity;

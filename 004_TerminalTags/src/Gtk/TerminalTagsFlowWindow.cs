@@ -11,6 +11,8 @@ using Gdk;
 using Gtk;
 using GObject;
 using Gio;
+using Action = System.Action;
+using Task = System.Threading.Tasks.Task;
 using TerminalTags;
 using TerminalTags.Diagnostics;
 using TerminalTags.Services;
@@ -53,7 +55,7 @@ internal sealed class TerminalTagsFlowWindow : ApplicationWindow
     private readonly OnboardingFlowViewModel _vm;
     private readonly BravelyAccountService? _account;
     private readonly AppSettings _settings;
-    private readonly Overlay _overlay;
+    private readonly global::Gtk.Overlay _overlay;
     private readonly global::Gtk.Stack _stack;
     private readonly Label _activatingHeadline;
     private readonly Label _activatingElapsed;
@@ -136,7 +138,7 @@ internal sealed class TerminalTagsFlowWindow : ApplicationWindow
         _stack.AddNamed(new TerminalTagsTrialExpiryView(_vm), "expiry");
         _stack.AddNamed(new TerminalTagsFinalPaywallView(_vm), "finalwall");
 
-        _overlay = new Overlay { Hexpand = true, Vexpand = true };
+        _overlay = new global::Gtk.Overlay { Hexpand = true, Vexpand = true };
         _overlay.SetChild(_stack);
         SetChild(_overlay);
 
