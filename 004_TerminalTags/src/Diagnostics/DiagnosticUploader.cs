@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using BravelyAccount.Diagnostics;
+using TerminalTags.Services;
 
 namespace TerminalTags.Diagnostics;
 
