@@ -129,12 +129,12 @@ public static class BravelyOffer
             {
                 Slot = OfferSlot.Hook,
                 Title = "Monthly",
-                Tagline = HookTaglineRva,
+                Tagline = intros.Hook ? HookTaglineRva : HookTaglineIva,
                 PriceBig = intros.Hook ? "$0.00" : money.MonthlyDisplay,
                 PriceUnit = intros.Hook ? "for 7 days" : "/mo",
                 PriceSub = intros.Hook ? $"then {money.MonthlyDisplay}/mo · cancel anytime" : "cancel anytime",
                 Bullets = HookBullets(appName, appSlug, type),
-                Cta = HookTaglineRva,
+                Cta = intros.Hook ? HookTaglineRva : $"Get {appName}",
                 Badge = null,
                 // Standing nudge (RI-3): the bundle upsell lives on the hook rail, pointing at the Annual card.
                 Bonus = null,
