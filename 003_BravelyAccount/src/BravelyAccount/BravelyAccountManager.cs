@@ -880,6 +880,19 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		return await authClient.StartTrialAsync(cachedBas, idempotencyKey, platform ?? config.Platform, ct).ConfigureAwait(false);
 	}
 
+	public async Task<TrialExtensionResult> ExtendTrialAsync(string idempotencyKey, CancellationToken ct = default)
+	{
+		ArgumentException.ThrowIfNullOrEmpty(idempotencyKey);
+		if (cachedBas == null)
+		{
+			throw new InvalidOperationException("Not signed in. Call SignInAsync or RestoreAsync first.");
+		}
+		return await authClient.ExtendTrialAsync(cachedBas, idempotencyKey, config.Platform, ct).ConfigureAwait(false);
+	}
+
+	/// <summary>The current session's bearer token; null when signed out.</summary>
+	internal string? SessionToken => cachedBas;
+
 	public async Task<ClaimConsumeResult> ConsumeClaimAsync(string claimToken, CancellationToken ct = default)
 	{
 		ArgumentException.ThrowIfNullOrEmpty(claimToken);

@@ -253,6 +253,9 @@ internal sealed class AppController
         try
         {
             _account = await BravelyAccountService.CreateAsync(_analytics!.DeviceId, default, LaunchGate.Ceiling);
+            // Journey events reach the app's analytics; the diagnostics upload signs with the session.
+            _account.Manager.JourneySink = new DelegateJourneySink((step, props) => _analytics.Track(step, new Dictionary<string, object>(props)));
+            _bas!.Account = _account;
         }
         catch (Exception ex)
         {

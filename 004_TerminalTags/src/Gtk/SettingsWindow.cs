@@ -15,6 +15,7 @@ using BravelyAccount.Onboarding;
 using ErrorTelemetryConsent = BravelyAccount.Diagnostics.ErrorTelemetryConsent;
 using TerminalTags.Services;
 using Task = System.Threading.Tasks.Task;
+using Array = System.Array;
 
 namespace TerminalTags.Gtk;
 
@@ -362,7 +363,7 @@ internal sealed class SettingsWindow : Window
         var theme = OfferTheme.For("terminaltags");
         card = GtkUi.Box(Orientation.Vertical, 0);
         card.SetName(cssName);
-        card.AddInlineCss(
+        GtkUi.AddInlineCss(card,
             $"#{cssName} {{ background-color:{theme.Accent}; border-radius:10px; }} " +
             $"#{cssName} label {{ color:#0B0716; }} " +
             $"#{cssName} image {{ color:#0B0716; }} " +
@@ -1241,7 +1242,7 @@ internal sealed class SettingsWindow : Window
         var reset = Button.NewWithLabel("Reset & clear local data");
         reset.AddCssClass("cta-ghost");
         reset.AddCssClass("error-text");
-        reset.AddInlineCss("* { border-color: #F87171; color: #F87171; }");
+        GtkUi.AddInlineCss(reset, "* { border-color: #F87171; color: #F87171; }");
         reset.Halign = Align.Start;
         reset.OnClicked += (_, _) => ConfirmReset();
         body.Append(reset);
@@ -1285,7 +1286,7 @@ internal sealed class SettingsWindow : Window
 
         var confirm = Button.NewWithLabel("Reset & clear");
         confirm.AddCssClass("cta-loud");
-        confirm.AddInlineCss("* { background-color: #F87171; color: #16161A; }");
+        GtkUi.AddInlineCss(confirm, "* { background-color: #F87171; color: #16161A; }");
         confirm.OnClicked += (_, _) =>
         {
             dialog.Close();

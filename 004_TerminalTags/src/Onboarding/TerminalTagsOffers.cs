@@ -26,14 +26,14 @@ public static class TerminalTagsOffers
     /// The per-app builtin resolved against nothing else.
     /// </summary>
     public static ResolvedOfferScreens BuiltinScreens() =>
-        OfferScreens.Resolve(Builtin);
+        OfferScreens.Resolve(Builtin, null);
 
     /// <summary>The per-app builtin desktop offer screens.</summary>
     public static OfferScreensBuiltin Builtin { get; } =
         OfferScreensBuiltin.Desktop(
             appName: "Terminal Tags",
             appSlug: "terminaltags",
-            valueType: AppValueType.Resident,
-            offerSetupsOnDesktop: OfferSetupsOnDesktop,
-            guarantee: ShowGuarantee);
+            type: AppValueType.Resident,
+            showGuarantee: ShowGuarantee,
+            offerSetupsEnabled: OfferSetupsOnDesktop);
 }

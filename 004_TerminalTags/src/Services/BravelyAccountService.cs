@@ -86,7 +86,6 @@ public sealed class BravelyAccountService : IAsyncDisposable
         await manager.EnsureInstallIdAsync(ct).ConfigureAwait(false);
         var service = new BravelyAccountService(manager, storage);
         await service.RestoreWithinAsync(ceiling, ct).ConfigureAwait(false);
-        _ = service._offerSetups.RefreshAsync(OfferSetupStore.Trigger.Launch);
         return service;
     }
 

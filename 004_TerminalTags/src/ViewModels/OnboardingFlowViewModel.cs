@@ -6,6 +6,7 @@ using BravelyAccount;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using UiDispatcher = TalviDex.UiDispatcher;
+using static BravelyAccount.OAuthClient;
 
 namespace TerminalTags.ViewModels;
 
@@ -414,7 +415,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         }).ConfigureAwait(false);
     }
 
-    public async Task SignInAsync(AuthProvider provider)
+    public async Task SignInAsync(ProviderHint provider)
     {
         if (IsBusy) return;
         // No account service means the host must rebuild it; sign-in cannot run until then.
@@ -664,7 +665,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         }
         var surface = MoneySurfaceRouter.For(_access);
         // Nil means no paid surface applies, so the flow closes the same as an explicit Complete.
-        if (destination == FlowDestination.Complete || surface == MoneySurface.None)
+        if (destination == FlowDestination.App || surface == MoneySurface.None)
         {
             Complete();
             return;
@@ -750,7 +751,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
                 }
                 // Either the server reports the account as already entitled or the refreshed
                 // access is usable; both close the flow.
-                if (result.AlreadyEntitled || _access.IsUsable)
+                if (result.Status == TrialExtendInteraction.AlreadyEntitled || _access.IsUsable)
                 {
                     Complete();
                     return;
@@ -769,9 +770,9 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
     /// </summary>
     public async Task<TrialExtensionResult> ExtendTrialAsync(CancellationToken ct) =>
         _account is null
-            ? TrialExtensionResult.Refused()
+            ? TrialExtensionResult.Refused("unavailable", new TrialStatus())
             : (await _account.ExtendNoCardTrialAsync(ct).ConfigureAwait(false)
-               ?? TrialExtensionResult.Refused());
+               ?? TrialExtensionResult.Refused("unavailable", new TrialStatus()));
 
     public async Task AfterExtendAsync(TrialExtensionResult result)
     {

@@ -19,6 +19,7 @@ internal sealed class AuthClient
     internal const string EntitlementsPath = "/api/entitlements";
     internal const string AccountEntitlementsPath = "/api/account/entitlements";
     internal const string TrialStartPath = "/api/trial/start";
+    internal const string TrialExtendPath = "/api/trial/extend";
     internal const string ClaimConsumePath = "/api/claims/consume";
     internal const string CheckoutPath = "/api/checkout/sessions";
     internal const string PortalPath = "/api/subscription/portal";
@@ -84,6 +85,17 @@ internal sealed class AuthClient
         return wire.Ok
             ? TrialGrantResult.NewlyGranted(wire.Entitlement, wire.ExpiresAt)
             : TrialGrantResult.AlreadyGranted(wire.Status ?? wire.Error ?? "not_granted", wire.ExpiresAt);
+    }
+
+    /// <summary>A reply that carries an error is a refusal, the error its reason.</summary>
+    public async Task<TrialExtensionResult> ExtendTrialAsync(string bas, string idempotencyKey, string platform, CancellationToken ct)
+    {
+        var wire = await SendAsync(HttpMethod.Post, TrialExtendPath, bas,
+            Body(new ExtendTrialRequest(config.AppSlug, idempotencyKey, platform), Json.ExtendTrialRequest),
+            Json.TrialEnvelopeWire, IdentityRequestClass.Steady, ct).ConfigureAwait(false);
+        return string.IsNullOrEmpty(wire.Error)
+            ? TrialExtensionResult.Granted(wire.Trial, wire.ActiveEntitlements)
+            : TrialExtensionResult.Refused(wire.Error, wire.Trial, wire.ActiveEntitlements);
     }
 
     /// <summary>A 4xx other than 401 is an unbound claim, its "error" the reason.</summary>

@@ -12,6 +12,8 @@ using System.Text.Json.Serialization;
 [JsonSerializable(typeof(CreateCodeResponse))]
 [JsonSerializable(typeof(StartTrialRequest))]
 [JsonSerializable(typeof(TrialGrantWire))]
+[JsonSerializable(typeof(ExtendTrialRequest))]
+[JsonSerializable(typeof(TrialEnvelopeWire))]
 [JsonSerializable(typeof(ClaimConsumeRequest))]
 [JsonSerializable(typeof(ClaimConsumeWire))]
 [JsonSerializable(typeof(ErrorBody))]

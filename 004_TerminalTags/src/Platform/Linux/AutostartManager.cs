@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using BravelyAccount.Diagnostics;
 
 namespace TerminalTags.Platform.Linux;
 
@@ -83,12 +82,12 @@ internal static class AutostartManager
                 content += "X-GNOME-Autostart-enabled=true\n";
             }
             File.WriteAllText(AutostartFile, content);
-            DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login enabled (autostart entry written).");
+            Diagnostics.DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login enabled (autostart entry written).");
             return true;
         }
         catch (Exception ex)
         {
-            DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to enable launch at login.", ex);
+            Diagnostics.DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to enable launch at login.", ex);
             return false;
         }
     }
@@ -100,12 +99,12 @@ internal static class AutostartManager
             // Removing an absent entry still counts as success, so repeated calls are harmless.
             if (File.Exists(AutostartFile))
                 File.Delete(AutostartFile);
-            DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login disabled (autostart entry removed).");
+            Diagnostics.DiagnosticLogBuffer.Shared.Add("info", "settings", "Launch at login disabled (autostart entry removed).");
             return true;
         }
         catch (Exception ex)
         {
-            DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to disable launch at login.", ex);
+            Diagnostics.DiagnosticLogBuffer.Shared.Add("warn", "settings", "Failed to disable launch at login.", ex);
             return false;
         }
     }
