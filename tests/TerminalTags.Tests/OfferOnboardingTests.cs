@@ -35,7 +35,7 @@ public sealed class OfferOnboardingTests
     {
         var setup = OfferSetup.Decode("""
             {"schema":1,"app":"terminaltags","platform":"linux","ttl_seconds":5,
-             "no_card_trial":{"hours":500,"extension_hours":6}}
+             "no_card_trial":{"hours":500,"extension_hours":6},"screens":{"chip":{"see_offers":"Plans"}}}
             """);
 
         Assert.NotNull(setup);
@@ -43,9 +43,10 @@ public sealed class OfferOnboardingTests
         Assert.Equal(6, setup.NoCardTrial.ExtensionHours);
         Assert.Equal(60, setup.TtlSeconds);
         Assert.Null(OfferSetup.Decode("""{"schema":2,"app":"terminaltags","platform":"linux"}"""));
-        // The setup's trial hours reach the resolved expiry door.
+        // The setup's trial hours and screen copy reach the resolved screens.
         var screens = OfferScreens.Resolve(OfferScreensBuiltin.Desktop("Terminal Tags", "terminaltags", AppValueType.Resident), setup);
         Assert.Equal("+6 Hours", screens.Expiry!.Doors[1].Title);
+        Assert.Equal("Plans", screens.Chip!.SeeOffers);
     }
 
     [Fact]

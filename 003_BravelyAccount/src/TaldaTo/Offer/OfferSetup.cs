@@ -299,57 +299,57 @@ public sealed record OfferSetup
         {
             return new OfferSetupScreens
             {
-            Common = W.Obj(s, "common") is { } c ? new OfferSetupCommon
-            {
-                TrialName = W.Str(c, "trial_name"),
-                Labels = W.Obj(c, "labels") is { } l ? new OfferSetupLabels
+                Common = W.Obj(s, "common") is { } c ? new OfferSetupCommon
                 {
-                    Back = W.Str(l, "back"), Close = W.Str(l, "close"),
-                    SignedInAs = W.Str(l, "signed_in_as"),
-                    UseAnotherAccount = W.Str(l, "use_another_account"),
-                    SyncPurchases = W.Str(l, "sync_purchases"),
-                    Terms = W.Str(l, "terms"), Privacy = W.Str(l, "privacy"),
-                    SignOut = W.Str(l, "sign_out"), Quit = W.Str(l, "quit"),
-                    Diagnostic = W.Str(l, "diagnostic"),
-                    DiagnosticSending = W.Str(l, "diagnostic_sending")
-                } : null
-            } : null,
-            Chooser = W.Obj(s, "chooser") is { } ch ? new OfferSetupChooser
-            {
-                Skip = W.Bool(ch, "skip"), Body = W.Str(ch, "body"),
-                Doors = W.LossyArray(ch, "doors", Door)
-            } : null,
-            Offers = W.Obj(s, "offers") is { } o ? new OfferSetupOffers
-            {
-                Headline = W.Str(o, "headline"), Subhead = W.Str(o, "subhead"),
-                Cards = W.LossyArray(o, "cards", Card),
-                Doors = W.LossyArray(o, "doors", OffersDoor),
-                LayoutMode = W.Obj(o, "layout") is { } lay ? W.Str(lay, "mode") : null,
-                Footnote = W.Str(o, "footnote")
-            } : null,
-            Expiry = W.Obj(s, "expiry") is { } x ? new OfferSetupExpiry
-            {
-                Headline = W.Str(x, "headline"), Sub = W.Str(x, "sub"),
-                SeeOffers = W.Str(x, "see_offers"), Extend = W.Str(x, "extend"),
-                ExtendTag = W.Str(x, "extend_tag"), Order = W.StrArray(x, "order")
-            } : null,
-            Final = W.Obj(s, "final") is { } f ? new OfferSetupFinal
-            {
-                Headline = W.Str(f, "headline"),
-                Cards = W.LossyArray(f, "cards", Card)
-            } : null,
-            Nudge = W.Obj(s, "nudge") is { } n ? new OfferSetupNudge
-            {
-                Headline = W.Str(n, "headline"), Body = W.Str(n, "body"),
-                KeepTrying = W.Str(n, "keep_trying"),
-                Cards = W.LossyArray(n, "cards", Card),
-                MinHoursIn = W.Double(n, "min_hours_in"),
-                MinGapHours = W.Double(n, "min_gap_hours")
-            } : null,
-            Chip = W.Obj(s, "chip") is { } ch2 ? new OfferSetupChip
-            {
-                SeeOffers = W.Str(ch2, "see_offers")
-            } : null,
+                    TrialName = W.Str(c, "trial_name"),
+                    Labels = W.Obj(c, "labels") is { } l ? new OfferSetupLabels
+                    {
+                        Back = W.Str(l, "back"), Close = W.Str(l, "close"),
+                        SignedInAs = W.Str(l, "signed_in_as"),
+                        UseAnotherAccount = W.Str(l, "use_another_account"),
+                        SyncPurchases = W.Str(l, "sync_purchases"),
+                        Terms = W.Str(l, "terms"), Privacy = W.Str(l, "privacy"),
+                        SignOut = W.Str(l, "sign_out"), Quit = W.Str(l, "quit"),
+                        Diagnostic = W.Str(l, "diagnostic"),
+                        DiagnosticSending = W.Str(l, "diagnostic_sending")
+                    } : null
+                } : null,
+                Chooser = W.Obj(s, "chooser") is { } ch ? new OfferSetupChooser
+                {
+                    Skip = W.Bool(ch, "skip"), Body = W.Str(ch, "body"),
+                    Doors = W.LossyArray(ch, "doors", Door)
+                } : null,
+                Offers = W.Obj(s, "offers") is { } o ? new OfferSetupOffers
+                {
+                    Headline = W.Str(o, "headline"), Subhead = W.Str(o, "subhead"),
+                    Cards = W.LossyArray(o, "cards", Card),
+                    Doors = W.LossyArray(o, "doors", OffersDoor),
+                    LayoutMode = W.Obj(o, "layout") is { } lay ? W.Str(lay, "mode") : null,
+                    Footnote = W.Str(o, "footnote")
+                } : null,
+                Expiry = W.Obj(s, "expiry") is { } x ? new OfferSetupExpiry
+                {
+                    Headline = W.Str(x, "headline"), Sub = W.Str(x, "sub"),
+                    SeeOffers = W.Str(x, "see_offers"), Extend = W.Str(x, "extend"),
+                    ExtendTag = W.Str(x, "extend_tag"), Order = W.StrArray(x, "order")
+                } : null,
+                Final = W.Obj(s, "final") is { } f ? new OfferSetupFinal
+                {
+                    Headline = W.Str(f, "headline"),
+                    Cards = W.LossyArray(f, "cards", Card)
+                } : null,
+                Nudge = W.Obj(s, "nudge") is { } n ? new OfferSetupNudge
+                {
+                    Headline = W.Str(n, "headline"), Body = W.Str(n, "body"),
+                    KeepTrying = W.Str(n, "keep_trying"),
+                    Cards = W.LossyArray(n, "cards", Card),
+                    MinHoursIn = W.Double(n, "min_hours_in"),
+                    MinGapHours = W.Double(n, "min_gap_hours")
+                } : null,
+                Chip = W.Obj(s, "chip") is { } ch2 ? new OfferSetupChip
+                {
+                    SeeOffers = W.Str(ch2, "see_offers")
+                } : null,
             };
         }
 
