@@ -27,12 +27,12 @@ namespace TerminalTags.Diagnostics;
 /// </summary>
 public sealed class DiagnosticUploader
 {
-    /// <summary>Diagnostic upload URL on the unified identity service.</summary>
-    public const string DiagnosticsUrl = "https://identity.service.example/diagnostics";
+    /// <summary>Diagnostic upload URL on the unified identity service (<c>TERMINALTAGS_SERVICE_URL</c> names another host).</summary>
+    public static readonly string DiagnosticsUrl = (AnalyticsService.ServiceUrl ?? "https://identity.service.example") + "/diagnostics";
 
     /// <summary>Pre-upload reachability target. Any HTTP response counts as reachable;
     /// connection errors / timeouts count as unreachable.</summary>
-    public const string HealthUrl = "https://identity.service.example/health";
+    public static readonly string HealthUrl = (AnalyticsService.ServiceUrl ?? "https://identity.service.example") + "/health";
 
     /// <summary>
     /// Linked with the caller's token so either the 3 s cap or caller cancellation ends the probe.

@@ -11,7 +11,10 @@ namespace BravelyAccount.Diagnostics;
 /// </summary>
 public sealed class ErrorFirehoseClient
 {
-    public const string FirehoseUrl = "https://identity.service.example/api/errors";
+    /// <summary><c>BRAVELY_SERVICE_URL</c> names another host (a local stand-in).</summary>
+    public static readonly string FirehoseUrl = ServiceBase + "/api/errors";
+
+    internal static string ServiceBase => Environment.GetEnvironmentVariable("BRAVELY_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://identity.service.example";
     internal const int MaxBatch = 20;
     private static readonly TimeSpan GeoProbeCap = TimeSpan.FromSeconds(6);
     private static readonly TimeSpan FlushDelay = TimeSpan.FromSeconds(5);

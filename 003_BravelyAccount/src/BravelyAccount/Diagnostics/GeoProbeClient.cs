@@ -5,7 +5,7 @@ namespace BravelyAccount.Diagnostics;
 /// <summary>Asks the identity service which region this install is in, for the EU gate of error reports.</summary>
 public sealed class GeoProbeClient(HttpClient? http = null)
 {
-    public const string GeoUrl = "https://identity.service.example/api/geo";
+    public static readonly string GeoUrl = ErrorFirehoseClient.ServiceBase + "/api/geo";
 
     private static readonly HttpClient SharedHttp = new() { Timeout = TimeSpan.FromSeconds(10) };
 
