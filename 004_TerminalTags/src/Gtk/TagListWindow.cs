@@ -157,7 +157,8 @@ internal sealed class TagListWindow : ApplicationWindow
     private void RefreshTagsList()
     {
         if (_tags is null) return;
-        _list.RemoveAll();
+        // ListBox.RemoveAll needs GTK 4.12; rows are removed one by one.
+        while (_list.GetFirstChild() is { } child) _list.Remove(child);
         _rowIds.Clear();
         var rows = _tags.Tags.Select(t => new TagRowViewModel(t)).ToList();
         foreach (var row in rows)
