@@ -3,6 +3,7 @@ using Application = Gtk.Application;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
+using CallaRex = BravelyAccount.Diagnostics.CallaRex;
 using TalviDex;
 using TerminalTags.Diagnostics;
 using TerminalTags.Input;
@@ -91,6 +92,10 @@ internal sealed class AppController
             basAccessor: _bas.GetBasAsync,
             statsProvider: BuildDiagnosticStats,
             () => _settings!.DiagnosticsEnabled);
+        // The diagnostics trail: the previous session's end, and the automatic and manual reports.
+        CallaRex.Shared.Configure("terminaltags", null, Constants.ConfigDir, null, Constants.Version);
+        CallaRex.Shared.SetAutoReportHandler(reason => _ = _diagnostics.UploadAutoAsync(reason));
+        CallaRex.Shared.SetManualReportSender(_diagnostics.UploadManualAsync);
 
         _app.OnShutdown += (_, _) => Cleanup();
 
@@ -697,6 +702,7 @@ internal sealed class AppController
             Quit = () => _app.Quit(),
         };
         _flowWindow = new TerminalTagsFlowWindow(_app, _account, _analytics, _settings, _signals, route, entry, _appLifetime.Token, deps);
+        GtkDiagnosticsDisplay.Attach(CallaRex.Shared, _flowWindow);
 
         // Welcome has no exit in v2; EnterApp runs on the resident app's terms (#1289 phase 1).
         _flowWindow.Completed += () => TalviDex.UiDispatcher.Post(EnterApp);
