@@ -15,6 +15,7 @@ namespace TerminalTags.Tests;
 /// BravelyAccountManager against an identity server on 127.0.0.1. The browser is an xdg-open on
 /// PATH that only writes down the authorize URL; the test then plays the redirect.
 /// </summary>
+[Collection("Environment")]
 public sealed class AccountManagerTests : IDisposable
 {
     private static readonly string BrowserDir = Path.Combine(Path.GetTempPath(), "tt-browser-" + Environment.ProcessId);

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace TerminalTags.Tests;
 
+[Collection("Environment")]
 public class AccountStorageTests
 {
     /// <summary>An in-memory atomic store; keys listed in Unreadable throw like a record that never reads.</summary>
