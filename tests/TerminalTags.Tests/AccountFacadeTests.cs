@@ -35,9 +35,6 @@ internal sealed class StandIn : IDisposable
     public void Dispose() => _process.Kill();
 }
 
-[CollectionDefinition("Environment", DisableParallelization = true)]
-public sealed class EnvironmentCollection;
-
 /// <summary>The program's account facade as AppController builds it: from the client file, on the default storage.</summary>
 [Collection("Environment")]
 public class AccountFacadeTests
