@@ -41,7 +41,7 @@ public sealed class GtkCollection : ICollectionFixture<GtkThread>;
 [Collection("Gtk")]
 public class GtkScreensTests(GtkThread gtk)
 {
-    private static IEnumerable<Widget> Descendants(Widget root)
+    internal static IEnumerable<Widget> Descendants(Widget root)
     {
         for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
         {
@@ -50,7 +50,7 @@ public class GtkScreensTests(GtkThread gtk)
         }
     }
 
-    private static void Click(Button button) => g_signal_emit_by_name(button.Handle.DangerousGetHandle(), "clicked");
+    internal static void Click(Button button) => g_signal_emit_by_name(button.Handle.DangerousGetHandle(), "clicked");
 
     [Fact]
     public void SignInRaisesTheProviderClicked() => gtk.Run(() =>

@@ -1,0 +1,98 @@
+using System.Diagnostics;
+using System.Reflection;
+using BravelyAccount;
+using BravelyAccount.Onboarding;
+using Gtk;
+using TalviDex;
+using TerminalTags.Gtk;
+using TerminalTags.Onboarding;
+using TerminalTags.Overlay;
+using TerminalTags.Services;
+using TerminalTags.Settings;
+using TerminalTags.Tagging;
+using TerminalTags.ViewModels;
+using Xunit;
+using static TerminalTags.Tests.GtkScreensTests;
+
+namespace TerminalTags.Tests;
+
+[Collection("Gtk")]
+public class ProgramWindowsTests(GtkThread gtk)
+{
+    /// <summary>Wires the dispatcher to GLib idle on the GTK thread, as Program does.</summary>
+    private static void InitDispatcher() => UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(5))
+            if (!GLib.MainContext.Default().Iteration(false)) Thread.Sleep(5);
+    }
+
+    [Fact]
+    public void FlowWindowOpensOnWelcomeAndGetStartedMovesToSignIn() => gtk.Run(() =>
+    {
+        InitDispatcher();
+        var deps = new TerminalTagsFlowWindow.Deps
+        {
+            EnsureTagger = () => false,
+            BeginWindowPick = () => false,
+            Preflight = SessionPreflight.Inspect,
+            SignOut = () => Task.CompletedTask,
+            Quit = () => { },
+        };
+        var settings = new AppSettings(Path.Combine(Path.GetTempPath(), $"tt-{Guid.NewGuid():n}.json"));
+        var window = new TerminalTagsFlowWindow(null!, null, new AnalyticsService("", ""), settings, new OnboardingSignals(),
+            LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route, CancellationToken.None, deps);
+        var stack = Descendants(window).OfType<Stack>().First();
+        PumpUntil(() => !GLib.MainContext.Default().Pending());
+        Assert.Equal("welcome", stack.GetVisibleChildName());
+
+        Click(Descendants(stack.GetChildByName("welcome")!).OfType<Button>().Single(b => b.GetLabel() == "Get started"));
+        PumpUntil(() => stack.GetVisibleChildName() == "signin");
+
+        Assert.Equal("signin", stack.GetVisibleChildName());
+        window.Destroy();
+    });
+
+    private static void WithTagList(Action<TagManager, TagBackend, TagListWindow> body)
+    {
+        InitDispatcher();
+        var tags = new TagManager();
+        using var backend = new TagBackend(tags);
+        backend.Start(null);
+        var window = new TagListWindow(null!);
+        window.Bind(backend, tags, "Ctrl+Shift+`");
+        try { body(tags, backend, window); }
+        finally { window.Destroy(); }
+    }
+
+    [Fact]
+    public void TagListShowsAnAddedTagAndRemoveDropsIt() => gtk.Run(() => WithTagList((tags, _, window) =>
+    {
+        tags.Add("build", 0, "", "");
+        var list = Descendants(window).OfType<ListBox>().Single();
+        var row = Descendants(list).OfType<ListBoxRow>().Single();
+        Assert.Contains(Descendants(row).OfType<Label>(), l => l.GetText() == "build");
+
+        Click(Descendants(row).OfType<Button>().Single(b => b.GetLabel() == "Remove"));
+        PumpUntil(() => list.GetFirstChild() is null);
+
+        Assert.Empty(tags.Tags);
+        Assert.Null(list.GetFirstChild());
+    }));
+
+    [Fact]
+    public void LockedPickGoesToTheMoneySurface() => gtk.Run(() => WithTagList((_, backend, window) =>
+    {
+        var locked = 0;
+        window.UnlockGate = () => TerminalTagsExperience.TagActionAllowed(AccessState.Unentitled);
+        window.LockedActionAttempted += () => locked++;
+
+        window.OpenPicker();
+        backend.ListWindows(); // runs on the pump after anything OpenPicker queued
+
+        Assert.Equal(1, locked);
+        Assert.False((bool)typeof(TagBackend).GetField("_pickActive", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(backend)!);
+    }));
+}
