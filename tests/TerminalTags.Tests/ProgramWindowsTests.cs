@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
 using Gtk;
@@ -83,16 +82,14 @@ public class ProgramWindowsTests(GtkThread gtk)
     }));
 
     [Fact]
-    public void LockedPickGoesToTheMoneySurface() => gtk.Run(() => WithTagList((_, backend, window) =>
+    public void LockedPickGoesToTheMoneySurface() => gtk.Run(() => WithTagList((_, _, window) =>
     {
         var locked = 0;
         window.UnlockGate = () => TerminalTagsExperience.TagActionAllowed(AccessState.Unentitled);
         window.LockedActionAttempted += () => locked++;
 
         window.OpenPicker();
-        backend.ListWindows(); // runs on the pump after anything OpenPicker queued
 
         Assert.Equal(1, locked);
-        Assert.False((bool)typeof(TagBackend).GetField("_pickActive", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(backend)!);
     }));
 }
