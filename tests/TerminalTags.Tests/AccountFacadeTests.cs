@@ -39,7 +39,7 @@ internal sealed class StandIn : IDisposable
 [Collection("Environment")]
 public class AccountFacadeTests
 {
-    private static async Task<T> WithEnvironmentAsync<T>(Dictionary<string, string?> values, Func<Task<T>> body)
+    internal static async Task<T> WithEnvironmentAsync<T>(Dictionary<string, string?> values, Func<Task<T>> body)
     {
         var saved = values.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         foreach (var (k, v) in values) Environment.SetEnvironmentVariable(k, v);
@@ -47,7 +47,7 @@ public class AccountFacadeTests
         finally { foreach (var (k, v) in saved) Environment.SetEnvironmentVariable(k, v); }
     }
 
-    private static string RepoRoot()
+    internal static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "TerminalTags.sln"))) dir = dir.Parent!;
