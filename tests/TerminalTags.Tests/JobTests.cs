@@ -101,7 +101,7 @@ public class JobTests
 
             Assert.Matches("^[0-9A-F]{6}$", await uploader.UploadManualAsync());
             Assert.Equal("/diagnostics", handler.Last!.RequestUri!.AbsolutePath);
-            Assert.Equal(account.SessionToken, handler.Last.Headers.Authorization!.Parameter);
+            Assert.Equal(account.Manager.SessionToken, handler.Last.Headers.Authorization!.Parameter);
             Assert.Equal("multipart/form-data", handler.Last.Content!.Headers.ContentType!.MediaType);
 
             var signedOut = new DiagnosticUploader(new BasAccessor().GetBasAsync, () => null, () => true, httpClient: new HttpClient(handler));

@@ -11,5 +11,5 @@ internal sealed class BasAccessor
     /// <summary>Set once the account facade exists.</summary>
     public BravelyAccountService? Account { get; set; }
 
-    public Task<string?> GetBasAsync() => Task.FromResult(Account?.SessionToken);
+    public Task<string?> GetBasAsync() => Task.FromResult(Account?.Manager.SessionToken);
 }

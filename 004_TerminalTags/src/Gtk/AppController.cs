@@ -3,7 +3,7 @@ using Application = Gtk.Application;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
-using CallaRex = BravelyAccount.Diagnostics.CallaRex;
+using BravelyAccount.Diagnostics;
 using TalviDex;
 using TerminalTags.Diagnostics;
 using TerminalTags.Input;
@@ -61,7 +61,7 @@ internal sealed class AppController
     // The tray entitlement label (#547). Written and read by the one UI thread.
     private volatile string? _trayTrialText;
     private TaskCompletionSource? _launchRetrySignal;
-    private global::BravelyAccount.Diagnostics.ErrorFirehoseClient? _firehose;
+    private ErrorFirehoseClient? _firehose;
     private bool _trayUpdateCheckInFlight;
 
     public AppController(Application app) => _app = app;
@@ -528,7 +528,7 @@ internal sealed class AppController
     {
         try
         {
-            _firehose = new global::BravelyAccount.Diagnostics.ErrorFirehoseClient(account.SecretStore, account.InstallId ?? string.Empty);
+            _firehose = new ErrorFirehoseClient(account.SecretStore, account.InstallId ?? string.Empty);
             await _firehose.InitAsync(_appLifetime.Token).ConfigureAwait(false);
         }
         catch

@@ -223,9 +223,6 @@ public sealed class BravelyAccountService : IAsyncDisposable
         OwnsBundle || _inventory?.Apps.Any(a => a.AppSlug == appSlug) == true
         || (appSlug == Manager.Config.AppSlug && IsProCached);
 
-    /// <summary>The signed-in session's bearer token, for the diagnostics upload.</summary>
-    internal string? SessionToken => Manager.SessionToken;
-
     public ValueTask DisposeAsync() => Manager.DisposeAsync();
 
     /// <summary>GET the offer setup for the app and platform; any failure is an outcome, not a throw.</summary>
