@@ -85,14 +85,32 @@ internal static class Program
         };
     }
 
+    // GirCore hands an exception raised inside a GLib/GTK callback to its own handler, which
+    // prints it and ends the process before the AppDomain handler could run. It is captured the
+    // same way here, and the process still ends.
     internal static void InstallDispatcherCrashHandler()
     {
+        GLib.UnhandledException.SetHandler(ex =>
+        {
+            CaptureFatal("glib", ex);
+            Console.Error.WriteLine($"Unhandled exception in a GLib callback: {ex}");
+            Environment.Exit(1);
+        });
     }
 
     private static void CaptureFatal(string kind, Exception? ex)
     {
         var message = $"uncaught {kind}: {ex}";
         var safe = LogRedaction.Redact(message);
+        try
+        {
+            // The diagnostics session ends as a crash, so the next start sends its automatic report.
+            CallaRex.Shared.RecordCrash();
+        }
+        catch
+        {
+            // Fatal diagnostics must never block the crash path.
+        }
         try
         {
             DiagnosticLogBuffer.Shared.Add("error", "crash", message, ex);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -18,6 +19,9 @@ internal sealed class StandIn : IDisposable
 
     public Uri Url { get; }
 
+    /// <summary>The requests it answered, one "METHOD /path -> status" line each.</summary>
+    public ConcurrentQueue<string> Log { get; } = new();
+
     public static async Task<StandIn> StartAsync()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -29,7 +33,12 @@ internal sealed class StandIn : IDisposable
             RedirectStandardOutput = true,
         })!;
         Assert.Contains("listening", await process.StandardOutput.ReadLineAsync());
-        return new StandIn(process, new Uri($"http://127.0.0.1:{port}"));
+        var standIn = new StandIn(process, new Uri($"http://127.0.0.1:{port}"));
+        _ = Task.Run(async () =>
+        {
+            while (await process.StandardOutput.ReadLineAsync() is { } line) standIn.Log.Enqueue(line);
+        });
+        return standIn;
     }
 
     public void Dispose() => _process.Kill();

@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using BravelyAccount.Onboarding;
 using TerminalTags.Diagnostics;
 using TerminalTags.Services;
@@ -106,6 +108,107 @@ public class JobTests
 
             var signedOut = new DiagnosticUploader(new BasAccessor().GetBasAsync, () => null, () => true, httpClient: new HttpClient(handler));
             await Assert.ThrowsAsync<InvalidOperationException>(() => signedOut.UploadManualAsync());
+        });
+    }
+
+    /// <summary>Starts the program (the built launcher) against the stand-in, with its config in <paramref name="config"/>.</summary>
+    private static Process StartProgram(string config, StandIn standIn) => Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "terminaltags"))
+    {
+        Environment =
+        {
+            ["XDG_CONFIG_HOME"] = config,
+            ["TERMINALTAGS_SERVICE_URL"] = standIn.Url.ToString(),
+            ["BRAVELY_SERVICE_URL"] = standIn.Url.ToString(),
+            ["TERMINALTAGS_UPDATE_FEED_URL"] = new Uri(standIn.Url, "/updates/").ToString(),
+        },
+    })!;
+
+    private static async Task UntilAsync(Func<bool> done, string what)
+    {
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
+        Assert.True(done(), what);
+    }
+
+    [StructLayout(LayoutKind.Sequential, Size = 192)]
+    private struct XClientMessageEvent
+    {
+        public int Type;
+        public nuint Serial;
+        public int SendEvent;
+        public nint Display;
+        public nuint Window;
+        public nuint MessageType;
+        public int Format;
+        public nint Data0, Data1, Data2, Data3, Data4;
+    }
+
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] private static extern nuint XInternAtom(nint display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] private static extern int XSendEvent(nint display, nuint window, bool propagate, nint mask, ref XClientMessageEvent e);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
+
+    /// <summary>Asks each window of that title to close, as a window manager's close button does (WM_DELETE_WINDOW).</summary>
+    private static async Task CloseWindowsAsync(string title)
+    {
+        string[] windows = [];
+        await UntilAsync(() =>
+        {
+            using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--onlyvisible", "--name", $"^{title}$"]) { RedirectStandardOutput = true })!;
+            windows = search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            return windows.Length > 0;
+        }, $"no window '{title}'");
+        var display = XOpenDisplay(null);
+        foreach (var window in windows)
+        {
+            var close = new XClientMessageEvent
+            {
+                Type = 33, Display = display, Window = nuint.Parse(window), Format = 32,
+                MessageType = XInternAtom(display, "WM_PROTOCOLS", false), Data0 = (nint)XInternAtom(display, "WM_DELETE_WINDOW", false),
+            };
+            XSendEvent(display, close.Window, false, 0, ref close);
+        }
+        XCloseDisplay(display);
+    }
+
+    [Fact]
+    public async Task After_an_unclean_exit_the_next_start_sends_one_automatic_report_and_after_a_clean_quit_none()
+    {
+        await SignedInAsync(async (standIn, account) =>
+        {
+            var config = Directory.CreateTempSubdirectory().FullName;
+            var session = Path.Combine(config, "Terminal Tags", "diagnostics", "session.json");
+            bool Running() => File.Exists(session) && File.ReadAllText(session) is var s && s.Contains("\"running\"") && s.Contains(account.BravelyAccountId!);
+            int Reports() => standIn.Log.Count(l => l.StartsWith("POST /diagnostics -> 200"));
+            try
+            {
+                // The first start restores the stored session and is killed: an unclean exit.
+                using (var first = StartProgram(config, standIn))
+                {
+                    await UntilAsync(Running, "the first start did not record its session");
+                    first.Kill();
+                    first.WaitForExit();
+                }
+                // The next start sends one automatic report; closing its window quits cleanly.
+                using (var second = StartProgram(config, standIn))
+                {
+                    await UntilAsync(() => Reports() == 1, "no automatic report after an unclean exit");
+                    await CloseWindowsAsync("Terminal Tags");
+                    Assert.True(second.WaitForExit(20_000), "closing the window did not quit");
+                }
+                Assert.Contains("\"clean\"", File.ReadAllText(session));
+                using (var third = StartProgram(config, standIn))
+                {
+                    await UntilAsync(Running, "the third start did not record its session");
+                    await Task.Delay(5000);
+                    third.Kill();
+                    third.WaitForExit();
+                }
+                Assert.Equal(1, Reports());
+            }
+            finally
+            {
+                Directory.Delete(config, recursive: true);
+            }
         });
     }
 

@@ -73,6 +73,47 @@ public class ProgramTests
     }
 }
 
+/// <summary>
+/// The test assembly's entry point, in place of the test SDK's empty one. Run with
+/// "glib-callback-throws &lt;message&gt;" it is the crash test's child process: the program's GLib
+/// crash handler installed, then a GLib callback that throws.
+/// </summary>
+internal static class TestHostEntry
+{
+    public static int Main(string[] args)
+    {
+        if (args is not ["glib-callback-throws", var message]) return 0;
+        GLib.Module.Initialize();
+        Program.InstallDispatcherCrashHandler();
+        GLib.Functions.IdleAdd(0, () => throw new InvalidOperationException(message));
+        GLib.MainLoop.New(null, false).Run();
+        return 0;
+    }
+}
+
+public class CrashCaptureTests
+{
+    [Fact]
+    public void An_exception_in_a_GLib_callback_is_written_redacted_to_crash_log_and_ends_the_process()
+    {
+        var config = Directory.CreateTempSubdirectory().FullName;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, Environment = { ["XDG_CONFIG_HOME"] = config } };
+        foreach (var arg in new[] { "exec", Path.Combine(AppContext.BaseDirectory, "TerminalTags.Tests.dll"), "glib-callback-throws", "no reply from ada.lovelace@example.com" })
+            start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEnd();
+        Assert.True(process.WaitForExit(30_000), "the child did not end");
+        Assert.Equal(1, process.ExitCode);
+        Assert.Contains("ada.lovelace@example.com", error);
+
+        var log = File.ReadAllText(Path.Combine(config, "Terminal Tags", "crash.log"));
+        Assert.Contains("uncaught glib", log);
+        Assert.Contains("a****@example.com", log);
+        Assert.DoesNotContain("ada.lovelace", log);
+        Directory.Delete(config, recursive: true);
+    }
+}
+
 public class LaunchGateTests
 {
     public static TheoryData<bool, bool, AccessState, bool, bool, bool> Cases => new()

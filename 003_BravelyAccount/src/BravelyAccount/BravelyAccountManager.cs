@@ -321,6 +321,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
+			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 
@@ -412,6 +413,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
+			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 
@@ -671,6 +673,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
+			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 

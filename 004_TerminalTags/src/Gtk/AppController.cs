@@ -92,9 +92,9 @@ internal sealed class AppController
             basAccessor: _bas.GetBasAsync,
             statsProvider: BuildDiagnosticStats,
             () => _settings!.DiagnosticsEnabled);
-        // The diagnostics trail: the previous session's end, and the automatic and manual reports.
+        // The diagnostics trail: the previous session's end and the manual report (the automatic
+        // report's handler is set once the account facade exists).
         CallaRex.Shared.Configure("terminaltags", null, Constants.ConfigDir, null, Constants.Version);
-        CallaRex.Shared.SetAutoReportHandler(reason => _ = _diagnostics.UploadAutoAsync(reason));
         CallaRex.Shared.SetManualReportSender(_diagnostics.UploadManualAsync);
 
         _app.OnShutdown += (_, _) => Cleanup();
@@ -261,6 +261,9 @@ internal sealed class AppController
             // Journey events reach the app's analytics; the diagnostics upload signs with the session.
             _account.Manager.JourneySink = new DelegateJourneySink((step, props) => _analytics.Track(step, new Dictionary<string, object>(props)));
             _bas!.Account = _account;
+            // An automatic report found while the session restored waits for this handler, so its
+            // upload can sign with the session.
+            CallaRex.Shared.SetAutoReportHandler(reason => _ = _diagnostics!.UploadAutoAsync(reason));
         }
         catch (Exception ex)
         {
@@ -1569,5 +1572,7 @@ internal sealed class AppController
         try { _tray?.Dispose(); } catch { }
         try { if (_account is not null)
             _account.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); } catch { }
+        // The diagnostics session ends clean, so the next start reads no unexpected exit.
+        CallaRex.Shared.MarkCleanExit();
     }
 }
