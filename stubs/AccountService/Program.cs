@@ -3,7 +3,8 @@
 // upload (/diagnostics, /health), error reports (/api/errors, /api/geo), the analytics mirror
 // (/api/app-events, and PostHog's /capture/), RevenueCat's REST v1 (/v1/subscribers/...) and the Velopack
 // update feed (/updates/, the files of stubs/update-feed). State lives in memory. Every account is unpaid
-// and no trial is granted; only a test's own call to POST /test/accounts/{id}/paid makes an account paid.
+// and no trial is granted: only a test's own call to POST /test/accounts/{id}/paid makes an account paid,
+// and only its call to POST /test/accounts/{id}/trial gives an account a trial.
 // Run: dotnet run --project stubs/AccountService -- 5080
 using System.Buffers.Text;
 using System.Collections.Concurrent;
@@ -22,6 +23,7 @@ app.Use(async (ctx, next) => { await next(); Console.WriteLine($"{ctx.Request.Me
 var self = $"http://127.0.0.1:{port}";
 
 var paid = new ConcurrentDictionary<string, DateTimeOffset>(); // account id -> paid until
+var trials = new ConcurrentDictionary<string, Trial>(); // account id -> the trial a test set
 var appEvents = new ConcurrentQueue<JsonNode?>();
 
 static string NewId(int bytes = 16) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
@@ -80,6 +82,20 @@ app.MapPost("/test/accounts/{id}/paid", (string id) =>
     paid[id] = DateTimeOffset.UtcNow.AddDays(30);
     return Results.Ok(new { account_id = id, paid_until = Iso(paid[id]) });
 });
+
+// A trial only through a test's own call: a no-card 24-hour trial ending at expires_at (past or future),
+// with one extension available or not. Body: {"expires_at": "...", "extension_available": true}.
+app.MapPost("/test/accounts/{id}/trial", (string id, JsonObject body) =>
+{
+    var expires = DateTimeOffset.Parse((string?)body["expires_at"] ?? throw new BadHttpRequestException("expires_at is required"));
+    trials[id] = new Trial(expires.AddHours(-24), expires, null, (bool?)body["extension_available"] ?? false);
+    return Results.Json(new { account_id = id, trial = TrialOf(id) });
+});
+// The trial object the library parses, computed from the trial's state and the current time.
+object? TrialOf(string id) => trials.TryGetValue(id, out var t)
+    ? new { active = t.ExpiresAt > DateTimeOffset.UtcNow, kind = "no_cc_24h", started_at = Iso(t.StartedAt), expires_at = Iso(t.ExpiresAt),
+        extended_at = t.ExtendedAt is { } at ? Iso(at) : null, extension_available = t.ExtensionAvailable }
+    : null;
 
 // Sign-in: the authorize page is a form; submitting it signs in (or creates) the account of that email
 // and redirects to the loopback redirect_uri with a one-time code and the same state.
@@ -156,7 +172,7 @@ app.MapGet("/api/entitlements", (HttpRequest req, string? app_slug) => Signed(re
 {
     taldato_id = a.Id, app_slug, active_entitlements = ActiveKeys(a), active = paid.ContainsKey(a.Id),
     subscription = paid.TryGetValue(a.Id, out var until) ? new { active = true, platform = "stand-in", expires_at = Iso(until) } : null,
-    fetched_at = Iso(DateTimeOffset.UtcNow), cache_ttl_seconds = 60,
+    trial = TrialOf(a.Id), fetched_at = Iso(DateTimeOffset.UtcNow), cache_ttl_seconds = 60,
 }));
 app.MapGet("/api/account/entitlements", (HttpRequest req) => Signed(req, a => new
 {
@@ -164,15 +180,30 @@ app.MapGet("/api/account/entitlements", (HttpRequest req) => Signed(req, a => ne
     apps = ActiveKeys(a).Select(k => new { app_slug = "bravely", lookup_key = k, expires_at = Iso(paid[a.Id]), source = "stand-in" }),
 }));
 
-// Trials and claims: the stand-in grants none.
-foreach (var path in new[] { "/api/trial/start", "/api/trial/extend" })
-    app.MapPost(path, (HttpRequest req, JsonObject body) => Signed(req, a => new
+// Trials and claims: the stand-in starts no trial; it extends a test's trial once, by 24 hours, only when
+// the test's call made an extension available.
+app.MapPost("/api/trial/start", (HttpRequest req, JsonObject body) => Signed(req, a => new
+{
+    ok = false, taldato_id = a.Id, app_slug = (string?)body["app_slug"], status = "not_eligible", error = "trial_unavailable",
+    trial = TrialOf(a.Id) ?? new { active = false }, active_entitlements = ActiveKeys(a),
+}));
+app.MapPost("/api/trial/extend", (HttpRequest req, JsonObject body) => Signed(req, a =>
+{
+    var extended = trials.TryGetValue(a.Id, out var t) && t.ExtensionAvailable
+        && trials.TryUpdate(a.Id, t with { ExpiresAt = t.ExpiresAt.AddHours(24), ExtendedAt = DateTimeOffset.UtcNow, ExtensionAvailable = false }, t);
+    return new
     {
-        ok = false, taldato_id = a.Id, app_slug = (string?)body["app_slug"], status = "not_eligible", error = "trial_unavailable",
-        trial = new { active = false }, active_entitlements = ActiveKeys(a),
-    }));
+        ok = extended, taldato_id = a.Id, app_slug = (string?)body["app_slug"], status = extended ? "extended" : "not_eligible",
+        error = extended ? null : "extension_unavailable", trial = TrialOf(a.Id) ?? new { active = false }, active_entitlements = ActiveKeys(a),
+    };
+}));
 app.MapPost("/api/entitlements/self-claim", () => Error(403, "not_self_claimable", "The stand-in grants no offer."));
 app.MapPost("/api/claims/consume", () => Error(404, "claim_not_found", "The stand-in holds no claims."));
+
+// Offer setup: the plainest setup for the asking app and platform (without one, the library shows only
+// the reduced doors: no trial door, no extension door).
+app.MapGet("/api/offer-setup", (string app, string platform) =>
+    Results.Json(new { schema = 1, app, platform, setup = $"{app}.{platform}:stand-in" }));
 
 // Checkout and portal answer a page on this server; app-data tokens are session tokens of their own.
 app.MapPost("/api/checkout/sessions", (HttpRequest req) => Signed(req, _ => new { checkout_url = $"{self}/checkout/{NewId(8)}" }));
@@ -223,4 +254,5 @@ await app.WaitForShutdownAsync();
 
 record Account(string Id, string Email);
 record Grant(Account Account, string Challenge, string RedirectUri, DateTimeOffset Expires);
+record Trial(DateTimeOffset StartedAt, DateTimeOffset ExpiresAt, DateTimeOffset? ExtendedAt, bool ExtensionAvailable);
 record InstallToken(Account Owner, string Id, string? Label, DateTimeOffset CreatedAt, DateTimeOffset ExpiresAt, int? MaxUses);

@@ -9,30 +9,31 @@ using static BravelyAccount.OAuthClient;
 
 namespace TerminalTags.Tests;
 
-/// <summary>GTK initialised once, on one thread that runs every GTK test body.</summary>
-public sealed class GtkThread : IDisposable
+/// <summary>GTK initialised once, on one thread of the test process that runs every GTK test body.</summary>
+public sealed class GtkThread
 {
-    private readonly BlockingCollection<System.Action> _work = new();
-
-    public GtkThread() => new Thread(() =>
+    private static readonly Lazy<BlockingCollection<System.Action>> Work = new(() =>
     {
-        Module.Initialize();
-        Functions.Init();
-        foreach (var work in _work.GetConsumingEnumerable()) work();
-    }) { IsBackground = true }.Start();
+        var work = new BlockingCollection<System.Action>();
+        new Thread(() =>
+        {
+            Module.Initialize();
+            Functions.Init();
+            foreach (var next in work.GetConsumingEnumerable()) next();
+        }) { IsBackground = true }.Start();
+        return work;
+    });
 
     public void Run(System.Action body)
     {
         var done = new TaskCompletionSource();
-        _work.Add(() =>
+        Work.Value.Add(() =>
         {
             try { body(); done.SetResult(); }
             catch (Exception e) { done.SetException(e); }
         });
         done.Task.GetAwaiter().GetResult();
     }
-
-    public void Dispose() => _work.CompleteAdding();
 }
 
 [CollectionDefinition("Gtk")]

@@ -48,7 +48,7 @@ internal static class Mirror
 public class JobTests
 {
     /// <summary>Signs the program's account facade in through the stand-in browser, as AccountFacadeTests does.</summary>
-    private static async Task SignedInAsync(Func<StandIn, BravelyAccountService, Task> body)
+    internal static async Task SignedInAsync(Func<StandIn, BravelyAccountService, Task> body)
     {
         using var standIn = await StandIn.StartAsync();
         var temp = Directory.CreateTempSubdirectory();
@@ -123,7 +123,7 @@ public class JobTests
         },
     })!;
 
-    private static async Task UntilAsync(Func<bool> done, string what)
+    internal static async Task UntilAsync(Func<bool> done, string what)
     {
         for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done(), what);

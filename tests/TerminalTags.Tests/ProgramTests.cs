@@ -123,7 +123,7 @@ public class LaunchGateTests
         { true, true, AccessState.Entitled(), false, false, false },
         { true, true, AccessState.Unknown, true, false, false }, // cached unlock while unanswered
         { true, true, AccessState.Unknown, false, false, true },
-        { true, true, AccessState.TrialActive(default, null, false), false, false, true },
+        { true, true, AccessState.TrialActive(default, null, false), false, false, false }, // a running trial enters
         { true, true, AccessState.Unentitled, false, true, false },
         { true, true, AccessState.Unentitled, true, false, true }, // Unentitled overrides the cache
     };

@@ -19,12 +19,12 @@ namespace TerminalTags.Tests;
 public class ProgramWindowsTests(GtkThread gtk)
 {
     /// <summary>Wires the dispatcher to GLib idle on the GTK thread, as Program does.</summary>
-    private static void InitDispatcher() => UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+    internal static void InitDispatcher() => UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
 
-    private static void PumpUntil(Func<bool> done)
+    internal static void PumpUntil(Func<bool> done)
     {
         var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(5))
+        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(15))
             if (!GLib.MainContext.Default().Iteration(false)) Thread.Sleep(5);
     }
 

@@ -890,7 +890,10 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		{
 			throw new InvalidOperationException("Not signed in. Call SignInAsync or RestoreAsync first.");
 		}
-		return await authClient.ExtendTrialAsync(cachedBas, idempotencyKey, config.Platform, ct).ConfigureAwait(false);
+		var result = await authClient.ExtendTrialAsync(cachedBas, idempotencyKey, config.Platform, ct).ConfigureAwait(false);
+		// A granted extension is the account's trial from now on, so the access state reads it at once.
+		if (result.Extended) Trial = result.Trial;
+		return result;
 	}
 
 	/// <summary>The current session's bearer token; null when signed out.</summary>

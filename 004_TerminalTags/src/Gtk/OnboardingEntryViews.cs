@@ -132,7 +132,8 @@ internal sealed class TerminalTagsTrialChooserView : Box
     private void RefreshState()
     {
         _chooser.IsBusy = _vm.IsBusy;
-        _chooser.ErrorMessage = _vm.ChooserError;
+        // A sync with nothing bought reports through StatusMessage; the chooser shows it in the same line.
+        _chooser.ErrorMessage = _vm.ChooserError ?? _vm.StatusMessage;
         _chooser.TryNowAvailable = _vm.TryNowAvailable;
         _chooser.SignedInEmail = _vm.SignedInEmail;
         _chooser.IsSignedIn = _vm.SignedInEmail is not null;

@@ -99,7 +99,7 @@ internal static class TerminalTagsExperience
         {
             AccessStateKind.OnboardingPass => true,
             AccessStateKind.Entitled => true,
-            AccessStateKind.TrialActive => false,
+            AccessStateKind.TrialActive => true,
             AccessStateKind.TrialExpired => false,
             AccessStateKind.Unentitled => false,
             _ => cachedLegacyUnlock, // unknown / pending — avoid locking out mid-outage

@@ -10,10 +10,10 @@ using static BravelyAccount.OAuthClient;
 
 namespace TerminalTags.Services;
 
-/// <summary>How fresh an access read must be.</summary>
+/// <summary>Which access read a caller makes; every kind asks the server.</summary>
 public enum BravelyEntitlementReadKind
 {
-    /// <summary>A fresh cached answer will do.</summary>
+    /// <summary>The ordinary read: asks the server.</summary>
     Default,
 
     /// <summary>Ask the server.</summary>
@@ -130,7 +130,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     public async Task<AccessState> GetAccessStateAsync(BravelyEntitlementReadKind kind, CancellationToken ct)
     {
         if (IsSignedIn)
-            await Manager.GetEntitlementsAsync(kind != BravelyEntitlementReadKind.Default, ct,
+            await Manager.GetEntitlementsAsync(forceRefresh: true, ct,
                 confirmation: kind == BravelyEntitlementReadKind.SurfaceOpen).ConfigureAwait(false);
         var access = AccessState;
         _offerSetups.AccessChanged(access.IsUsable);
