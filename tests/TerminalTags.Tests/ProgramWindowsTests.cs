@@ -28,8 +28,9 @@ public class ProgramWindowsTests(GtkThread gtk)
             if (!GLib.MainContext.Default().Iteration(false)) Thread.Sleep(5);
     }
 
-    [Fact]
-    public void FlowWindowOpensOnWelcomeAndGetStartedMovesToSignIn() => gtk.Run(() =>
+    /// <summary>The flow window as AppController's ShowFlow builds it, with inert host callbacks, and its step stack.</summary>
+    internal static (TerminalTagsFlowWindow Window, Stack Stack) FlowWindow(BravelyAccountService? account, LaunchRoute route,
+        OnboardingFlowViewModel.FlowEntry entry)
     {
         InitDispatcher();
         var deps = new TerminalTagsFlowWindow.Deps
@@ -41,9 +42,15 @@ public class ProgramWindowsTests(GtkThread gtk)
             Quit = () => { },
         };
         var settings = new AppSettings(Path.Combine(Path.GetTempPath(), $"tt-{Guid.NewGuid():n}.json"));
-        var window = new TerminalTagsFlowWindow(null!, null, new AnalyticsService("", ""), settings, new OnboardingSignals(),
-            LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route, CancellationToken.None, deps);
-        var stack = Descendants(window).OfType<Stack>().First();
+        var window = new TerminalTagsFlowWindow(null!, account, new AnalyticsService("", ""), settings, new OnboardingSignals(),
+            route, entry, CancellationToken.None, deps);
+        return (window, Descendants(window).OfType<Stack>().First());
+    }
+
+    [Fact]
+    public void FlowWindowOpensOnWelcomeAndGetStartedMovesToSignIn() => gtk.Run(() =>
+    {
+        var (window, stack) = FlowWindow(null, LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route);
         PumpUntil(() => !GLib.MainContext.Default().Pending());
         Assert.Equal("welcome", stack.GetVisibleChildName());
 

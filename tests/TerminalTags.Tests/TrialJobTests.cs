@@ -5,7 +5,6 @@ using Gtk;
 using TerminalTags.Gtk;
 using TerminalTags.Onboarding;
 using TerminalTags.Services;
-using TerminalTags.Settings;
 using TerminalTags.ViewModels;
 using Xunit;
 using static TerminalTags.Tests.GtkScreensTests;
@@ -27,23 +26,12 @@ public class TrialJobTests
         return await account.GetAccessStateAsync(BravelyEntitlementReadKind.Default, default);
     }
 
-    /// <summary>The flow window as AppController opens it for a locked action (the money surface), pumped until <paramref name="done"/>.</summary>
+    /// <summary>The flow window as AppController opens it for a locked action (the money surface).</summary>
     private static (TerminalTagsFlowWindow Window, Stack Stack) MoneySurface(BravelyAccountService account, Action completed)
     {
-        InitDispatcher();
-        var deps = new TerminalTagsFlowWindow.Deps
-        {
-            EnsureTagger = () => false,
-            BeginWindowPick = () => false,
-            Preflight = SessionPreflight.Inspect,
-            SignOut = () => Task.CompletedTask,
-            Quit = () => { },
-        };
-        var window = new TerminalTagsFlowWindow(null!, account, new AnalyticsService("", ""),
-            new AppSettings(Path.Combine(Path.GetTempPath(), $"tt-{Guid.NewGuid():n}.json")), new OnboardingSignals(),
-            LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.MoneySurface, CancellationToken.None, deps);
+        var (window, stack) = FlowWindow(account, LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.MoneySurface);
         window.Completed += completed;
-        return (window, Descendants(window).OfType<Stack>().First());
+        return (window, stack);
     }
 
     private static Button ButtonWithText(Widget root, string text) =>
