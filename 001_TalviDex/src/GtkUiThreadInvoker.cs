@@ -74,6 +74,7 @@ public sealed class GtkUiThreadInvoker: IUiThreadInvoker
                     // An exception escaping into the GLib callback would tear down the whole
                     // Gtk app from work that has no business being fatal. Out-of-memory still
                     // propagates.
+                    System.Diagnostics.Trace.TraceError( "Posted UI action failed: {0}", ex );
                 }
             } );
 
