@@ -108,7 +108,7 @@ public sealed class RevenueCatClient : IDisposable
             ? await _api.GetSubscriberAsync(bravelyAccountId, ct).ConfigureAwait(false)
             : await _api.IdentifyAsync(anonymous, bravelyAccountId, ct).ConfigureAwait(false);
         // Makes the account id current, so later fetches run under it.
-        ApplyFetch(bravelyAccountId, info);
+        ApplyFetch(anonymous, bravelyAccountId, info);
         return info;
     }
 
@@ -152,7 +152,7 @@ public sealed class RevenueCatClient : IDisposable
             lock (_stateLock) { appUserId = _currentAppUserId; }
 
             CustomerInfo info = await _api.GetSubscriberAsync(appUserId, ct).ConfigureAwait(false);
-            ApplyFetch(appUserId, info);
+            ApplyFetch(appUserId, appUserId, info);
             return info;
         }
         finally
@@ -193,10 +193,13 @@ public sealed class RevenueCatClient : IDisposable
             || info.HasActiveEntitlement(BravelyPremiumEntitlement);
     }
 
-    private void ApplyFetch(string appUserId, CustomerInfo info)
+    private void ApplyFetch(string expectedAppUserId, string appUserId, CustomerInfo info)
     {
         lock (_stateLock)
         {
+            // A result fetched while a different id was current is dropped.
+            if (!string.Equals(_currentAppUserId, expectedAppUserId, StringComparison.Ordinal))
+                return;
             _currentAppUserId = appUserId;
             _cache = new CachedCustomer(info, DateTimeOffset.UtcNow);
         }

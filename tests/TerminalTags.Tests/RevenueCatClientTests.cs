@@ -30,7 +30,8 @@ public class RevenueCatClientTests
     [Fact]
     public async Task LogIn_then_customer_info_is_cached_and_pro_is_read_from_entitlements()
     {
-        var handler = new Answer(_ => Json(Subscriber));
+        ManualResetEventSlim? hold = null;
+        var handler = new Answer(_ => { hold?.Wait(); return Json(Subscriber); });
         using var client = new RevenueCatClient("appl_public", "tt", new HttpClient(handler));
 
         var info = await client.LogInAsync("acct-1");
@@ -48,6 +49,16 @@ public class RevenueCatClientTests
         await client.RestorePurchasesAsync();
         Assert.Equal(2, handler.Seen.Count);
         Assert.EndsWith("/v1/subscribers/acct-1", handler.Seen[1].RequestUri!.AbsolutePath);
+
+        // A read still in flight when the user logs out does not bring the account back.
+        hold = new ManualResetEventSlim();
+        var late = Task.Run(() => client.RestorePurchasesAsync());
+        Assert.True(SpinWait.SpinUntil(() => handler.Seen.Count == 3, 5000));
+        await client.LogOutAsync();
+        hold.Set();
+        await late;
+        Assert.NotEqual("acct-1", client.CurrentAppUserId);
+        Assert.Null(client.LastCustomerInfo);
     }
 
     [Fact]
