@@ -89,6 +89,7 @@ internal sealed class BreadcrumbRing
             // stretching the window.
             if (entries.Last?.Value is { } last
                 && SameSide(last.Seq, seq)
+                && last.Src == src
                 && last.Crumb.SameAs(crumb)
                 && ts - last.LastTs <= CoalesceWindow
                 && ts >= last.LastTs)
