@@ -125,6 +125,8 @@ public sealed class ErrorTelemetryConsent
                 return ConsentToggleResult.NeedsEuOptInNote;
             }
 
+            record.Enabled = true;
+            await SaveLockedAsync(record, ct).ConfigureAwait(false);
             return ConsentToggleResult.Updated;
         }
         finally
