@@ -102,7 +102,7 @@ internal sealed class ProblemRing
             // drops whole on every axis — entries, counts, AND dedup anchors — because a
             // signature match must not mutate survivor action-row state through an observation
             // boundary the contract already erased.
-            if (entry.Seq <= lastCut)
+            if (entry.Seq != 0 && entry.Seq <= lastCut)
                 return;
             // Raw totals rise before dedup, so every accepted report counts even when it only
             // folds into an earlier entry.
