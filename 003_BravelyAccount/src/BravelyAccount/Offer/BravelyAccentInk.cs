@@ -37,10 +37,13 @@ public static class BravelyAccentInk {
         => BravelyContrast.ToHex(InkOn(BravelyContrast.ParseHex(colourHex), BravelyContrast.ParseHex(groundHex), floor));
     private static uint DeriveOn(uint colour, uint ground, double floor) {
         var baseLch = BravelyOKLab.FromHex(colour);
-        // Darken when the ground is brighter than the colour, otherwise lighten, keeping the
-        // original hue and chroma.
+        // Darken when the ground is brighter than the colour, otherwise lighten, unless only the
+        // other direction can reach the floor, keeping the original hue and chroma.
         bool towardDark = BravelyContrast.RelativeLuminance(ground) >
                           BravelyContrast.RelativeLuminance(colour);
+        if (BravelyContrast.Ratio(towardDark ? 0x000000u : 0xffffffu, ground) < floor &&
+            BravelyContrast.Ratio(towardDark ? 0xffffffu : 0x000000u, ground) >= floor)
+            towardDark = !towardDark;
         double lo = towardDark ? 0d : baseLch.L;
         double hi = towardDark ? baseLch.L : 1d;
         // Forty halvings narrow the lightness interval far below one 8-bit step; the bound kept is
