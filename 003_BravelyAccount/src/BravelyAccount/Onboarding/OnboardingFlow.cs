@@ -316,7 +316,16 @@ namespace BravelyAccount.Onboarding
             // A previous run ended by its owner's request is over; this one is a new run.
             Volatile.Write(ref endRun, 0);
 
-            var state = await stateStore.LoadAsync(ct).ConfigureAwait(false);
+            OnboardingState state;
+            try
+            {
+                state = await stateStore.LoadAsync(ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                host.Dismiss();
+                return new OnboardingResult(OnboardingRunOutcome.Aborted, TimeSpan.Zero, 0);
+            }
             var runStarted = clock.GetUtcNow();
             // The identity this whole walk belongs to: captured once, compared after
             // every step and before state is settled. A run started signed out takes
@@ -330,12 +339,20 @@ namespace BravelyAccount.Onboarding
 
             // StartedAt is kept from the first run ever: with ??, a resumed run never moves it
             // forward. FirstRunCompleted is set as soon as a run actually starts.
-            state = await OnboardingStateUpdates.UpdateAsync(stateStore, current =>
-                current with
-                {
-                    StartedAt = current.StartedAt ?? runStarted,
-                    FirstRunCompleted = true,
-                }, ct).ConfigureAwait(false);
+            try
+            {
+                state = await OnboardingStateUpdates.UpdateAsync(stateStore, current =>
+                    current with
+                    {
+                        StartedAt = current.StartedAt ?? runStarted,
+                        FirstRunCompleted = true,
+                    }, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                host.Dismiss();
+                return new OnboardingResult(OnboardingRunOutcome.Aborted, clock.GetUtcNow() - runStarted, skipped.Count);
+            }
             journey.Emit("onboarding_started", ("step_count", steps.Count));
 
             var outcome = OnboardingRunOutcome.Completed;
