@@ -798,7 +798,11 @@ namespace TerminalTags
                             Dispatcher.BeginInvoke(new Action(() => HandleDeepLinkArgs(args)));
                         }
                     }
-                    catch { }
+                    catch
+                    {
+                        // Pause before retrying so a persistent failure does not spin the thread.
+                        Thread.Sleep(1000);
+                    }
                 }
             })
             {
