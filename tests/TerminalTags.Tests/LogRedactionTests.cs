@@ -11,6 +11,7 @@ public class LogRedactionTests
         var line = LogRedaction.Redact(
             "refresh_token: abc123 for jane.doe@example.com at 10.0.0.1:8080 in /home/jane/.config/x eyJhbGciOi.eyJzdWIiOi.c2lnbmF0dXJl");
         Assert.Equal("refresh_token=<redacted> for j****@example.com at <redacted-ip> in <redacted-path> <redacted-token>", line);
+        Assert.Equal("at 12:34:56 Authorization=<redacted>", LogRedaction.Redact("at 12:34:56 Authorization: Bearer x9"));
     }
 
     [Theory]

@@ -40,7 +40,7 @@ internal static class LogRedaction
         Opts, RegexTimeout);
 
     private static readonly Regex IPv6 = new(
-        @"\b(?:[A-Fa-f0-9]{1,4}:){2,7}[A-Fa-f0-9]{0,4}\b", Opts, RegexTimeout);
+        @"\b(?![0-9]{1,2}(?::[0-9]{1,2})+(?![:\w]))(?:[A-Fa-f0-9]{1,4}:){2,7}[A-Fa-f0-9]{0,4}\b", Opts, RegexTimeout);
 
     private static readonly Regex HomePath = new(
         @"(?:/Users/[^/\s""']+|/home/[^/\s""']+|[A-Za-z]:\\Users\\[^\\\s""']+)",

@@ -9,7 +9,7 @@ namespace TerminalTags.Diagnostics;
 public static partial class LogRedaction
 {
     /// <summary>Matches <c>key=value</c> or <c>key: value</c> where key is a known secret name.</summary>
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*\S+")]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*(?:bearer\s+)?\S+")]
     private static partial Regex KeyedSecretRegex();
 
     /// <summary>Matches a JWT (three base64url segments separated by dots).</summary>
@@ -29,7 +29,7 @@ public static partial class LogRedaction
     private static partial Regex Ipv4Regex();
 
     /// <summary>Loose IPv6 (3+ groups of hex separated by colons).</summary>
-    [GeneratedRegex(@"\b(?:[A-Fa-f0-9]{1,4}:){2,}[A-Fa-f0-9]{1,4}\b")]
+    [GeneratedRegex(@"\b(?![0-9]{1,2}(?::[0-9]{1,2})+(?![:\w]))(?:[A-Fa-f0-9]{1,4}:){2,}[A-Fa-f0-9]{1,4}\b")]
     private static partial Regex Ipv6Regex();
 
     /// <summary>Unix home/system absolute paths starting with /home, /Users, /root, /var, /tmp, /mnt, /media, /opt, /srv.</summary>
