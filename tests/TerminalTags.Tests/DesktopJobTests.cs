@@ -29,11 +29,12 @@ public class DesktopJobTests
         {
             Assert.Contains("ready", watcher.StandardOutput.ReadLine());
             var quit = false;
+            var tagged = false;
             using (var tray = new TrayController())
             {
                 tray.MenuProvider = () =>
                 [
-                    TrayMenuItem.ActionItem(100, "Tag a Window", () => { }),
+                    TrayMenuItem.ActionItem(100, "Tag a Window", () => tagged = true),
                     TrayMenuItem.ActionItem(101, "Quit", () => quit = true),
                 ];
                 tray.Start();
@@ -46,9 +47,13 @@ public class DesktopJobTests
                     "--method", "com.canonical.dbusmenu.GetLayout", "--", "0", "-1", "[]");
                 Assert.Contains("'label': <'Tag a Window'>", layout);
                 Assert.Contains("'label': <'Quit'>", layout);
+                // A host may batch its clicks through EventGroup.
+                RunGdbus("call", "--session", "--dest", item, "--object-path", "/MenuBar",
+                    "--method", "com.canonical.dbusmenu.EventGroup", "[(100, 'clicked', <int32 0>, uint32 0)]");
                 RunGdbus("call", "--session", "--dest", item, "--object-path", "/MenuBar",
                     "--method", "com.canonical.dbusmenu.Event", "101", "clicked", "<int32 0>", "0");
             }
+            Assert.True(tagged);
             Assert.True(quit);
         }
         finally { watcher.Kill(); }

@@ -579,8 +579,10 @@ public sealed class TrayController : IDisposable
                         ReplyLayout(context);
                         break;
                     case "Event":
-                    case "EventGroup":
                         HandleEvent(context);
+                        break;
+                    case "EventGroup":
+                        HandleEventGroup(context);
                         break;
                     case "AboutToShow":
                         ReplyAboutToShow(context);
@@ -758,21 +760,48 @@ public sealed class TrayController : IDisposable
                 var reader = context.Request.GetBodyReader();
                 var id = reader.ReadInt32();
                 // Only "clicked" invokes anything; other event ids are accepted and ignored.
-                if (reader.ReadString() == "clicked")
-                {
-                    if (_lastById.Count == 0) SnapshotItems();
-                    // The click is checked against the last snapshot taken, not a fresh one, so it
-                    // resolves against what the host last fetched.
-                    if (_lastById.TryGetValue(id, out var item) && item.Kind == TrayMenuItemKind.Action && item.Invoke is not null && !_owner._quitting)
-                    {
-                        try { item.Invoke(); } catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "tray", "Tray menu action threw.", ex); }
-                    }
-                }
+                if (reader.ReadString() == "clicked") DispatchClick(id);
             }
             catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "tray", "Menu event parse failed.", ex); }
             // The reply is sent even when parsing or the action failed, so the host never waits on
             // a click.
             ReplyEmpty(context, "Event");
+        }
+
+        private void HandleEventGroup(MethodContext context)
+        {
+            try
+            {
+                // Body is a(isvu): one (id, eventId, data, timestamp) struct per event.
+                var reader = context.Request.GetBodyReader();
+                var events = reader.ReadArrayStart(DBusType.Struct);
+                while (reader.HasNext(events))
+                {
+                    reader.AlignStruct();
+                    var id = reader.ReadInt32();
+                    var eventId = reader.ReadString();
+                    reader.ReadVariantValue(); // data
+                    reader.ReadUInt32(); // timestamp
+                    if (eventId == "clicked") DispatchClick(id);
+                }
+            }
+            catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "tray", "Menu event group parse failed.", ex); }
+            if (context.NoReplyExpected) return;
+            using var w = context.CreateReplyWriter("ai");
+            var idErrors = w.WriteArrayStart(DBusType.Int32);
+            w.WriteArrayEnd(idErrors);
+            context.Reply(w.CreateMessage());
+        }
+
+        private void DispatchClick(int id)
+        {
+            if (_lastById.Count == 0) SnapshotItems();
+            // The click is checked against the last snapshot taken, not a fresh one, so it
+            // resolves against what the host last fetched.
+            if (_lastById.TryGetValue(id, out var item) && item.Kind == TrayMenuItemKind.Action && item.Invoke is not null && !_owner._quitting)
+            {
+                try { item.Invoke(); } catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "tray", "Tray menu action threw.", ex); }
+            }
         }
 
         private static void ReplyAboutToShow(MethodContext context)
