@@ -91,18 +91,31 @@ public static class TerminalCompatibility
     {
         try
         {
-            // Unlike DetectInstalled, WezTerm, Alacritty and PowerShell are checked only on PATH
-            // here, so a terminal found only in its install folder is reported installed by
-            // DetectInstalled but fails this check.
+            // As in DetectInstalled, each terminal is checked in its install folders and on PATH.
             return terminal switch
             {
                 SupportedTerminal.WindowsTerminal =>
                     FileExistsSafe(AppPaths.WindowsTerminalExecutable) || PathContains("wt.exe"),
                 SupportedTerminal.WezTerm =>
+                    new[]
+                    {
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WezTerm", "wezterm-gui.exe"),
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "WezTerm", "wezterm-gui.exe")
+                    }.Any(FileExistsSafe) ||
                     PathContains("wezterm-gui.exe") || PathContains("wezterm.exe"),
                 SupportedTerminal.Alacritty =>
+                    new[]
+                    {
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Alacritty", "alacritty.exe"),
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Alacritty", "alacritty.exe")
+                    }.Any(FileExistsSafe) ||
                     PathContains("alacritty.exe"),
                 SupportedTerminal.PowerShell =>
+                    new[]
+                    {
+                        Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"),
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PowerShell", "7", "pwsh.exe")
+                    }.Any(FileExistsSafe) ||
                     PathContains("powershell.exe") || PathContains("pwsh.exe"),
                 _ => false
             };
