@@ -26,7 +26,7 @@ public sealed class VelopackUpdateProvider
     /// </summary>
     private readonly UpdateManager _updateManager;
     /// <summary>
-    /// Set only by a successful interactive download; RestartToApplyStaged prefers it over
+    /// Set by a successful download; RestartToApplyStaged prefers it over
     /// Velopack's pending record.
     /// </summary>
     private UpdateInfo? _stagedUpdate;
@@ -230,6 +230,7 @@ public sealed class VelopackUpdateProvider
 
         // Passing the info keeps downloads scoped to that one version asset.
         await _updateManager.DownloadUpdatesAsync(updateInfo);
+        _stagedUpdate = updateInfo;
         Log("Update staged, waiting for restart apply.");
 
         return nextVersion;
