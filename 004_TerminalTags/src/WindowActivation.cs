@@ -11,6 +11,7 @@ namespace TerminalTags
 
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
         [DllImport("user32.dll")] private static extern bool ShowWindow(nint hWnd, int nCmdShow);
+        [DllImport("user32.dll")] private static extern bool IsIconic(nint hWnd);
 
         public static void Focus(nint hwnd)
         {
@@ -18,7 +19,7 @@ namespace TerminalTags
             if (hwnd == nint.Zero) return;
             // Restoring first brings a minimized window back; SetForegroundWindow alone would
             // leave it minimized.
-            ShowWindow(hwnd, SW_RESTORE);
+            if (IsIconic(hwnd)) ShowWindow(hwnd, SW_RESTORE);
             SetForegroundWindow(hwnd);
         }
 
