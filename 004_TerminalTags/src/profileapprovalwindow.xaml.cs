@@ -34,6 +34,7 @@ namespace TerminalTags
             {
                 _instance.RefreshCards();
             }
+            if (_instance._cards.Count == 0) return;
             _instance.Show();
             _instance.Activate();
             // Toggling Topmost on and off brings the window to the front once without leaving it
@@ -57,9 +58,9 @@ namespace TerminalTags
                 ? "1 profile pending approval"
                 : $"{_cards.Count} profiles pending approval";
 
-            // Running from the constructor with nothing staged closes the window before
-            // ShowInstance calls Show on it.
-            if (_cards.Count == 0)
+            // Only a window that is already loaded is closed here; ShowInstance skips Show when
+            // nothing is staged.
+            if (_cards.Count == 0 && IsLoaded)
             {
                 // Nothing left to review – auto-close.
                 Close();
