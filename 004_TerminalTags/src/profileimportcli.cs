@@ -59,12 +59,14 @@ namespace TerminalTags
             // compiles.
             if (first == "--version" || first == "-v")
             {
+                AttachConsole(ATTACH_PARENT_PROCESS);
                 WriteOut(VersionString());
                 Environment.Exit(0);
                 return true;
             }
             if (first == "--help" || first == "-h" || first == "help")
             {
+                AttachConsole(ATTACH_PARENT_PROCESS);
                 WriteOut(UsageBlock());
                 Environment.Exit(0);
                 return true;
@@ -118,8 +120,8 @@ namespace TerminalTags
 
         private static int RunImport(string path)
         {
-            // Only the import path attaches the console; the version, help and usage paths write
-            // without attaching.
+            // The import path attaches the console here; the version and help paths attach before
+            // writing, and the usage-error paths write without attaching.
             AttachConsole(ATTACH_PARENT_PROCESS);
             try
             {
@@ -232,13 +234,13 @@ namespace TerminalTags
                 var command = GetString(item, "command") ?? "";
                 // We accept the more general "command string + separate args[]"
                 // shape that the manifest documents. Split the command on
-                // whitespace if it contains a space and no explicit args[].
+                // whitespace if it contains a space; explicit args[] follow the split tokens.
                 var (cmd, parsedArgs) = SplitCommand(command);
                 // Non-string entries in args are dropped silently.
                 string[] args = item.TryGetProperty("args", out var argsEl) && argsEl.ValueKind == JsonValueKind.Array
-                    ? argsEl.EnumerateArray()
+                    ? parsedArgs.Concat(argsEl.EnumerateArray()
                         .Where(e => e.ValueKind == JsonValueKind.String)
-                        .Select(e => e.GetString() ?? "")
+                        .Select(e => e.GetString() ?? ""))
                         .ToArray()
                     : parsedArgs;
 
