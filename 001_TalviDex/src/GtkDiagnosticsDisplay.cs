@@ -15,7 +15,7 @@ public static class GtkDiagnosticsDisplay
     ///     Publishes <see cref="Facts" /> for the display a window lives on, refreshes them whenever the
     ///     window maps, and installs the display input probe.
     /// </summary>
-    public static void Attach( CallaRex diagnostics, Gtk.Window window )
+    public static void Attach( BravelyDiagnostics diagnostics, Gtk.Window window )
     {
         ArgumentNullException.ThrowIfNull( window );
 
@@ -32,7 +32,7 @@ public static class GtkDiagnosticsDisplay
     }
 
     /// <summary>Registers the cached display facts as the diagnostics' display environment.</summary>
-    public static void Attach( CallaRex diagnostics )
+    public static void Attach( BravelyDiagnostics diagnostics )
     {
         ArgumentNullException.ThrowIfNull( diagnostics );
 

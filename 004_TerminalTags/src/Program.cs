@@ -105,7 +105,7 @@ internal static class Program
         try
         {
             // The diagnostics session ends as a crash, so the next start sends its automatic report.
-            CallaRex.Shared.RecordCrash();
+            BravelyDiagnostics.Shared.RecordCrash();
         }
         catch
         {

@@ -54,7 +54,7 @@ public class DiagnosticsTrailTests
     [Fact]
     public void ReportDropsOldestLinesToFitItsCap()
     {
-        var trail = new CallaRex(machine: Machine);
+        var trail = new BravelyDiagnostics(machine: Machine);
         trail.Mark("report_opened");
         var report = trail.BuildReport("manual", analyticsOptedOut: false);
         var appLog = Enumerable.Range(0, 400).Select(i => (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>

@@ -321,7 +321,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
-			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
+			Diagnostics.BravelyDiagnostics.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 
@@ -413,7 +413,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
-			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
+			Diagnostics.BravelyDiagnostics.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 
@@ -673,7 +673,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 		finally
 		{
 			sessionLock.Release();
-			Diagnostics.CallaRex.Shared.ObserveAccount(this, Account?.BravelyAccountId);
+			Diagnostics.BravelyDiagnostics.Shared.ObserveAccount(this, Account?.BravelyAccountId);
 		}
 	}
 

@@ -94,8 +94,8 @@ internal sealed class AppController
             () => _settings!.DiagnosticsEnabled);
         // The diagnostics trail: the previous session's end and the manual report (the automatic
         // report's handler is set once the account facade exists).
-        CallaRex.Shared.Configure("terminaltags", null, Constants.ConfigDir, null, Constants.Version);
-        CallaRex.Shared.SetManualReportSender(_diagnostics.UploadManualAsync);
+        BravelyDiagnostics.Shared.Configure("terminaltags", null, Constants.ConfigDir, null, Constants.Version);
+        BravelyDiagnostics.Shared.SetManualReportSender(_diagnostics.UploadManualAsync);
 
         _app.OnShutdown += (_, _) => Cleanup();
 
@@ -263,7 +263,7 @@ internal sealed class AppController
             _bas!.Account = _account;
             // An automatic report found while the session restored waits for this handler, so its
             // upload can sign with the session.
-            CallaRex.Shared.SetAutoReportHandler(reason => _ = _diagnostics!.UploadAutoAsync(reason));
+            BravelyDiagnostics.Shared.SetAutoReportHandler(reason => _ = _diagnostics!.UploadAutoAsync(reason));
         }
         catch (Exception ex)
         {
@@ -705,7 +705,7 @@ internal sealed class AppController
             Quit = () => _app.Quit(),
         };
         _flowWindow = new TerminalTagsFlowWindow(_app, _account, _analytics, _settings, _signals, route, entry, _appLifetime.Token, deps);
-        GtkDiagnosticsDisplay.Attach(CallaRex.Shared, _flowWindow);
+        GtkDiagnosticsDisplay.Attach(BravelyDiagnostics.Shared, _flowWindow);
 
         // Welcome has no exit in v2; EnterApp runs on the resident app's terms (#1289 phase 1).
         _flowWindow.Completed += () => TalviDex.UiDispatcher.Post(EnterApp);
@@ -1573,6 +1573,6 @@ internal sealed class AppController
         try { if (_account is not null)
             _account.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); } catch { }
         // The diagnostics session ends clean, so the next start reads no unexpected exit.
-        CallaRex.Shared.MarkCleanExit();
+        BravelyDiagnostics.Shared.MarkCleanExit();
     }
 }

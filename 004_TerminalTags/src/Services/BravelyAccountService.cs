@@ -43,7 +43,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     {
         Manager = manager;
         SecretStore = storage;
-        BravelyAccount.Diagnostics.CallaRex.Shared.AttachAccountFacade(manager);
+        BravelyAccount.Diagnostics.BravelyDiagnostics.Shared.AttachAccountFacade(manager);
         var config = manager.Config;
         _offerSetups = new OfferSetupStore(config.AppSlug, config.LibVersion, OfferSetupStore.FetchPlatform(config.Platform),
             storage, () => manager.Journey, () => manager.Account?.BravelyAccountId, () => AccessState.IsUsable, FetchOfferSetupAsync);

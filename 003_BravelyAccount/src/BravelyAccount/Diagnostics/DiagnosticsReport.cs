@@ -75,7 +75,7 @@ public sealed class DiagnosticsReport
         // With no account-change marker every app log entry is kept; with one, only entries
         // stamped after the cut are kept.
         var cut = AccountChangedBefore is { } marker
-            ? (DateTimeOffset?)CallaRex.AppLogCut(marker)
+            ? (DateTimeOffset?)BravelyDiagnostics.AppLogCut(marker)
             : null;
 
         foreach (var entry in appLog)

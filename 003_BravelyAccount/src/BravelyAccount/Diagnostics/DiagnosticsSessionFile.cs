@@ -143,7 +143,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
         // still leaves a record that reads as unclean.
         WriteNow(mayRun: false);
         // A background thread so a stuck write can never keep the process alive at exit.
-        writer = new Thread(WriterLoop) { IsBackground = true, Name = "CallaRex session writer", Priority = ThreadPriority.BelowNormal };
+        writer = new Thread(WriterLoop) { IsBackground = true, Name = "BravelyDiagnostics session writer", Priority = ThreadPriority.BelowNormal };
         writer.Start();
         return previous;
     }

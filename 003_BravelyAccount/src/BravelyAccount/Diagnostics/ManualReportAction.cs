@@ -1,7 +1,7 @@
 namespace BravelyAccount.Diagnostics;
 
 /// <summary>
-/// The "Send Diagnostic Report" control's state and press, over <see cref="CallaRex"/>: shown while
+/// The "Send Diagnostic Report" control's state and press, over <see cref="BravelyDiagnostics"/>: shown while
 /// a manual report can be offered, disabled while one is being sent. A UI binds one instance to one
 /// button and refreshes it on <see cref="Changed"/>, which is raised on whatever thread the change
 /// happened.
@@ -11,12 +11,12 @@ public sealed class ManualReportAction
     public const string SendLabel = "Send Diagnostic Report";
     public const string SendingLabel = "Sending Report…";
 
-    private readonly CallaRex diagnostics;
+    private readonly BravelyDiagnostics diagnostics;
     private int sending;
     private bool attached;
 
-    /// <param name="diagnostics">The trail to report from; null means <see cref="CallaRex.Shared"/>.</param>
-    public ManualReportAction(CallaRex? diagnostics) => this.diagnostics = diagnostics ?? CallaRex.Shared;
+    /// <param name="diagnostics">The trail to report from; null means <see cref="BravelyDiagnostics.Shared"/>.</param>
+    public ManualReportAction(BravelyDiagnostics? diagnostics) => this.diagnostics = diagnostics ?? BravelyDiagnostics.Shared;
 
     public event EventHandler? Changed;
 

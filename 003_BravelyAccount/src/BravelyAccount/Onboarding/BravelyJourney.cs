@@ -404,8 +404,8 @@ namespace BravelyAccount.Onboarding
         internal TimeSpan CoordinationTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
         // Off-product trail; attempted captures always record here first.
-        internal global::BravelyAccount.Diagnostics.CallaRex DiagnosticsTrail { get; set; } =
-            global::BravelyAccount.Diagnostics.CallaRex.Shared;
+        internal global::BravelyAccount.Diagnostics.BravelyDiagnostics DiagnosticsTrail { get; set; } =
+            global::BravelyAccount.Diagnostics.BravelyDiagnostics.Shared;
 
         // The immutable presentation-mechanics dictionary the journey decorates
         // the plan/offer steps with. Updated whole, read under the lock so a

@@ -1,6 +1,6 @@
 namespace BravelyAccount.Diagnostics;
 
-public sealed partial class CallaRex
+public sealed partial class BravelyDiagnostics
 {
     /// <summary>
     /// One watchdog interval: with no ping outstanding, queues a ping (<see cref="Heartbeat"/>) on

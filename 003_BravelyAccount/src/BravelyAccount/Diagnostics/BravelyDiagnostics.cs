@@ -16,11 +16,11 @@ namespace BravelyAccount.Diagnostics;
 /// session trail. Reference implementation of DIAGNOSTICS_SPEC /
 /// DIAGNOSTICS_LIBRARY_SPEC. Initialized at startup and configured at sign-in - no UI.
 /// </summary>
-public sealed partial class CallaRex
+public sealed partial class BravelyDiagnostics
 {
     // ---- shared singleton -----------------------------------------------------
-    private static readonly Lazy<CallaRex> SharedInstance = new(() => new CallaRex());
-    public static CallaRex Shared => SharedInstance.Value;
+    private static readonly Lazy<BravelyDiagnostics> SharedInstance = new(() => new BravelyDiagnostics());
+    public static BravelyDiagnostics Shared => SharedInstance.Value;
 
     private readonly object gate = new();
     private readonly object watchGate = new();   // watchdog state only
@@ -148,7 +148,7 @@ public sealed partial class CallaRex
     };
 
     // ---- members --------------------------------------------------------------
-    public CallaRex(TimeProvider? clock = null, RedactionContext? machine = null)
+    public BravelyDiagnostics(TimeProvider? clock = null, RedactionContext? machine = null)
     {
         this.clock = clock ?? TimeProvider.System;
         this.startedTicks = this.clock.GetTimestamp();
