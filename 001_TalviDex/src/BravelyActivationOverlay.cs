@@ -2,7 +2,7 @@ using System;
 using BravelyAccount.Offer;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// The centred "activating your purchase" state. A dimmed scrim with a small card:

@@ -5,7 +5,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Guided-card step for getting a key AFTER buying: email, a phone, or a computer

@@ -1,7 +1,7 @@
 using System;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// The result of a diagnostic-report send. <see cref="ShortCode"/> is set when the send

@@ -1,7 +1,7 @@
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Gtk;
-namespace TalviDex;
+namespace BravelyAccountGtk;
 /// <summary>
 /// Full-window paywall shown after the trial ends; a thin wrapper that forwards events and state to
 /// an inner BravelyOffersPage.

@@ -2,7 +2,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Presents onboarding experience steps as GTK overlays on top of the host container.

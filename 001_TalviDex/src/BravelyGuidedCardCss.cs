@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using BravelyAccount.Onboarding;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// Pure CSS data for the first-run guided card. No renderer. Every colour is a
 /// serialised token passed in via <paramref name="palette"/>, already

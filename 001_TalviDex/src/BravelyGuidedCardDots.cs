@@ -2,7 +2,7 @@ using System;
 using BravelyAccount.Onboarding;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// Builds and maintains the guide card's multi-step progress dots
 /// (<c>index × count</c>, the reached ones filled). A stateless Builder plus a

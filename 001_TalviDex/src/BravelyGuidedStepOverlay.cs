@@ -6,7 +6,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// Full-window scrim with a rounded spotlight hole, a callout card (dots row,
 /// title, ask, optional hotkey pill, progress, Skip), and a short success

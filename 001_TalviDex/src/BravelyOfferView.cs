@@ -4,7 +4,7 @@ using Gio;
 using Action = System.Action;
 using Gtk;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// One-time upgrade offer. Subscription plans plus optional extras, rendered from the shared

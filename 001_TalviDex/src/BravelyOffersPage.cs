@@ -7,7 +7,7 @@ using Action = System.Action;
 using Gtk;
 using System.Collections.Generic;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>Slot-picker page (spec-offers §9; ported from the Compose sample's <c>OffersContentPage</c>).</summary>
 public sealed class BravelyOffersPage : Box

@@ -3,7 +3,7 @@ using Gtk;
 
 using BravelyAccount.Offer;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 public sealed partial class BravelyTrialChooser
 {

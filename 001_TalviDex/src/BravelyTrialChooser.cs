@@ -8,7 +8,7 @@ using BravelyAccount.Diagnostics;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// The trial chooser: <b>See Offers Now</b> and <b>Try Now, No Card Required</b> on one surface.

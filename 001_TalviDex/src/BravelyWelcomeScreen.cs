@@ -15,7 +15,7 @@ using Orientation = global::Gtk.Orientation;
 using Widget = global::Gtk.Widget;
 using Align = global::Gtk.Align;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Welcome screen with app icon, name, promise, a Get started button and privacy and terms links.

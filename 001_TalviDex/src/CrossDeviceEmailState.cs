@@ -1,4 +1,4 @@
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Sending state of the cross-device e-mail; Idle means nothing has been sent yet.

@@ -1,6 +1,6 @@
 using System;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Remembers the last applied size and calls apply only when the measured size changes by half a

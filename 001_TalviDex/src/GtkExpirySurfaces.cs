@@ -16,7 +16,7 @@ using Label = global::Gtk.Label;
 using Orientation = global::Gtk.Orientation;
 using Widget = global::Gtk.Widget;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Trial-expired chooser: See Offers, a one-time +24 hours extension and Quit, with busy and error

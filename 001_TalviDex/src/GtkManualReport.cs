@@ -1,6 +1,6 @@
 using BravelyAccount.Diagnostics;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 ///     Render one <see cref="ManualReportAction" /> as one Gtk push button: text, enabled, visible.

@@ -7,7 +7,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Orientation = Gtk.Orientation;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Vertical stack of Apple, Google and email sign-in buttons. Clicks are dropped while busy, so

@@ -9,7 +9,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Orientation = Gtk.Orientation;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 /// <summary>
 /// Sign-in surface that switches between provider buttons, a signed-in account panel, an offline

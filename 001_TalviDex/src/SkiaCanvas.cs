@@ -3,7 +3,7 @@ using Gtk;
 using SkiaSharp;
 using GObject;
 
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 // DrawingArea subclass that renders a Skia frame into a Cairo surface.
 // Call QueueRender() to schedule a redraw.

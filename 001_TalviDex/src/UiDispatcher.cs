@@ -1,4 +1,4 @@
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 public static class UiDispatcher
 {

@@ -1,4 +1,4 @@
-namespace TalviDex;
+namespace BravelyAccountGtk;
 
 // Repeating UI-thread timer backed by System.Threading.Timer. Tick events are
 // marshalled to the UI thread via UiDispatcher.Post.

@@ -1,5 +1,5 @@
 using System.Runtime.ExceptionServices;
-using TalviDex;
+using BravelyAccountGtk;
 using BravelyAccount.Diagnostics;
 using GLib;
 using TerminalTags;
@@ -40,7 +40,7 @@ internal static class Program
 
         var app = Application.New("dev.bravely.terminaltags", ApplicationFlags.DefaultFlags);
 
-        // TalviDex's callbacks marshal through UiDispatcher. Wire the
+        // BravelyAccountGtk's callbacks marshal through UiDispatcher. Wire the
         // dispatcher to GTK's idle queue so they land on the main loop.
         UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () =>
         {

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using BravelyAccount.Offer;
 using Gtk;
 using SkiaSharp;
-using TalviDex;
+using BravelyAccountGtk;
 using Xunit;
 using static BravelyAccount.OAuthClient;
 

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
 using Gtk;
-using TalviDex;
+using BravelyAccountGtk;
 using TerminalTags.Gtk;
 using TerminalTags.Onboarding;
 using TerminalTags.Overlay;

@@ -4,7 +4,7 @@ using BravelyAccount;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
 using BravelyAccount.Diagnostics;
-using TalviDex;
+using BravelyAccountGtk;
 using TerminalTags.Diagnostics;
 using TerminalTags.Input;
 using TerminalTags.Onboarding;
@@ -278,7 +278,7 @@ internal sealed class AppController
         {
             // Without an account facade, nothing after this point can run: no claim, no
             // entitlement and no firehose. Only the sign-in surface is shown.
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route));
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route));
             return;
         }
 
@@ -348,7 +348,7 @@ internal sealed class AppController
         // nowhere until the watch below resolves where to go.
         if (decision == LaunchGateDecision.Hold)
         {
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.LaunchHold));
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.LaunchHold));
             // The watch is deliberately not awaited. This method returns and releases the launch's
             // app hold, and from then on the flow window keeps the process alive.
             _ = WatchLaunchHoldAsync(currentTask);
@@ -362,11 +362,11 @@ internal sealed class AppController
         var intoApp = BravelyLaunchRouter.IsSignIn(route) && openNow && state.OnboardingCompleted;
 
         if (intoApp)
-            await TalviDex.UiDispatcher.InvokeAsync(EnterApp);                                  // Completed → EnterApp()
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(EnterApp);                                  // Completed → EnterApp()
         else if (route == LaunchRoute.App)
-            await TalviDex.UiDispatcher.InvokeAsync(EnterApp);                                  // owner → EnterApp() (P9)
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(EnterApp);                                  // owner → EnterApp() (P9)
         else
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(route, OnboardingFlowViewModel.FlowEntry.Route));
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ShowFlow(route, OnboardingFlowViewModel.FlowEntry.Route));
     }
 
     /// <summary>
@@ -476,7 +476,7 @@ internal sealed class AppController
         var route = BravelyLaunchRouter.Route(ref inputs);
         DiagnosticLogBuffer.Shared.Add("info", "onboarding", $"launch hold: route={route} access={_access.Kind} entitled={entitled}");
         var intoApp = route == LaunchRoute.App || (BravelyLaunchRouter.IsSignIn(route) && entitled && state.OnboardingCompleted);
-        await TalviDex.UiDispatcher.InvokeAsync(() =>
+        await BravelyAccountGtk.UiDispatcher.InvokeAsync(() =>
         {
             if (!LaunchHoldShowing) return;
             if (intoApp)
@@ -708,7 +708,7 @@ internal sealed class AppController
         GtkDiagnosticsDisplay.Attach(BravelyDiagnostics.Shared, _flowWindow);
 
         // Welcome has no exit in v2; EnterApp runs on the resident app's terms (#1289 phase 1).
-        _flowWindow.Completed += () => TalviDex.UiDispatcher.Post(EnterApp);
+        _flowWindow.Completed += () => BravelyAccountGtk.UiDispatcher.Post(EnterApp);
         _flowWindow.CheckoutOpened += OnCheckoutOpened;
         _flowWindow.LaunchRetryRequested += OnLaunchRetryRequested;
         _flowWindow.ReinitRequested += () =>
@@ -788,7 +788,7 @@ internal sealed class AppController
         ApplyPersistedHotkeyBinding();
         // Hotkey events can arrive off the UI thread, so they are posted to the UI dispatcher
         // before any window is touched.
-        _hotkey.Triggered += (_, _) => TalviDex.UiDispatcher.Post(OnHotkeyTriggered);
+        _hotkey.Triggered += (_, _) => BravelyAccountGtk.UiDispatcher.Post(OnHotkeyTriggered);
         try { _hotkey.Start(); }
         catch (Exception ex)
         {
@@ -846,10 +846,10 @@ internal sealed class AppController
         _tagListWindow.SeeOffersRequested += () => ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.OffersFromChip);
 
         _tray = new TrayController();
-        _tray.OpenRequested += (_, _) => TalviDex.UiDispatcher.Post(() => NudgeThenAsync(ShowTagListWindow));
+        _tray.OpenRequested += (_, _) => BravelyAccountGtk.UiDispatcher.Post(() => NudgeThenAsync(ShowTagListWindow));
         _tray.ActivateRequested += (_, _) => StartTagFromTray();
-        _tray.SettingsRequested += (_, _) => TalviDex.UiDispatcher.Post(ShowSettingsWindow);
-        _tray.QuitRequested += (_, _) => TalviDex.UiDispatcher.Post(() => _app.Quit());
+        _tray.SettingsRequested += (_, _) => BravelyAccountGtk.UiDispatcher.Post(ShowSettingsWindow);
+        _tray.QuitRequested += (_, _) => BravelyAccountGtk.UiDispatcher.Post(() => _app.Quit());
         // The tray reads its menu from here at pop-up time (PLAN.md #400).
         _tray.MenuProvider = BuildTrayMenu;
         // Any change to the tag list invalidates the tray menu, so the tray re-reads BuildTrayMenu
@@ -930,7 +930,7 @@ internal sealed class AppController
                 if (!ReferenceEquals(account, _account)) return;
                 // The access state is read on the UI thread because RefreshAccessAndChip writes
                 // _access there. That keeps the read and the write on one thread without a lock.
-                var watching = await TalviDex.UiDispatcher.InvokeAsync(() =>
+                var watching = await BravelyAccountGtk.UiDispatcher.InvokeAsync(() =>
                     ResidentPurchaseWatch.Watches(_access)).ConfigureAwait(false);
                 if (!watching) return;
                 // The loop keeps running while signed out, so a sign-in that lands later is picked
@@ -942,7 +942,7 @@ internal sealed class AppController
                 // _access from it, and any move to entitled is greeted inside
                 // RefreshAccessAndChip. The loop ends once the access state is no longer one the
                 // watch covers.
-                var unlocked = await TalviDex.UiDispatcher.InvokeAsync(() =>
+                var unlocked = await BravelyAccountGtk.UiDispatcher.InvokeAsync(() =>
                 {
                     RefreshAccessAndChip();
                     return !ResidentPurchaseWatch.Watches(_access);
@@ -990,7 +990,7 @@ internal sealed class AppController
                 // The check is evaluated on the UI thread, where _checkoutOpenedAt is written. It
                 // is pending only while the checkout window is still open by
                 // ResidentPurchaseWatch's rule and the account is not yet entitled.
-                var pending = await TalviDex.UiDispatcher.InvokeAsync(() => ResidentPurchaseWatch.PurchasePending(_checkoutOpenedAt, DateTimeOffset.UtcNow) && account.AccessState.Kind != AccessStateKind.Entitled).ConfigureAwait(false);
+                var pending = await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ResidentPurchaseWatch.PurchasePending(_checkoutOpenedAt, DateTimeOffset.UtcNow) && account.AccessState.Kind != AccessStateKind.Entitled).ConfigureAwait(false);
                 if (pending)
                 {
                     var outcome = await new ActivationPoller(account, analytics).PollAsync(_appLifetime.Token).ConfigureAwait(false);
@@ -1007,7 +1007,7 @@ internal sealed class AppController
                 // refresh below then applies whatever state the account now holds.
                 break;
             }
-            await TalviDex.UiDispatcher.InvokeAsync(RefreshAccessAndChip).ConfigureAwait(false);
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(RefreshAccessAndChip).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1099,7 +1099,7 @@ internal sealed class AppController
         // The flag is set only when the nudge actually shows. A failed or not-due check leaves
         // later triggers free to check again.
         _nudgeCheckedThisSession = true;
-        await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.Nudge));
+        await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.Nudge));
         return true;
     }
 
@@ -1145,7 +1145,7 @@ internal sealed class AppController
         // A nudge that showed takes the place of the hotkey or tray action. The user's original
         // action is dropped, not queued.
         if (shown) return;
-        await TalviDex.UiDispatcher.InvokeAsync(action);
+        await BravelyAccountGtk.UiDispatcher.InvokeAsync(action);
     }
 
     /// <summary>
@@ -1177,7 +1177,7 @@ internal sealed class AppController
     private void StartTagFromTray()
     {
         // The tray action can arrive off the UI thread, so it hops onto the UI dispatcher.
-        TalviDex.UiDispatcher.Post(() =>
+        BravelyAccountGtk.UiDispatcher.Post(() =>
         {
             if (_tagListWindow is null)
             {
@@ -1201,7 +1201,7 @@ internal sealed class AppController
         // has a distinct id.
         var id = 100; // dense ids for the menu rows
         items.Add(TrayMenuItem.ActionItem(id++, "Tag a Window", StartTagFromTray));
-        items.Add(TrayMenuItem.ActionItem(id++, "Open Terminal Tags", () => TalviDex.UiDispatcher.Post(ShowTagListWindow)));
+        items.Add(TrayMenuItem.ActionItem(id++, "Open Terminal Tags", () => BravelyAccountGtk.UiDispatcher.Post(ShowTagListWindow)));
 
         // With no tagger yet, the tag section and its Remove All row are left out entirely.
         var tagList = _tags?.Tags ?? Array.Empty<Tag>();
@@ -1217,14 +1217,14 @@ internal sealed class AppController
                 // the loop variable or the tag object.
                 var tagId = tag.Id;
                 var label = string.IsNullOrEmpty(tag.Label) ? "(no label)" : tag.Label;
-                items.Add(TrayMenuItem.ActionItem(id++, label, () => TalviDex.UiDispatcher.Post(() => FocusTagFromTray(tagId)), BuildSwatchPng(tag.BgColor)));
+                items.Add(TrayMenuItem.ActionItem(id++, label, () => BravelyAccountGtk.UiDispatcher.Post(() => FocusTagFromTray(tagId)), BuildSwatchPng(tag.BgColor)));
             }
             items.Add(TrayMenuItem.SeparatorItem(id++));
-            items.Add(TrayMenuItem.ActionItem(id++, "Remove All Tags", () => TalviDex.UiDispatcher.Post(RemoveAllTagsFromTray)));
+            items.Add(TrayMenuItem.ActionItem(id++, "Remove All Tags", () => BravelyAccountGtk.UiDispatcher.Post(RemoveAllTagsFromTray)));
         }
 
         items.Add(TrayMenuItem.SeparatorItem(id++));
-        items.Add(TrayMenuItem.ActionItem(id++, "Settings…", () => TalviDex.UiDispatcher.Post(ShowSettingsWindow)));
+        items.Add(TrayMenuItem.ActionItem(id++, "Settings…", () => BravelyAccountGtk.UiDispatcher.Post(ShowSettingsWindow)));
 
         // The account rows are chosen in priority order. A running trial shows first, then cached
         // ownership, then a plain session, then signed out.
@@ -1235,23 +1235,23 @@ internal sealed class AppController
         if (trial is not null)
         {
             items.Add(TrayMenuItem.DisabledItem(id++, trial));
-            items.Add(TrayMenuItem.ActionItem(id++, "See offers", () => TalviDex.UiDispatcher.Post(() => ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.OffersFromChip))));
+            items.Add(TrayMenuItem.ActionItem(id++, "See offers", () => BravelyAccountGtk.UiDispatcher.Post(() => ShowFlow(LaunchRoute.ShowOffers, OnboardingFlowViewModel.FlowEntry.OffersFromChip))));
         }
         else if (pro)
         {
             var owner = _account!.SignedInEmail;
             items.Add(TrayMenuItem.DisabledItem(id++, string.IsNullOrEmpty(owner) ? "Unlocked" : $"Unlocked  {owner}"));
             // Re-read owner state only (PLAN.md #181, cross-6(c)).
-            items.Add(TrayMenuItem.ActionItem(id++, "Sync purchases", () => TalviDex.UiDispatcher.Post(() => SyncPurchasesFromTrayAsync())));
+            items.Add(TrayMenuItem.ActionItem(id++, "Sync purchases", () => BravelyAccountGtk.UiDispatcher.Post(() => SyncPurchasesFromTrayAsync())));
         }
         else if (signedIn)
         {
-            items.Add(TrayMenuItem.ActionItem(id++, "Unlock Terminal Tags…", () => TalviDex.UiDispatcher.Post(RequestUnlock)));
-            items.Add(TrayMenuItem.ActionItem(id++, "Sync purchases", () => TalviDex.UiDispatcher.Post(() => SyncPurchasesFromTrayAsync())));
+            items.Add(TrayMenuItem.ActionItem(id++, "Unlock Terminal Tags…", () => BravelyAccountGtk.UiDispatcher.Post(RequestUnlock)));
+            items.Add(TrayMenuItem.ActionItem(id++, "Sync purchases", () => BravelyAccountGtk.UiDispatcher.Post(() => SyncPurchasesFromTrayAsync())));
         }
         else
         {
-            items.Add(TrayMenuItem.ActionItem(id++, "Sign in…", () => TalviDex.UiDispatcher.Post(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route))));
+            items.Add(TrayMenuItem.ActionItem(id++, "Sign in…", () => BravelyAccountGtk.UiDispatcher.Post(() => ShowFlow(LaunchRoute.SignIn, OnboardingFlowViewModel.FlowEntry.Route))));
         }
 
         items.Add(TrayMenuItem.SeparatorItem(id++));
@@ -1261,11 +1261,11 @@ internal sealed class AppController
         items.Add(TrayMenuItem.ActionItem(id++, "Terms of Service", () => PlatformLauncher.OpenUrl("https://app-maker.example/terms/terminaltags")));
 
         items.Add(TrayMenuItem.SeparatorItem(id++));
-        items.Add(TrayMenuItem.ActionItem(id++, "Check for Updates…", () => TalviDex.UiDispatcher.Post(() => CheckForUpdatesFromTrayAsync())));
+        items.Add(TrayMenuItem.ActionItem(id++, "Check for Updates…", () => BravelyAccountGtk.UiDispatcher.Post(() => CheckForUpdatesFromTrayAsync())));
         items.Add(TrayMenuItem.DisabledItem(id++, $"Terminal Tags {Constants.Version}"));
 
         items.Add(TrayMenuItem.SeparatorItem(id++));
-        items.Add(TrayMenuItem.ActionItem(id++, "Quit Terminal Tags", () => TalviDex.UiDispatcher.Post(() => _app.Quit())));
+        items.Add(TrayMenuItem.ActionItem(id++, "Quit Terminal Tags", () => BravelyAccountGtk.UiDispatcher.Post(() => _app.Quit())));
 
         return items;
     }
@@ -1297,7 +1297,7 @@ internal sealed class AppController
     {
         if (_account is null) return;
         try { await _account.ConfirmIsProAsync(_appLifetime.Token); } catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "commerce", "Sync purchases from tray failed.", ex); }
-        await TalviDex.UiDispatcher.InvokeAsync(RefreshAccessAndChip);
+        await BravelyAccountGtk.UiDispatcher.InvokeAsync(RefreshAccessAndChip);
     }
 
     /// <summary>
@@ -1325,11 +1325,11 @@ internal sealed class AppController
         finally { _trayUpdateCheckInFlight = false; }
 
         // Transient to the tag list window when it is open.
-        TalviDex.UiDispatcher.Post(() =>
+        BravelyAccountGtk.UiDispatcher.Post(() =>
         {
             // The prompt's retry re-enters this method through the dispatcher, so it is subject to
             // the same in-flight guard.
-            var prompt = UpdatePromptWindow.ForResult(_app, result, provider, () => TalviDex.UiDispatcher.Post(() => CheckForUpdatesFromTrayAsync()));
+            var prompt = UpdatePromptWindow.ForResult(_app, result, provider, () => BravelyAccountGtk.UiDispatcher.Post(() => CheckForUpdatesFromTrayAsync()));
             if (_tagListWindow is not null)
                 prompt.SetTransientFor(_tagListWindow);
             prompt.Present();
@@ -1526,7 +1526,7 @@ internal sealed class AppController
 
             // With the flow window field already cleared, ShowFlow opens a new Welcome window
             // instead of presenting an old one.
-            await TalviDex.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route));
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ShowFlow(LaunchRoute.Welcome, OnboardingFlowViewModel.FlowEntry.Route));
         }
         finally
         {

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using BravelyAccount.Onboarding;
-using TalviDex;
+using BravelyAccountGtk;
 using Gtk;
 using TerminalTags.ViewModels;
 

@@ -1,4 +1,4 @@
-using TalviDex;
+using BravelyAccountGtk;
 using TerminalTags.Diagnostics;
 using TerminalTags.Input;
 using TerminalTags.Platform.Linux;

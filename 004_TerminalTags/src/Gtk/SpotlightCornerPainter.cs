@@ -1,5 +1,5 @@
 using BravelyAccount.Onboarding;
-using TalviDex;
+using BravelyAccountGtk;
 using Gdk;
 using Gtk;
 

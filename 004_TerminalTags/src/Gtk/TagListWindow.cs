@@ -1,5 +1,5 @@
 using BravelyAccount.Offer;
-using TalviDex;
+using BravelyAccountGtk;
 using GObject;
 using Gtk;
 using TerminalTags.Overlay;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using BravelyAccount;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
-using TalviDex;
+using BravelyAccountGtk;
 using Gdk;
 using Gtk;
 using GObject;
@@ -391,7 +391,7 @@ internal sealed class TerminalTagsFlowWindow : ApplicationWindow
 
         // The reset happens even when sign-out throws or there is no account, and it must run on
         // the UI thread.
-        await TalviDex.UiDispatcher.InvokeAsync(() => _vm.ResetToSignIn()).ConfigureAwait(false);
+        await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => _vm.ResetToSignIn()).ConfigureAwait(false);
     }
 
     private (Widget experience, Button tagNow, Widget tagNowArea) BuildExperiencePanel()

@@ -15,7 +15,7 @@ internal static class TerminalTagsUi
 
     public static Texture LoadAppIcon()
     {
-        return TalviDex.GtkUi.LoadEmbeddedTexture(
+        return BravelyAccountGtk.GtkUi.LoadEmbeddedTexture(
             System.Reflection.Assembly.GetExecutingAssembly(),
             "TerminalTags.Assets.terminaltags-icon-256.png");
     }

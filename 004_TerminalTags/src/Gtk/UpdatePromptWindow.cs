@@ -1,4 +1,4 @@
-using TalviDex;
+using BravelyAccountGtk;
 using Gtk;
 using TerminalTags.Services.Updates;
 

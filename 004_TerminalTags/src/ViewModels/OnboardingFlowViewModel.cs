@@ -5,7 +5,7 @@ using TerminalTags.Services.PayFirst;
 using BravelyAccount;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
-using UiDispatcher = TalviDex.UiDispatcher;
+using UiDispatcher = BravelyAccountGtk.UiDispatcher;
 using static BravelyAccount.OAuthClient;
 
 namespace TerminalTags.ViewModels;
@@ -596,9 +596,9 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
                 delay = NextHoldDelay(delay);
                 continue;
             }
-            await TalviDex.UiDispatcher.InvokeAsync(() => ApplyAccess(answer)).ConfigureAwait(false);
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() => ApplyAccess(answer)).ConfigureAwait(false);
             await ResolveOfferScreensIfDueAsync().ConfigureAwait(false);
-            await TalviDex.UiDispatcher.InvokeAsync(() =>
+            await BravelyAccountGtk.UiDispatcher.InvokeAsync(() =>
             {
                 // The offer-screen resolve above is awaited off the UI thread, so the step is
                 // checked a third time before routing.
@@ -867,7 +867,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
         });
         // Post, not InvokeAsync: the runner raises this from its own context and must not wait for
         // the UI thread.
-        runner.CheckoutOpened += (_, _) => TalviDex.UiDispatcher.Post(() =>
+        runner.CheckoutOpened += (_, _) => BravelyAccountGtk.UiDispatcher.Post(() =>
         {
             // A later purchase or poll replaces _activationCts, so a checkout-opened event from an
             // older run is ignored instead of repainting the Activating step.
@@ -1234,7 +1234,7 @@ public sealed class OnboardingFlowViewModel : ViewModelBase
 
     private void PostActivationElapsed(DateTimeOffset started)
     {
-        TalviDex.UiDispatcher.Post(() =>
+        BravelyAccountGtk.UiDispatcher.Post(() =>
         {
             _activationElapsed = DateTimeOffset.UtcNow - started;
             OnPropertyChanged(nameof(ActivatingElapsedLabel));
