@@ -1,4 +1,4 @@
-// Stand-in for the SharpHook package, written from its callers (004 Input/GlobalHotkey.cs).
+// Stand-in for the SharpHook package, written from its callers (TerminalTags/src/Input/GlobalHotkey.cs).
 namespace SharpHook;
 
 /// <summary>A global keyboard hook: raises key events for keys pressed in any application.</summary>

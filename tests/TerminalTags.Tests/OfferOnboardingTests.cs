@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TerminalTags.Tests;
 
-/// <summary>003's offer and onboarding engine through its public calls.</summary>
+/// <summary>BravelyAccount's offer and onboarding engine through its public calls.</summary>
 public sealed class OfferOnboardingTests
 {
     private static readonly DateTimeOffset Now = new(2026, 12, 1, 10, 0, 0, TimeSpan.Zero);
