@@ -219,7 +219,7 @@ public static class GtkUi
                  .link-row label { color: inherit; }
                  /* Toggle switches. The sheet used to RECOLOUR the trough and nothing else, so
                     every client inherited the SYSTEM theme's switch geometry and rendered a
-                    square block with a check glyph instead of a pill (#742). Shape, both states
+                    square block with a check glyph instead of a pill. Shape, both states
                     and the knob are declared here so all nine Linux clients share ONE toggle;
                     only the ACCENT differs per app, which is what keeps them recognisable. */
                  switch {

@@ -48,7 +48,7 @@ internal sealed class AppController
     private AccessState _access = AccessState.Unknown;
     private readonly CancellationTokenSource _appLifetime = new();
 
-    // The constants the launch hold's re-read cadence climbs (#1326), and the race the holding loop waits in.
+    // The constants the launch hold's re-read cadence climbs, and the race the holding loop waits in.
     private static readonly TimeSpan[] LaunchHoldRereadDelays =
         [
             TimeSpan.FromSeconds(5),
@@ -58,7 +58,7 @@ internal sealed class AppController
             TimeSpan.FromSeconds(60),
         ];
 
-    // The tray entitlement label (#547). Written and read by the one UI thread.
+    // The tray entitlement label. Written and read by the one UI thread.
     private volatile string? _trayTrialText;
     private TaskCompletionSource? _launchRetrySignal;
     private ErrorFirehoseClient? _firehose;
@@ -108,7 +108,7 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// The GTK floor for buttons, popovers and dropdowns in the app's dark palette (#510), applied
+    /// The GTK floor for buttons, popovers and dropdowns in the app's dark palette, applied
     /// display-wide next to the offer theme so stock theme buttons never show through.
     /// </summary>
     private static string BuildButtonHardeningCss(OfferTheme theme)
@@ -144,7 +144,7 @@ internal sealed class AppController
 
         /* TODO(ov2-lib): remove when the library fix lands
            The shared GTK chooser lays the tag beside the button instead of inside the door. */
-        /* Onboarding chooser doors (#1367): the filled and outlined doors share the
+        /* Onboarding chooser doors: the filled and outlined doors share the
            Windows/Mac door shape, a 13px corner, a 48px-tall button and bold text, so
            they read as a matched pair. min-height is the content box; the shared 10px
            vertical padding and the 1px border make up the rest. `button.` out-specifies
@@ -156,7 +156,7 @@ internal sealed class AppController
             font-weight: 700;
         }}
 
-        /* The onboarding Tag a Window button (#1430). Its corner comes from the same
+        /* The onboarding Tag a Window button. Its corner comes from the same
            constant the guided step rounds its spotlight with, so the highlight is the
            button's own shape. `button.` out-specifies the shared .cta-loud corner. */
         button.terminaltags-tag-now {{
@@ -267,7 +267,7 @@ internal sealed class AppController
         }
         catch (Exception ex)
         {
-            // An account facade we cannot build still hands the surface to sign-in (#1328).
+            // An account facade we cannot build still hands the surface to sign-in.
             DiagnosticLogBuffer.Shared.Add("error", "onboarding", "Account facade init failed — showing the sign-in screen offline.", ex);
             _account = null;
         }
@@ -301,7 +301,7 @@ internal sealed class AppController
         // The route turns on entitlement. A restored session asks the server once, raced against
         // the ceiling, so the launch waits at most that ceiling and never on a hung network.
         // A stored session that did not restore, or a confirm still in flight, leaves the
-        // question unanswered (#1326).
+        // question unanswered.
         var restored = false;
         var answered = true;
         Task<(bool pro, bool answered)>? currentTask = null;
@@ -329,7 +329,7 @@ internal sealed class AppController
                     DiagnosticLogBuffer.Shared.Add("warn", "commerce", "entitlement refresh failed during launch routing; using the cached entitlement", ex);
                 }
             }
-            else answered = false; // the confirm is still flying (its own window); no owner loop (#1271)
+            else answered = false; // the confirm is still flying (its own window); no owner loop
         }
         // The access state is captured only after the confirm has had its chance, so the gate
         // decides on the freshest value available within the ceiling.
@@ -344,7 +344,7 @@ internal sealed class AppController
         DiagnosticLogBuffer.Shared.Add("info", "onboarding",
             $"launch gate: decision={decision} answered={answered} session={hasSession} restored={_account.IsSignedIn} access={_access.Kind} cached={cached}");
 
-        // The hold is home's own surface on a launch nothing has answered yet (#1328): it leads
+        // The hold is home's own surface on a launch nothing has answered yet: it leads
         // nowhere until the watch below resolves where to go.
         if (decision == LaunchGateDecision.Hold)
         {
@@ -370,10 +370,10 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// Watch home's own launch hold until a decision (#1328): restore the session where there is
+    /// Watch home's own launch hold until a decision: restore the session where there is
     /// none, and while home is still showing the hold, ask the seam the launch could not answer
     /// yet, climbing the re-read cadence between attempts. The loop ends with the app lifetime,
-    /// so the watch is never the thing keeping the app alive (#1369).
+    /// so the watch is never the thing keeping the app alive.
     /// </summary>
     private async Task WatchLaunchHoldAsync(Task<(bool pro, bool answered)>? inFlight)
     {
@@ -411,7 +411,7 @@ internal sealed class AppController
                 if (ownerRead is null && !_account.IsSignedIn)
                 {
                     // A restore that could not answer, and the hold is still on screen: pitch
-                    // the recovery, and greet it when the retry answers (#1352).
+                    // the recovery, and greet it when the retry answers.
                     _flowWindow?.LaunchHoldStillUnanswered();
                     // RunContinuationsAsynchronously keeps the continuation after this await from
                     // running inline on the thread that calls TrySetResult, which may be the UI
@@ -492,7 +492,7 @@ internal sealed class AppController
     private bool LaunchHoldShowing => _flowWindow is { } window && window.IsOnLaunchHold;
 
     /// <summary>
-    /// The onboarding ledger for this account (#1326). The flow ledger
+    /// The onboarding ledger for this account. The flow ledger
     /// (<see cref="OnboardingStateMigration"/>) may seed it from the pre-v2 first-run flag or give
     /// the first-tag experience back; a migrated state is saved once. A read failure is treated
     /// as a fresh install.
@@ -542,7 +542,7 @@ internal sealed class AppController
 
     /// <summary>
     /// Emit <c>app_first_opened</c> once per install, via BravelyAccount's shared
-    /// marker-and-claim path (#89). An install that already carries a prior build's
+    /// marker-and-claim path. An install that already carries a prior build's
     /// <c>.app-first-opened</c> sentinel does not report again. The sentinel is then
     /// written on every launch.
     /// </summary>
@@ -624,7 +624,7 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// Consume the pending-claim marker the checkout handoff wrote (#549), through the account
+    /// Consume the pending-claim marker the checkout handoff wrote, through the account
     /// seam's own claim call. The marker is kept until the purchase reads back as entitled.
     /// </summary>
     private async Task ConsumePendingClaimAsync()
@@ -642,8 +642,8 @@ internal sealed class AppController
             {
                 ["offer_slot"] = claims.PendingOfferSlot ?? string.Empty,
             });
-            // The bound purchase must land as a verified activation BEFORE the claim is forgotten
-            // (#560): purchase_completed is emitted off the entitlement answer alone — never off the bind.
+            // The bound purchase must land as a verified activation BEFORE the claim is forgotten:
+            // purchase_completed is emitted off the entitlement answer alone — never off the bind.
             var poll = await new ActivationPoller(_account, _analytics).PollAsync(_appLifetime.Token);
             // Binding alone does not clear the claim. Only a poll that reads back Entitled lets
             // the marker go, so a bind whose activation has not landed is retried on a later
@@ -707,13 +707,13 @@ internal sealed class AppController
         _flowWindow = new TerminalTagsFlowWindow(_app, _account, _analytics, _settings, _signals, route, entry, _appLifetime.Token, deps);
         GtkDiagnosticsDisplay.Attach(BravelyDiagnostics.Shared, _flowWindow);
 
-        // Welcome has no exit in v2; EnterApp runs on the resident app's terms (#1289 phase 1).
+        // Welcome has no exit in v2; EnterApp runs on the resident app's terms.
         _flowWindow.Completed += () => BravelyAccountGtk.UiDispatcher.Post(EnterApp);
         _flowWindow.CheckoutOpened += OnCheckoutOpened;
         _flowWindow.LaunchRetryRequested += OnLaunchRetryRequested;
         _flowWindow.ReinitRequested += () =>
         {
-            // Hold across the close-and-reopen gap (#1369): the window closes before the
+            // Hold across the close-and-reopen gap: the window closes before the
             // re-route shows its own, and a process with no window and no hold exits inside
             // that gap.
             _app.Hold();
@@ -850,7 +850,7 @@ internal sealed class AppController
         _tray.ActivateRequested += (_, _) => StartTagFromTray();
         _tray.SettingsRequested += (_, _) => BravelyAccountGtk.UiDispatcher.Post(ShowSettingsWindow);
         _tray.QuitRequested += (_, _) => BravelyAccountGtk.UiDispatcher.Post(() => _app.Quit());
-        // The tray reads its menu from here at pop-up time (PLAN.md #400).
+        // The tray reads its menu from here at pop-up time.
         _tray.MenuProvider = BuildTrayMenu;
         // Any change to the tag list invalidates the tray menu, so the tray re-reads BuildTrayMenu
         // at its next pop-up.
@@ -873,7 +873,7 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// The tags-tab trial pill + tray entry, refreshed once a minute while the trial runs (#547).
+    /// The tags-tab trial pill + tray entry, refreshed once a minute while the trial runs.
     /// </summary>
     private void StartTrialClock()
     {
@@ -1190,7 +1190,7 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// The tray menu, drawn at pop-up time (PLAN.md #400). Shape: tag a window, open, existing tags
+    /// The tray menu, drawn at pop-up time. Shape: tag a window, open, existing tags
     /// (a click focuses the window) and Remove All Tags, then settings, the account items, the docs,
     /// updates, the version and Quit.
     /// </summary>
@@ -1283,7 +1283,7 @@ internal sealed class AppController
     private void RemoveAllTagsFromTray()
     {
         if (_tags is null) return;
-        // Remove through the backend when it is up (PLAN.md #400), so each tag's overlay goes with it.
+        // Remove through the backend when it is up, so each tag's overlay goes with it.
         foreach (var tag in _tags.Tags)
         {
             // With the backend up, removal goes through it so the overlay is torn down with the
@@ -1418,7 +1418,7 @@ internal sealed class AppController
     }
 
     /// <summary>
-    /// The Beta toggle's flip (PLAN.md #71): persist the update channel and rebuild the update
+    /// The Beta toggle's flip: persist the update channel and rebuild the update
     /// provider for it, then check right away.
     /// </summary>
     private void SetBetaChannel(bool beta)
@@ -1429,8 +1429,8 @@ internal sealed class AppController
         // redundant check runs.
         if (_settings.UpdateChannel == channel) return;
         _settings.UpdateChannel = channel;
-        // Quiesce the old provider's periodic-check timeout before replacing it (CODEX-DOC-REVIEW
-        // #37) — otherwise the orphaned timeout would keep firing CheckAndApplyAsync after the
+        // Quiesce the old provider's periodic-check timeout before replacing it —
+        // otherwise the orphaned timeout would keep firing CheckAndApplyAsync after the
         // channel flip.
         try { _updates?.StopPeriodicChecks(); } catch { /* teardown noise */ }
         _updates = new VelopackUpdateProvider(beta);
@@ -1501,7 +1501,7 @@ internal sealed class AppController
             if (_account is not null)
             {
                 // Clear the persisted onboarding state so the next launch re-renders the welcome
-                // flow instead of jumping back into the app, and the claim-once sentinels (#172).
+                // flow instead of jumping back into the app, and the claim-once sentinels.
                 try
                 {
                     var onboarding = new BravelyOnboardingStateStore(_account.SecretStore);
@@ -1513,7 +1513,7 @@ internal sealed class AppController
                 catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "settings", "Clearing the claim-once sentinels failed.", ex); }
             }
 
-            // The config dir is gone: drop the in-memory settings and palette back to defaults (PLAN.md #539).
+            // The config dir is gone: drop the in-memory settings and palette back to defaults.
             _settings?.ResetToDefaults();
             TagPalette.SetActivePalette(null);
 
@@ -1562,7 +1562,7 @@ internal sealed class AppController
 
     private void Cleanup()
     {
-        // Abandon every background lifetime before teardown (#1369): the firehose,
+        // Abandon every background lifetime before teardown: the firehose,
         // the launch hold's watch, the purchase watches.
         try { _appLifetime.Cancel(); } catch { }
         try { StopTrialClock(); } catch { }

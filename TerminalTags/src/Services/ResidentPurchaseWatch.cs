@@ -3,7 +3,7 @@ using BravelyAccount.Onboarding;
 namespace TerminalTags.Services;
 
 /// <summary>
-/// The pure decisions behind the resident purchase watch (issue #27), kept
+/// The pure decisions behind the resident purchase watch, kept
 /// free of GTK, settings, and HTTP so targeted tests can pin them down. The
 /// window owns the actual timer and victory hand-off; these only say WHEN.
 /// </summary>

@@ -37,8 +37,8 @@ internal sealed class BreadcrumbRing
     /// Runtime-start boundary: entries at or below it were published before this run. Engine
     /// records — which can be offered during assembly, before the sink attaches — are numbered
     /// in an initial infinitesimal range below every runtime-started seq (<c>Runtime.cs</c>) and
-    /// are FIFO-serialized, so this single monotonic boundary orders them exactly (closed
-    /// review r2). A boundary, not a mere threshold: a synchronous newer seq (the router's
+    /// are FIFO-serialized, so this single monotonic boundary orders them exactly. A
+    /// boundary, not a mere threshold: a synchronous newer seq (the router's
     /// account-change marker) must not tighten the cut under entries that arrived later but
     /// were numbered earlier.
     /// </summary>
@@ -77,7 +77,7 @@ internal sealed class BreadcrumbRing
         // that disagrees with the entries.
         lock (gate)
         {
-            // Cut entries observe as-if-recorded-after (closed review r4); see ProblemRing.Add.
+            // Cut entries observe as-if-recorded-after; see ProblemRing.Add.
             if (seq <= lastCut)
                 return;
             // Filter losses are counted even when the crumb later folds into an earlier entry or
@@ -131,8 +131,8 @@ internal sealed class BreadcrumbRing
 
     /// <summary>
     /// Pre-start engine records are ordered strictly below every runtime-started entry and with
-    /// each other; published-before-start and published-after-start never merge (closed review
-    /// r2). Synchronous newer records are ordered after all older sequel records. Boundary-only
+    /// each other; published-before-start and published-after-start never merge.
+    /// Synchronous newer records are ordered after all older sequel records. Boundary-only
     /// cuts (a barrier request that was never signed, or this run's attributed rejection) must
     /// not tighten the cut: the sequel account's entries share the surviving ring and observe
     /// that boundary.
@@ -141,7 +141,7 @@ internal sealed class BreadcrumbRing
 
     /// <summary>
     /// Account scope changed: wipe every entry published at or before the cut so the bag
-    /// reflects only the account signed in now (closed review r3). The evicted counter resets
+    /// reflects only the account signed in now. The evicted counter resets
     /// because its whole accounting space is reallocated by the account cut. Counters are
     /// reset too: the fresh account starts its engine seq space at zero, so entries alone
     /// would not be safely monotonic across the boundary.

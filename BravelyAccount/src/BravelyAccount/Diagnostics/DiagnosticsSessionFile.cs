@@ -121,7 +121,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
 
     private Thread? writer;
 
-    /// <param name="version">Whole version form (ADR-0004 grammar) or null when off-grammar and not exported (#64).</param>
+    /// <param name="version">Whole version form (ADR-0004 grammar) or null when off-grammar and not exported.</param>
     public DiagnosticsSessionFile(string stateDir, string? version, TimeProvider clock, Func<string?> owner)
     {
         path = Path.Combine(stateDir, "diagnostics", "session.json");
@@ -205,7 +205,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
             // A graceful shell exit flushed its final generation AFTER the final engine quit,
             // so nothing needs this side's copy of those steps — and one shell exit band later
             // the launch's flush cadence is gone, so a retained running record would let
-            // BundleJournal's disk-direct cutoff freeze steps forever (closed review r1).
+            // BundleJournal's disk-direct cutoff freeze steps forever.
             if (terminalState == "clean")
                 steps.Clear();
         }
@@ -237,7 +237,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
         }
     }
 
-    /// <summary>The cross-instance owner token, or null. Never throws: the absolute write attempt must not skip on a broken supplier chain (review r6).</summary>
+    /// <summary>The cross-instance owner token, or null. Never throws: the absolute write attempt must not skip on a broken supplier chain.</summary>
     private string? SafeOwner()
     {
         try
@@ -270,7 +270,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
             };
             if (state is null)
                 return null;
-            // Grammar-checked before export (class-A safety review r2: Version is resident
+            // Grammar-checked before export (Version is resident
             // state): a corrupted value that looks like a token must not become visible speech
             // or the bagged problem shape.
             var version = (string?)o["version"];
@@ -289,7 +289,7 @@ internal sealed partial class DiagnosticsSessionFile : IDisposable
                     // a default.
                     if (!DiagnosticsVocabulary.IsToken(op))
                         continue;
-                    // Phase and ts are grammar-checked too (closed safety review r1): the bag's
+                    // Phase and ts are grammar-checked too: the bag's
                     // steps are plain JSON, so a corrupted value that parses as a token must not
                     // reach the exported bundle; DateTimeOffset.MinValue is the existing
                     // unknown-timestamp convention (Iso handles it; orders oldest).

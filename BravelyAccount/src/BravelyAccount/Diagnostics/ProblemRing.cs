@@ -74,7 +74,7 @@ internal sealed class ProblemRing
     private long warnings;
     private long errors;
 
-    /// <summary>Last account-change cut: entries at or below the wipe never count (rejection-monotonic aggregates, closed review r3).</summary>
+    /// <summary>Last account-change cut: entries at or below the wipe never count (rejection-monotonic aggregates).</summary>
     private long lastCut;
 
     /// <summary>
@@ -82,8 +82,8 @@ internal sealed class ProblemRing
     /// Engine records that reach the runtime before assembly has attached the sink are numbered
     /// in an initial infinitesimal range BELOW every runtime-started seq (<c>Runtime.cs</c>) —
     /// they are FIFO-ordered before runtime records, never merged with them — and they are
-    /// serialized records, so a single monotonic boundary orders them exactly (closed review
-    /// r2). A boundary rather than a mere threshold: a synchronous newer seq (e.g. the
+    /// serialized records, so a single monotonic boundary orders them exactly. A
+    /// boundary rather than a mere threshold: a synchronous newer seq (e.g. the
     /// router's account-change marker) raising a threshold cut must not tighten the cut under
     /// entries that arrived later but were numbered earlier.
     /// </summary>
@@ -98,7 +98,7 @@ internal sealed class ProblemRing
     {
         lock (gate)
         {
-            // Observed-entry cut (closed review r4): a record never observed before the cut
+            // Observed-entry cut: a record never observed before the cut
             // drops whole on every axis — entries, counts, AND dedup anchors — because a
             // signature match must not mutate survivor action-row state through an observation
             // boundary the contract already erased.
@@ -155,8 +155,8 @@ internal sealed class ProblemRing
     /// Pre-start engine entries (seq at or below the first runtime-started seq) are ordered
     /// strictly before every runtime-started entry and never merge into one: counting "by
     /// publication-order prefix" cannot place entries that arrived before serialized
-    /// publication order, but it MUST place a pre-start event BEFORE the whole runtime stream
-    /// (closed review r4). Synchronous newer records after the cut always order after all older
+    /// publication order, but it MUST place a pre-start event BEFORE the whole runtime stream.
+    /// Synchronous newer records after the cut always order after all older
     /// sequel-account records. Boundary-only cuts (a barrier request that was never signed, or
     /// this run's attributed rejection) must not tighten the cut: the sequel account's
     /// entries share the surviving ring and observe that boundary.
@@ -164,7 +164,7 @@ internal sealed class ProblemRing
     private bool SameSide(long existing, long incoming) => (existing > boundary) == (incoming > boundary);
 
     /// <summary>
-    /// Account scope changed (closed review r3): an entry's severity/message/last-seen can
+    /// Account scope changed: an entry's severity/message/last-seen can
     /// carry another account's identifiers, so entries published at or before the cut are
     /// removed and the warning/error totals are RECOMPUTED from the survivors while the
     /// account-change record raised them — an account boundary both erases identifiers and
@@ -205,7 +205,7 @@ internal sealed class ProblemRing
 
     /// <summary>
     /// The /status <c>last_problem</c> supplier (ServiceComposition.md §8.7 pre-provisions
-    /// the key; #62-pre): the newest retained problem, most recent by LastTs (which reflects
+    /// the key): the newest retained problem, most recent by LastTs (which reflects
     /// fold-time promotion), with severity error preferred over warning for fold displays that
     /// treat error as the problem-bearing state. Serialized as a vocabulary-conformant bounded
     /// grammar summary {ts, category, code}; null while no problem has been recorded. Reads the

@@ -1,7 +1,7 @@
 namespace TerminalTags.Services.Updates;
 
-// The manage_pro_stable_downgrade defect (directive #8), the product stance
-// decided for beta and the published contract (#26/#28).
+// The manage_pro_stable_downgrade defect, the product stance
+// decided for beta and the published contract.
 //
 // Beta and Stable are two separately supported update channels following the
 // same Velopack contract. Switching between them never downgrades. The update

@@ -10,7 +10,7 @@ internal static class UpdateVersioning
     /// <summary>
     /// Whether two version strings name the same release line while differing
     /// at most in whether a prerelease label is attached — the promoted-beta-to-GA
-    /// shape (issue #57).
+    /// shape.
     ///
     /// When a beta is promoted to the stable line, beta-era publishing had
     /// already assigned that stable line its final version, so the eventual
