@@ -49,8 +49,7 @@ internal sealed class GateBudget
     /// </summary>
     internal static Scope Enter(TimeSpan bound, TimeProvider? clock = null)
     {
-        var open = Open;
-        if (open is { limits: true })
+        if (Open is { limits: true })
             return default;
         var budget = new GateBudget(bound, clock ?? TimeProvider.System, limits: true);
         Current.Value = budget;

@@ -187,8 +187,7 @@ public sealed partial class BravelyDiagnostics
             var self = this;
             // A slug such as " Foo " becomes the prefix "foo_"; a null or blank slug leaves the
             // prefix null, so no event name is stripped.
-            var slug = string.IsNullOrWhiteSpace(appSlug) ? null : appSlug!.Trim().ToLowerInvariant() + "_";
-            self.appPrefix = slug;
+            self.appPrefix = string.IsNullOrWhiteSpace(appSlug) ? null : appSlug!.Trim().ToLowerInvariant() + "_";
             this.vocabulary = DiagnosticsVocabulary.Merge(DiagnosticsVocabulary.Family(), appVocabulary);
             // An injected machine context keeps its own base and only gains the fixed paths;
             // otherwise the context is rebuilt for this machine with them.

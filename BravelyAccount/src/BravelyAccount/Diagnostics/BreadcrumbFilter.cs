@@ -295,9 +295,8 @@ public static class BreadcrumbFilter
         var rounded = Round3(v);
         // A whole value renders with F0 and no decimal point; a rounded -0 is replaced with 0d so
         // it prints as "0", not "-0".
-        var text = rounded == System.Math.Truncate(rounded)
+        return rounded == System.Math.Truncate(rounded)
             ? (rounded == 0 ? 0d : rounded).ToString("F0", CultureInfo.InvariantCulture)
             : rounded.ToString("F3", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
-        return text;
     }
 }
