@@ -50,19 +50,16 @@ public static class BravelyAccentInk {
         // the passing side.
         for (int i = 0; i < 40; i++) {
             double mid = (lo + hi) / 2d;
-            var t = baseLch with { L = mid };
-            bool passes = BravelyContrast.Ratio(BravelyOKLab.Hex(t), ground) >= floor;
+            bool passes = BravelyContrast.Ratio(BravelyOKLab.Hex(baseLch with { L = mid }), ground) >= floor;
             if (towardDark == passes) lo = mid; else hi = mid;
         }
-        var anchored = baseLch with { L = towardDark ? lo : hi };
-        baseLch = anchored;
+        baseLch = baseLch with { L = towardDark ? lo : hi };
         double step = towardDark ? -0.002d : 0.002d;
         uint candidate = BravelyOKLab.Hex(baseLch);
         // Hex rounding can push the bisected result just under the floor, so lightness is nudged
         // 0.002 at a time, at most 500 times, clamping to black or white at the ends.
         for (int safety = 0; BravelyContrast.Ratio(candidate, ground) < floor && safety < 500; safety++) {
-            var nudged = baseLch with { L = baseLch.L + step };
-            baseLch = nudged;
+            baseLch = baseLch with { L = baseLch.L + step };
             if (baseLch.L <= 0d) return 0x000000;
             if (baseLch.L >= 1d) return 0xffffff;
             candidate = BravelyOKLab.Hex(baseLch);
@@ -79,20 +76,17 @@ public static class BravelyAccentInk {
         double lo = 0d, hi = baseLch.L;
         for (int i = 0; i < 40; i++) {
             double mid = (lo + hi) / 2d;
-            var t = baseLch with { L = mid };
-            if (BravelyContrast.Ratio(BravelyOKLab.Hex(t), lightInkGround) >= floor)
+            if (BravelyContrast.Ratio(BravelyOKLab.Hex(baseLch with { L = mid }), lightInkGround) >= floor)
                 lo = mid;
             else
                 hi = mid;
         }
-        var anchored = baseLch with { L = lo };
-        baseLch = anchored;
+        baseLch = baseLch with { L = lo };
         uint candidate = BravelyOKLab.Hex(baseLch);
         // At most 80 nudges of 0.002; if the ladder still fails, the last candidate is returned
         // anyway.
         for (int safety = 0; BravelyContrast.WorstOnLightLadder(candidate) < floor && safety < 80; safety++) {
-            var nudged = baseLch with { L = baseLch.L - 0.002 };
-            baseLch = nudged;
+            baseLch = baseLch with { L = baseLch.L - 0.002 };
             if (baseLch.L <= 0d)
                 return 0x000000;
             candidate = BravelyOKLab.Hex(baseLch);

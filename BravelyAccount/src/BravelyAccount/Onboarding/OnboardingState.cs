@@ -457,8 +457,7 @@ namespace BravelyAccount.Onboarding
                         ct)
                     .ConfigureAwait(false);
 
-            var parsed = InstallPortion(Decode(stored));
-            var replayed = parsed;
+            var replayed = InstallPortion(Decode(stored));
             // Pending pairs replay in the order they were requested, so a later mutation of the
             // same field wins.
             foreach (var (before, after) in pending)
@@ -503,8 +502,7 @@ namespace BravelyAccount.Onboarding
                         ct)
                     .ConfigureAwait(false);
 
-            var parsed = AccountPortion(Decode(stored));
-            var replayed = parsed;
+            var replayed = AccountPortion(Decode(stored));
             foreach (var (before, after) in accountPending)
             {
                 replayed = Replay(before, after, replayed);
@@ -577,7 +575,7 @@ namespace BravelyAccount.Onboarding
             // latest stored value is kept. Example: a save moved CurrentStep from "a" to "b" while
             // another writer set LastNudgeAt, so the replay keeps the new nudge time and still
             // applies "b". Lists compare by sequence, so reordering alone counts as a change.
-            var result = latest with
+            return latest with
             {
                 CurrentStep = before.CurrentStep != after.CurrentStep
                     ? after.CurrentStep
@@ -607,7 +605,6 @@ namespace BravelyAccount.Onboarding
                     ? after.AppLandedAt
                     : latest.AppLandedAt,
             };
-            return result;
         }
 
         async Task WriteComparedAsync(

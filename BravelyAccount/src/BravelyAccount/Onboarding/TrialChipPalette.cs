@@ -59,13 +59,13 @@ namespace BravelyAccount.Onboarding
             var linkInk = BravelyAccentInk.InkOn(
                 BravelyContrast.ParseHex(theme.Ink(OfferInkRole.Accent, isLight)),
                 fill,
-                floor: 4.5);
+                floor: BravelyContrast.TextFloor);
 
             // The edge is UI non-text; 3:1 is the floor (WCAG 1.4.11).
             var edge = BravelyAccentInk.InkOn(
                 BravelyContrast.ParseHex(theme.Stroke(OfferInkRole.Accent, isLight)),
                 fill,
-                floor: 3.0);
+                floor: BravelyContrast.NonTextFloor);
 
             // Plain ink also goes through InkOn at 4.5, so the fixed grey can be adjusted when the
             // tinted fill lowers its contrast.
@@ -73,7 +73,7 @@ namespace BravelyAccount.Onboarding
             {
                 IsLight = isLight,
                 Fill = BravelyContrast.ToHex(fill),
-                Ink = BravelyContrast.ToHex(BravelyAccentInk.InkOn(ink, fill, floor: 4.5)),
+                Ink = BravelyContrast.ToHex(BravelyAccentInk.InkOn(ink, fill, floor: BravelyContrast.TextFloor)),
                 LinkInk = BravelyContrast.ToHex(linkInk),
                 Edge = BravelyContrast.ToHex(edge),
             };
