@@ -347,33 +347,33 @@ public sealed class BravelyCrossDeviceStep : Box
             CanTarget = true;
             GtkUi.AddInlineCss(this,
                 BravelyGuidedCardCss.Scrim(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             _card.Halign = Align.Center;
             _card.Valign = Align.Center;
             _card.WidthRequest = 420;
             GtkUi.AddInlineCss(_card, BravelyGuidedCardCss.Card(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
 
             GtkUi.AddInlineCss(_title, BravelyGuidedCardCss.Title(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_detailLabel, BravelyGuidedCardCss.Body(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_statusLabel, BravelyGuidedCardCss.Body(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_pickerLabel, BravelyGuidedCardCss.Step(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_stepLabel, BravelyGuidedCardCss.Step(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
 
             GtkUi.AddInlineCss(_emailMe, BravelyGuidedCardCss.PrimaryButton(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_continue, BravelyGuidedCardCss.SecondaryButton(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             GtkUi.AddInlineCss(_skip, BravelyGuidedCardCss.Skip(_appliedPalette),
-                800);
+                BravelyGuidedCardCss.Priority);
             foreach (var button in _pickerButtons.Values)
                 GtkUi.AddInlineCss(button, BravelyGuidedCardCss.SecondaryButton(_appliedPalette),
-                    800);
+                    BravelyGuidedCardCss.Priority);
         }
 
         // Runs on every ApplyTheme while presented as a card, so a new index or count redraws the
@@ -392,10 +392,10 @@ public sealed class BravelyCrossDeviceStep : Box
             $"* {{ border:1px solid {palette.BorderRgba}; border-radius:{14}px; }}",
             800);
         GtkUi.AddInlineCss(_waysTitle, BravelyGuidedCardCss.Step(palette),
-            800);
+            BravelyGuidedCardCss.Priority);
         // Walk the rows, not a count the widget could disagree with.
         for (var child = _waysColumn.GetFirstChild(); child is not null; child = child.GetNextSibling())
-            GtkUi.AddInlineCss(child, BravelyGuidedCardCss.Body(palette), 800);
+            GtkUi.AddInlineCss(child, BravelyGuidedCardCss.Body(palette), BravelyGuidedCardCss.Priority);
     }
 
     /// <summary>

@@ -455,7 +455,7 @@ public sealed class BravelyGuidedStepOverlay : Box
             // Measures at the committed width, because wrapped labels get taller as the card
             // narrows.
             _calloutRoot.Measure(Orientation.Vertical, cardWidth, out _, out var natural, out _, out _);
-            return natural > 0 ? natural : (double)AssumedCardHeight;
+            return natural > 0 ? natural : AssumedCardHeight;
         }
         catch
         {

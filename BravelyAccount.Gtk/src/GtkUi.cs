@@ -408,9 +408,7 @@ public static class GtkUi
             s.CopyTo( ms );
             // The whole resource is copied into memory because the texture is decoded from bytes,
             // not from a stream.
-            Bytes b = GLib.Bytes.New( ms.ToArray() );
-
-            return Gdk.Texture.NewFromBytes( b );
+            return Gdk.Texture.NewFromBytes( GLib.Bytes.New( ms.ToArray() ) );
         }
         catch
         {
@@ -436,9 +434,7 @@ public static class GtkUi
 
             using MemoryStream ms = new();
             s.CopyTo( ms );
-            Bytes b = GLib.Bytes.New( ms.ToArray() );
-
-            return Gdk.Texture.NewFromBytes( b );
+            return Gdk.Texture.NewFromBytes( GLib.Bytes.New( ms.ToArray() ) );
         }
         catch
         {

@@ -45,8 +45,7 @@ internal sealed class RoundedAnchorOnboardingHost(
             StringComparison.Ordinal)) return frame;
         // Zeroing the radius makes the native scrim cut a square hole, which the corner fills then
         // round off.
-        var withoutShellRadius = value with { CornerRadius = 0 };
-        return withoutShellRadius;
+        return value with { CornerRadius = 0 };
     }
 
     public void Dismiss()

@@ -77,9 +77,8 @@ internal static class RoundedSpotlightGeometry
         var y = Math.Clamp(inflated.Y, 0, containerHeight);
         var right = Math.Clamp(inflated.Right, 0, containerWidth);
         var bottom = Math.Clamp(inflated.Bottom, 0, containerHeight);
-        var corners = GuidedSpotlightGeometry.Corners(
-            x, y, right, bottom, controlCornerRadius, expansion);
-        var radius = corners.Radius;
+        var radius = GuidedSpotlightGeometry.Corners(
+            x, y, right, bottom, controlCornerRadius, expansion).Radius;
         // A non-positive radius means square corners, so there is nothing to fill outside the
         // native scrim.
         if (radius <= 0)

@@ -983,8 +983,7 @@ internal sealed class SettingsWindow : Window
 
     private void ClearHotkey()
     {
-        var current = _deps.Settings.Hotkey;
-        _deps.Settings.Hotkey = current with { Enabled = false };
+        _deps.Settings.Hotkey = _deps.Settings.Hotkey with { Enabled = false };
         _deps.Hotkey?.CancelCapture();
         _deps.Hotkey?.ClearBinding();
         if (_recordButton is not null)

@@ -53,8 +53,7 @@ internal sealed class UpdatePromptWindow : Window
             restart.OnClicked += (_, _) =>
             {
                 // On success the process restarts into the new build; a failure says so in place.
-                var applied = provider.RestartToApplyStaged(result.Version);
-                message.SetText(applied.Message);
+                message.SetText(provider.RestartToApplyStaged(result.Version).Message);
             };
             buttons.Append(restart);
         }
