@@ -79,8 +79,7 @@ public partial class LoginFirstOnboardingWindow : Window
         }
         best.Freeze();
         SignInScreen.AppIcon = best;
-        var providerBrand = System.Windows.Media.Color.FromRgb(217, 119, 6);
-        SignInScreen.ProviderStyle = BravelyProviderButtonStyle.Dark(providerBrand);
+        SignInScreen.ProviderStyle = BravelyProviderButtonStyle.Dark(System.Windows.Media.Color.FromRgb(217, 119, 6));
         SignInScreen.PrivacyUri = new Uri("https://vendor.example/privacy/terminaltags");
         SignInScreen.TermsUri = new Uri("https://vendor.example/terms/terminaltags");
         ActivationOverlay.Theme = OfferTheme.For("terminaltags");

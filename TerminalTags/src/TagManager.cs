@@ -129,7 +129,7 @@ public class TagManager
         {
             // Index -8 is GWLP_HWNDPARENT; setting the owner after Show, once the label has a
             // handle, keeps the label above its window in z-order. A zero handle skips this.
-            SetWindowLongPtr(labelHwnd, -8, hwnd);
+            SetWindowLongPtr(labelHwnd, GWLP_HWNDPARENT, hwnd);
         }
         label.FocusTextField();
 
@@ -168,7 +168,7 @@ public class TagManager
             var labelHwnd = label.Hwnd;
             if (labelHwnd != IntPtr.Zero)
             {
-                SetWindowLongPtr(labelHwnd, -8, tag.Hwnd);
+                SetWindowLongPtr(labelHwnd, GWLP_HWNDPARENT, tag.Hwnd);
             }
         }
         // Raised once after all labels are rebuilt, not once per tag.

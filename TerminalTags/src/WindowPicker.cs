@@ -40,14 +40,10 @@ namespace TerminalTags
 
                 // Spans the whole virtual screen so a click on any monitor lands on the overlay.
                 // The origin can be negative when a monitor sits left of or above the primary one.
-                var workArea = System.Windows.SystemParameters.VirtualScreenLeft;
-                var top = System.Windows.SystemParameters.VirtualScreenTop;
-                var width = System.Windows.SystemParameters.VirtualScreenWidth;
-                var height = System.Windows.SystemParameters.VirtualScreenHeight;
-                Left = workArea;
-                Top = top;
-                Width = width;
-                Height = height;
+                Left = System.Windows.SystemParameters.VirtualScreenLeft;
+                Top = System.Windows.SystemParameters.VirtualScreenTop;
+                Width = System.Windows.SystemParameters.VirtualScreenWidth;
+                Height = System.Windows.SystemParameters.VirtualScreenHeight;
 
                 var label = new System.Windows.Controls.TextBlock
                 {

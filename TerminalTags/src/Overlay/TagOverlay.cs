@@ -92,7 +92,7 @@ public sealed class TagOverlay : IDisposable
             // Alpha (ARGB visual) gives the pill its rounded, anti-aliased edge and the
             // drop shadow; without it there's no transparency to composite into —
             // so no padding either, else the margin shows outside the pill.
-            _pad = _x11.SupportsAlpha ? 10 : 0;
+            _pad = _x11.SupportsAlpha ? OverlayStyle.ShadowPad : 0;
             var style = _style();
             // Target width 0 means no cap yet, so the first size follows the label alone until
             // Reposition supplies the target's width.
@@ -137,11 +137,10 @@ public sealed class TagOverlay : IDisposable
 
         var style = _style();
         var pill = MeasurePill(style, geo.Width);
-        const int gapAbove = GapAboveWindow;
         // Centered over the target; when the pill is capped to the target's width this is geo.X,
         // e.g. width 300 and pill 120 gives geo.X + 90.
         int panelX = geo.X + (geo.Width - pill.W) / 2;
-        int panelY = geo.Y - pill.H - gapAbove;
+        int panelY = geo.Y - pill.H - GapAboveWindow;
 
         // No room above the target: drop the pill inside its top edge instead.
         if (panelY < _x11.GetWorkAreaTop()) panelY = geo.Y + InsideOffsetY;
@@ -225,7 +224,7 @@ public sealed class TagOverlay : IDisposable
         // Clicks on the shadow margin or outside the pill do nothing.
         if (ax < 0 || ay < 0 || ax >= _pillW || ay >= _pillH) return TagClickAction.None;
         // Same close-zone edge as the drawn close glyph: the close width plus a 6px right margin.
-        int closeLeft = _pillW - style.CloseSize - 6;
+        int closeLeft = _pillW - style.CloseSize - OverlayStyle.CloseMargin;
         if (ax >= closeLeft) return TagClickAction.Remove;
         // The color-cycle zone is everything left of TextX - 2.
         if (ax < style.TextX - 2) return TagClickAction.CycleColor;
@@ -353,7 +352,7 @@ public sealed class TagOverlay : IDisposable
 
         TagPalette.TryParseHex(_tag.BgColor, out byte bgR, out byte bgG, out byte bgB);
         // Alpha 242 leaves the fill slightly translucent on an ARGB visual.
-        var fill = new SKColor(bgR, bgG, bgB, 242);
+        var fill = new SKColor(bgR, bgG, bgB, OverlayStyle.BackgroundAlpha);
         TagPalette.TryParseHex(_tag.TextColor, out byte fgR, out byte fgG, out byte fgB);
         var ink = new SKColor(fgR, fgG, fgB, 255);
 
@@ -367,9 +366,9 @@ public sealed class TagOverlay : IDisposable
         canvas.DrawRoundRect(r, radius, radius, fillPaint);
 
         // Status dot: the tag's ink color at low alpha.
-        using var dotPaint = new SKPaint { Color = ink.WithAlpha(77), IsAntialias = true, Style = SKPaintStyle.Fill };
+        using var dotPaint = new SKPaint { Color = ink.WithAlpha(OverlayStyle.DotAlpha), IsAntialias = true, Style = SKPaintStyle.Fill };
         float dotR = style.DotSize / 2f;
-        canvas.DrawCircle(_pad + 8 + dotR, _pad + pillH / 2f, dotR, dotPaint);
+        canvas.DrawCircle(_pad + OverlayStyle.DotX + dotR, _pad + pillH / 2f, dotR, dotPaint);
 
         string label = CurrentLabel;
         if (label.Length > 0 || _editing)
@@ -385,7 +384,7 @@ public sealed class TagOverlay : IDisposable
             // The placeholder is drawn OUTSIDE the editable buffer -- it must never get saved as the tag's name.
             float labelX = _pad + style.TextX;
             // The text slot ends 4px before the close hit zone.
-            float slotR = _pad + pillW - style.CloseSize - 6 - 4;
+            float slotR = _pad + pillW - style.CloseSize - OverlayStyle.CloseMargin - 4;
 
             float caretX = _editing && _caret > 0 ? labelFont.MeasureText(label.Substring(0, _caret)) : 0;
             float scroll = 0;
@@ -427,10 +426,10 @@ public sealed class TagOverlay : IDisposable
         }
 
         // Close glyph, centered in the close zone.
-        using var closeFont = new SKFont(OverlayStyle.CloseTypeface, 14f);
-        using var closePaint = new SKPaint { Color = ink.WithAlpha(153), IsAntialias = true };
+        using var closeFont = new SKFont(OverlayStyle.CloseTypeface, OverlayStyle.CloseFontSize);
+        using var closePaint = new SKPaint { Color = ink.WithAlpha(OverlayStyle.CloseAlpha), IsAntialias = true };
         closeFont.GetFontMetrics(out var cm);
-        float closeCenterX = _pad + pillW - 6 - style.CloseSize / 2f;
+        float closeCenterX = _pad + pillW - OverlayStyle.CloseMargin - style.CloseSize / 2f;
         float closeBaseY = _pad + (pillH - (cm.Ascent + cm.Descent)) / 2f;
         // Horizontal center of the close zone that HitTest maps to Remove.
         canvas.DrawText("×", closeCenterX, closeBaseY, SKTextAlign.Center, closeFont, closePaint);

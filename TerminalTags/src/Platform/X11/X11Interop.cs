@@ -423,8 +423,7 @@ public sealed class X11Interop : IDisposable
                 return result;
             }
 
-            var n = nItems;
-            for (long i = 0; i < n; i++)
+            for (long i = 0; i < nItems; i++)
             {
                 // With format 32, Xlib hands back each item as a C long, which is pointer-sized on
                 // 64-bit Linux, so items are stepped by IntPtr.Size rather than by 4.
@@ -1292,7 +1291,7 @@ public sealed class X11Interop : IDisposable
 
         XChangeProperty(_display, _timestampWindow, (nint)_atomTimestampProp, (nint)XA_STRING, 8, PropModeAppend, IntPtr.Zero, 0);
         XWindowEvent(_display, _timestampWindow, (nint)PropertyChangeMask, out var evt);
-        return (nint)evt.xproperty.time;
+        return evt.xproperty.time;
     }
 
     private void EnsureTimestampWindow()
