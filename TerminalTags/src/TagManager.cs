@@ -14,8 +14,6 @@ namespace TerminalTags;
 
 public class TagManager
 {
-    public static readonly TagManager Instance = new();
-
     public List<Tag> Tags { get; } = new();
     public List<PaletteEntry> Palette { get; private set; }
     public int ShapeRadius { get; set; } = 6;
@@ -459,6 +457,10 @@ public class TagManager
     }
 
     private static readonly string SettingsPath = AppPaths.SettingsFile;
+
+    // Static fields start in the order written, and the constructor reads DefaultPalette and
+    // SettingsPath, so the instance comes after them.
+    public static readonly TagManager Instance = new();
 
     [DllImport("user32.dll")]
     private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
